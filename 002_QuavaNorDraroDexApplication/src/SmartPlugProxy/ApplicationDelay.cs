@@ -1,0 +1,13 @@
+namespace QuavaNor.DraroDex.Application.SmartPlugProxy;
+
+/// <summary>
+/// The delay runs on the injected TimeProvider, so a substituted provider controls when it
+/// completes.
+/// </summary>
+public sealed class ApplicationDelay(TimeProvider timeProvider) : IApplicationDelay
+{
+    public Task DelayAsync(TimeSpan value, CancellationToken cancellationToken)
+    {
+        return Task.Delay(value, timeProvider, cancellationToken);
+    }
+}

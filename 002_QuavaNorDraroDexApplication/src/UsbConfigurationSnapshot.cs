@@ -1,0 +1,10 @@
+using Microsoft.Extensions.Logging;
+using QuavaNor.DraroDex.Domain;
+using QuavaNor.DraroDex.DeviceSdk.Protocol;
+
+namespace QuavaNor.DraroDex.Application;
+
+/// <summary>
+/// Pairs a device identity with a configuration state as one value.
+/// </summary>
+public sealed record UsbConfigurationSnapshot(DeviceInfo Device, ConfigurationState Configuration);

@@ -1,0 +1,6 @@
+namespace QuavaNor.DraroDex.FirmwareUpdate.Core;
+
+public interface IFirmwarePackageValidator
+{
+    Task<FirmwarePackage> ValidateAsync(FirmwarePackageSource source, CancellationToken cancellationToken = default);
+}

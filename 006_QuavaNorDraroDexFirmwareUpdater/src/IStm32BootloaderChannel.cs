@@ -1,0 +1,21 @@
+namespace QuavaNor.DraroDex.FirmwareUpdater;
+
+/// <summary>
+/// Minimal serial-boundary used by the unit-testable STM32 ROM protocol session. DTR means NRST; RTS means boot0.
+/// </summary>
+public interface IStm32BootloaderChannel : IAsyncDisposable
+{
+    void SetDtr(bool enabled);
+
+    void SetRts(bool enabled);
+
+    void DiscardBuffers();
+
+    ValueTask WriteAsync(ReadOnlyMemory<byte> data, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// This may return fewer bytes than requested. The session treats zero or less as a closed
+    /// port.
+    /// </summary>
+    ValueTask<int> ReadAsync(Memory<byte> data, CancellationToken cancellationToken);
+}
