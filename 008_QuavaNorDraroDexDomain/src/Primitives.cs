@@ -1,18 +1,5 @@
 namespace QuavaNor.DraroDex.Domain;
 
-/// <summary>Describes quality for a latest-value snapshot.</summary>
-public enum DataQuality
-{
-    /// <summary>Fresh value.</summary>
-    Good,
-    /// <summary>Last known value that has not been refreshed by protocol evidence.</summary>
-    Stale,
-    /// <summary>Value failed validation or carries an advisory protocol status.</summary>
-    Bad,
-    /// <summary>Quality has not been determined.</summary>
-    Unknown
-}
-
 /// <summary>State-box values in the firmware <c>SyncResult</c> vocabulary.</summary>
 public static class UtcSynchronizationStates
 {
