@@ -373,6 +373,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
     }
     public bool IsAutoSyncEnabled => IsOperationalConfigurationFresh && AutoSync?.Enabled == true;
     public bool IsDarkModeEnabled => IsOperationalConfigurationFresh && ConfigurationSnapshot?.Value?.DarkMode == true;
+    public bool IsDarkModeAvailable => IsOperationalConfigurationFresh && ConfigurationSnapshot?.Value?.DarkMode is not null;
     public string StatusBarDarkMode => IsDarkModeAvailable ? (IsDarkModeEnabled ? "ON" : "OFF") : "—";
     public string UtcSyncStatusText => !IsOperationalConfigurationFresh
         ? "Unavailable"
