@@ -298,8 +298,10 @@ public partial class App : System.Windows.Application
             // The error is logged before the log session is disposed so it still reaches the
             // diagnostic log.
             _logger.LogError(ex, "Host disposal failed");
-            _diagnostics.Dispose();
         }
+
+        // Disposed on every exit path, so the log session's async buffer is flushed.
+        _diagnostics.Dispose();
         // This is set even when stopping or disposing threw, so OnExit does not try again.
         _shutdownCompleted = true;
     }

@@ -66,6 +66,12 @@ public sealed record FirmwareUpdateConfirmation(
     bool RecoveryMode,
     FirmwareUpdateDeviceBaseline Device);
 
+/// <summary>Shows the operator what a confirmed firmware update will do.</summary>
+public interface IFirmwareUpdateDialogService
+{
+    bool ConfirmStart(FirmwareUpdateConfirmation confirmation);
+}
+
 /// <summary>Verifies firmware packages against the installed manufacturer key store.</summary>
 public sealed class FirmwareTrustProvider : IFirmwareTrustProvider
 {
