@@ -261,17 +261,21 @@ public sealed class ConfigViewModel : INotifyPropertyChanged
         RefreshPorts();
         await DataExport.InitializeAsync(cancellationToken).ConfigureAwait(true);
         var settings = _ethernetConnection.Settings;
-        if (settings.ConnectAutomatically && settings.HasDeviceAddress)
+        // The first connection is started, not awaited: an absent device that is retried
+        // automatically would hold the start; its progress shows in the connection status.
+        if (settings.ConnectAutomatically && settings.HasDeviceAddress) _ = ConnectOnStartAsync(settings);
+    }
+
+    private async Task ConnectOnStartAsync(ApplicationConnectionSettings settings)
+    {
+        try
         {
-            try
-            {
-                await _ethernetConnection.ConnectAsync(cancellationToken).ConfigureAwait(true);
-            }
-            catch (Exception exception) when (exception is not OperationCanceledException)
-            {
-                _logger.LogWarning(exception, "Initial Ethernet connection failed. Endpoint={Endpoint}", settings.Endpoint);
-                EndpointStatus = "Connection failed: " + exception.Message;
-            }
+            await _ethernetConnection.ConnectAsync().ConfigureAwait(true);
+        }
+        catch (Exception exception)
+        {
+            _logger.LogWarning(exception, "Initial Ethernet connection failed. Endpoint={Endpoint}", settings.Endpoint);
+            PostToUi(() => EndpointStatus = "Connection failed: " + exception.Message);
         }
     }
 
@@ -440,9 +444,11 @@ public sealed class ConfigViewModel : INotifyPropertyChanged
         await RunOperationAsync(async () =>
         {
             EndpointStatus = $"Connecting to {host}:{port}…";
+            // Saving reconnects a running connection to a changed endpoint; otherwise connect here.
             await _ethernetConnection.UpdateSettingsAsync(
                 _ethernetConnection.Settings with { DeviceIp = host, DevicePort = port }).ConfigureAwait(true);
-            await _ethernetConnection.ConnectAsync().ConfigureAwait(true);
+            if (_ethernetConnection.Status.State != EthernetConnectionState.Connected)
+                await _ethernetConnection.ConnectAsync().ConfigureAwait(true);
             EndpointStatus = $"Endpoint saved · {_ethernetConnection.Status.State}.";
             _networkSetupDeferred = false;
             RaiseNetworkSetupState();
