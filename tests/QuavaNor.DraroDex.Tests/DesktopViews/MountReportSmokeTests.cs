@@ -1,0 +1,53 @@
+using QuavaNor.DraroDex.Application;
+using QuavaNor.DraroDex.Desktop.Infrastructure;
+using QuavaNor.DraroDex.Desktop.ViewModels;
+using QuavaNor.DraroDex.Domain;
+
+namespace QuavaNor.DraroDex.Tests.DesktopViews;
+
+/// <summary>
+/// The offline check of --mount-report-smoke and the preview: the fixture gateway through the
+/// session and MountDiagnosticsViewModel as the smoke joins them, without the window.
+/// </summary>
+public sealed class MountReportSmokeTests
+{
+    [Theory]
+    [InlineData(null, "Complete", "Report ready")]
+    [InlineData(3, "Partial", "Partial report")]
+    public async Task FixtureGatewayProducesTheReport(int? failAt, string state, string summary)
+    {
+        var gateway = new MountReportGuiSmoke.FixtureGateway { FailAt = failAt };
+        using var model = new MountDiagnosticsViewModel(
+            new MountDiagnosticSession(gateway, new FastClock()), new InlineDispatcher(), new NoSave());
+        Assert.Equal(50, model.Rows.Count(row => !row.IsGroup));
+
+        model.GenerateCommand.Execute(null);
+        await model.GenerateCommand.ExecutionTask.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal(state, model.Report.State);
+        Assert.Equal(summary, model.Summary);
+        Assert.NotNull(model.Report.Finished);
+        Assert.Contains("10micron GM2000HPS", model.MountIdentity);
+        Assert.Contains(model.Rows, row => row.Parameter == "Geometry" && row.Value == "Equatorial");
+        Assert.True(model.SaveCommand.CanExecute(null));
+    }
+
+    private sealed class InlineDispatcher : IUiDispatcher
+    {
+        public void Post(Action action) => action();
+    }
+
+    private sealed class NoSave : IMountReportSaveService
+    {
+        public Task SaveAsync(MountDiagnosticReport report) => Task.CompletedTask;
+    }
+
+    /// <summary>The smoke's clock: timers a hundred times faster.</summary>
+    private sealed class FastClock : TimeProvider
+    {
+        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
+            => System.CreateTimer(callback, state,
+                dueTime == Timeout.InfiniteTimeSpan ? dueTime : dueTime / 100,
+                period == Timeout.InfiniteTimeSpan ? period : period / 100);
+    }
+}
