@@ -64,7 +64,7 @@ public sealed record FirmwareUpdateConfirmation(
     FirmwarePackageApproval ApprovedPackage,
     string PortName,
     bool RecoveryMode,
-    FirmwareUpdateDeviceBaseline Device);
+    FirmwareUpdateDeviceBaseline? Device);
 
 /// <summary>Shows the operator what a confirmed firmware update will do.</summary>
 public interface IFirmwareUpdateDialogService
