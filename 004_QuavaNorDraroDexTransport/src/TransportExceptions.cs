@@ -26,9 +26,9 @@ public sealed class RequestCapacityExceededException(int limit)
 /// <summary>
 /// Command and Code are exposed for matching; detail appears only in the message.
 /// </summary>
-public sealed class DeviceRejectedException(string command, string code, string detail)
+public sealed class DeviceRejectedException(string command, string? code, string? detail = null)
     : TransportException($"Device rejected {command} with {code}: {detail}")
 {
     public string Command { get; } = command;
-    public string Code { get; } = code;
+    public string? Code { get; } = code;
 }

@@ -169,7 +169,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
         string command, object? parameters, TimeSpan deadline, CancellationToken cancellationToken)
     {
         // When no capacity is left the request fails at once instead of waiting for a slot.
-        if (!_backpressure.TryEnter(isHeartbeat: false))
+        if (!_backpressure.TryEnter(requireIdle: false))
         {
             _backpressure.CapacityRejected();
             _logger.LogWarning(
@@ -277,8 +277,8 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
             {
                 await Task.Delay(_options.HeartbeatInterval, _timeProvider, cancellationToken)
                     .ConfigureAwait(false);
-                // A heartbeat is skipped rather than queued when no slot is free.
-                if (!_backpressure.TryEnter(isHeartbeat: true))
+                // A heartbeat is skipped rather than queued while any request is in flight.
+                if (!_backpressure.TryEnter(requireIdle: true))
                 {
                     _backpressure.HeartbeatSkipped();
                     continue;

@@ -18,4 +18,4 @@ public interface IUsbSerialConnectionFactory
     ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken);
 }
 
-public enum SessionState { Stopped, Connecting, Identifying, Active, Reconnecting }
+public enum SessionState { Stopped, Connecting, Identifying, Active, Reconnecting, Faulted }
