@@ -17,7 +17,7 @@ namespace QuavaNor.DraroDex.Diagnostics;
 public sealed class DiagnosticLogSession : ILoggerProvider, IEmergencyExceptionLog
 {
     private const string OutputTemplate =
-        "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}";
+        "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {Message:lj} {Properties:j}{NewLine}{Exception}";
     private ILoggerProvider? _provider;
 
     private DiagnosticLogSession(ILoggerProvider provider, string logDirectory, bool isFallback,

@@ -10,9 +10,10 @@ public static partial class SensitiveDataRedactor
 
     /// <summary>
     /// Keeps the name and separator and hides the value up to the next whitespace, comma or
-    /// semicolon. For example, "token = abc;x" becomes "token = ***REDACTED***;x".
+    /// semicolon, together with an authorization scheme before it. For example, "token = abc;x" becomes
+    /// "token = ***REDACTED***;x" and "Authorization: Bearer abc" becomes "Authorization: ***REDACTED***".
     /// </summary>
-    [GeneratedRegex(@"(?i)(password|passwd|pwd|token|secret|api[_-]?key|authorization)(\s*[:=]\s*)([^\s,;]+)", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?i)(password|passwd|pwd|token|secret|api[_-]?key|authorization)(\s*[:=]\s*)((?:(?:bearer|basic|digest)\s+)?[^\s,;]+)", RegexOptions.CultureInvariant)]
     private static partial Regex NamedSecretPattern();
 
     [GeneratedRegex(@"(?i)([a-z][a-z0-9+.-]*://)([^/@\s:]+):([^/@\s]+)@", RegexOptions.CultureInvariant)]
