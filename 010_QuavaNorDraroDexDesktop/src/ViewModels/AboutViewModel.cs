@@ -474,7 +474,7 @@ public sealed class AboutViewModel : INotifyPropertyChanged, IAsyncDisposable
             FirmwareUpdateStatus = coordinatorResult.Result.Message;
             // Success needs both a succeeded outcome and a verified device version. Otherwise
             // progress stays at the last reported value.
-            if (coordinatorResult.Result.Outcome == FirmwareUpdateOutcome.Succeeded &&
+            if (coordinatorResult.Result.Outcome == FirmwareUpdateOutcome.Completed &&
                 coordinatorResult.DeviceVersionVerified)
             {
                 FirmwareUpdateProgress = 100;
@@ -677,18 +677,18 @@ public sealed class AboutViewModel : INotifyPropertyChanged, IAsyncDisposable
     /// </summary>
     private static string StageText(FirmwareUpdateState state) => state switch
     {
-        FirmwareUpdateState.ValidatingPackage => "Validating signed package…",
-        FirmwareUpdateState.AcquiringSerial => "Acquiring exclusive serial port…",
-        FirmwareUpdateState.EnteringBootloader => "Entering STM32 ROM bootloader…",
-        FirmwareUpdateState.IdentifyingTarget => "Identifying MCU…",
-        FirmwareUpdateState.Erasing => "Erasing STM32 internal Flash…",
-        FirmwareUpdateState.Programming => "Programming firmware…",
-        FirmwareUpdateState.ReadingBack => "Reading the complete image back…",
-        FirmwareUpdateState.Verifying => "Verifying Flash SHA-256…",
-        FirmwareUpdateState.RestartingApplication => "Booting application firmware…",
+        FirmwareUpdateState.ValidatePackage => "Validating signed package…",
+        FirmwareUpdateState.AcquirePort => "Acquiring exclusive serial port…",
+        FirmwareUpdateState.EnterRomBootloader => "Entering STM32 ROM bootloader…",
+        FirmwareUpdateState.IdentifyMcu => "Identifying MCU…",
+        FirmwareUpdateState.EraseInternalFlash => "Erasing STM32 internal Flash…",
+        FirmwareUpdateState.Program => "Programming firmware…",
+        FirmwareUpdateState.ReadBack => "Reading the complete image back…",
+        FirmwareUpdateState.Verify => "Verifying Flash SHA-256…",
+        FirmwareUpdateState.BootApplication => "Booting application firmware…",
         FirmwareUpdateState.Completed => "Firmware programming completed.",
         FirmwareUpdateState.Cancelled => "Firmware update cancelled.",
-        FirmwareUpdateState.NeedsRecovery => "Recovery required.",
+        FirmwareUpdateState.Recovery => "Recovery required.",
         _ => "Firmware update failed."
     };
 }

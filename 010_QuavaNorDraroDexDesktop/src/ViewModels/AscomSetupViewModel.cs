@@ -151,10 +151,10 @@ public sealed class AscomSetupViewModel : INotifyPropertyChanged, IDisposable
     private Target? CurrentTarget()
     {
         // Null means nothing can be prepared: disposed, firmware updating, not connected, or
-        // snapshot quality not Good.
+        // snapshot quality not Fresh.
         if (_disposed || _connection.IsFirmwareUpdateInProgress || _connection.Status.State != EthernetConnectionState.Connected) return null;
         var snapshot = _connection.Snapshot.DeviceInfo;
-        var info = snapshot?.Quality == DataQuality.Good ? snapshot.Value : null;
+        var info = snapshot?.Quality == DataQuality.Fresh ? snapshot.Value : null;
         // The endpoint host must equal the configured DeviceIp exactly (ordinal). A connection to
         // any other address yields no target.
         if (info?.ProductId != "QUAVANOR_DRARODEX" || info.SerialNumberValid != true || string.IsNullOrWhiteSpace(info.SerialNumber)

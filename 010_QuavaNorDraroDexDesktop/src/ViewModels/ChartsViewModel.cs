@@ -375,7 +375,7 @@ public sealed class ChartsViewModel : INotifyPropertyChanged, IDisposable
 
         OffsetsStatusText = status switch
         {
-            WeatherOffsetStatus.Disabled => "Offsets OFF",
+            WeatherOffsetStatus.Inactive => "Offsets OFF",
             WeatherOffsetStatus.Active => "Offsets ON",
             _ => "Offsets —"
         };

@@ -126,10 +126,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
     public string StatusBarSchedule => PowerSchedulePresentation.IndicatorText;
     public string PowerScheduleQuickText => PowerSchedulePresentation.QuickSettingsText;
     public string PowerScheduleToolTip => PowerSchedulePresentation.ToolTipText;
-    public bool IsPowerScheduleAvailable => PowerSchedulePresentation.State != PowerScheduleIndicatorState.Disabled;
-    public bool IsPowerScheduleActive => PowerSchedulePresentation.State == PowerScheduleIndicatorState.Active;
-    public bool IsPowerScheduleWarning => PowerSchedulePresentation.State == PowerScheduleIndicatorState.Warning;
-    public bool IsPowerScheduleFault => PowerSchedulePresentation.State == PowerScheduleIndicatorState.AttentionRequired;
+    public bool IsPowerScheduleAvailable => PowerSchedulePresentation.State != PowerScheduleIndicatorState.Unavailable;
+    public bool IsPowerScheduleActive => PowerSchedulePresentation.State == PowerScheduleIndicatorState.On;
+    public bool IsPowerScheduleWarning => PowerSchedulePresentation.State == PowerScheduleIndicatorState.Waiting;
+    public bool IsPowerScheduleFault => PowerSchedulePresentation.State == PowerScheduleIndicatorState.Fault;
 
     public bool IsUtcCorrectionAvailable => IsOperationalConfigurationFresh &&
         AutoSync?.TimeSyncMode.KnownValue is "STATIONARY_FULL" or "TRACKING_FINE_ALLOWED";
@@ -291,11 +291,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
         : "—";
 
     public bool IsUtcSynchronized => IsOperationalConfigurationFresh && !IsUtcSyncUnavailableByMount &&
-        _utcSessionState.Status == UtcSynchronizationSessionStatus.Succeeded;
+        _utcSessionState.Status == UtcSynchronizationSessionStatus.Synchronized;
     public bool IsUtcSyncPending => IsOperationalConfigurationFresh && !IsUtcSyncUnavailableByMount && _utcSessionState.Status is
-        UtcSynchronizationSessionStatus.Deferred or
+        UtcSynchronizationSessionStatus.Waiting or
         UtcSynchronizationSessionStatus.WaitingForGps or
-        UtcSynchronizationSessionStatus.Syncing;
+        UtcSynchronizationSessionStatus.Synchronizing;
     private LocationSynchronizationPresentation LocationPresentation =>
         LocationSynchronizationPresentation.FromState(LocationSynchronization);
     public bool IsLocationSynchronized => IsOperationalMountFresh && !IsMountExplicitlyOff && IsMountLinkConnected &&
@@ -380,10 +380,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
         : IsUtcSyncUnavailableByMount ? "Unavailable" : _utcSessionState.Status switch
         {
             UtcSynchronizationSessionStatus.NotSynchronized => "Not synchronized",
-            UtcSynchronizationSessionStatus.Deferred => "Waiting…",
+            UtcSynchronizationSessionStatus.Waiting => "Waiting…",
             UtcSynchronizationSessionStatus.WaitingForGps => "Waiting…",
-            UtcSynchronizationSessionStatus.Syncing => "Synchronizing…",
-            UtcSynchronizationSessionStatus.Succeeded => "Synchronized",
+            UtcSynchronizationSessionStatus.Synchronizing => "Synchronizing…",
+            UtcSynchronizationSessionStatus.Synchronized => "Synchronized",
             UtcSynchronizationSessionStatus.Failed => "Failed",
             _ => "Not synchronized",
         };
@@ -731,7 +731,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
             OperationState.Succeeded => "Power pulse completed successfully.",
             OperationState.Failed => "Power pulse failed.",
             OperationState.Rejected => "Power pulse rejected: " + (result.RawResult ?? result.Detail ?? "unknown reason") + ".",
-            OperationState.UnknownAfterRelatedResponse => "Power pulse result is unknown. Verify the physical mount state.",
+            OperationState.ResultUnknown => "Power pulse result is unknown. Verify the physical mount state.",
             _ => "Power pulse is still in progress.",
         };
     }
@@ -797,8 +797,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
             UtcSynchronizationSessionStatus.NotSynchronized when _utcSessionState.FailureReason is not null and not "NONE" =>
                 FormatUtcFailureReason(),
             UtcSynchronizationSessionStatus.WaitingForGps => FormatUtcSourceWaitingReason(),
-            UtcSynchronizationSessionStatus.Deferred => FormatUtcRuntimeWaitingReason(),
-            UtcSynchronizationSessionStatus.Syncing => FormatUtcSynchronizationStage(),
+            UtcSynchronizationSessionStatus.Waiting => FormatUtcRuntimeWaitingReason(),
+            UtcSynchronizationSessionStatus.Synchronizing => FormatUtcSynchronizationStage(),
             UtcSynchronizationSessionStatus.Failed => FormatUtcFailureReason(),
             _ => string.Empty,
         };

@@ -12,16 +12,16 @@ internal readonly record struct WeatherDeliveryPresentation(
     bool IsUnavailable)
 {
     /// <summary>
-    /// Every status sets exactly one flag. Failed, InFlightUnknown and Unknown all count as
+    /// Every status sets exactly one flag. Failed, ResultUnknown and Unknown all count as
     /// negative, and any other value, including an undefined enum value, falls back to Unavailable.
     /// </summary>
     public static WeatherDeliveryPresentation FromStatus(WeatherDeliveryStatus status) => status switch
     {
-        WeatherDeliveryStatus.Available => new WeatherDeliveryPresentation("Ready", false, false, false, true, false),
-        WeatherDeliveryStatus.Preparing => new WeatherDeliveryPresentation("Updating…", false, true, false, false, false),
-        WeatherDeliveryStatus.Pushing => new WeatherDeliveryPresentation("Active", true, false, false, false, false),
+        WeatherDeliveryStatus.Ready => new WeatherDeliveryPresentation("Ready", false, false, false, true, false),
+        WeatherDeliveryStatus.Updating => new WeatherDeliveryPresentation("Updating…", false, true, false, false, false),
+        WeatherDeliveryStatus.Active => new WeatherDeliveryPresentation("Active", true, false, false, false, false),
         WeatherDeliveryStatus.Failed => new WeatherDeliveryPresentation("Failed", false, false, true, false, false),
-        WeatherDeliveryStatus.InFlightUnknown => new WeatherDeliveryPresentation("Result unknown", false, false, true, false, false),
+        WeatherDeliveryStatus.ResultUnknown => new WeatherDeliveryPresentation("Result unknown", false, false, true, false, false),
         WeatherDeliveryStatus.Unknown => new WeatherDeliveryPresentation("Unknown", false, false, true, false, false),
         _ => new WeatherDeliveryPresentation("Unavailable", false, false, false, false, true)
     };
