@@ -11,12 +11,12 @@ namespace QuavaNor.DraroDex.Desktop;
 
 public partial class MainWindow : Window
 {
-    HwndSource _windowSource;
+    HwndSource? _windowSource;
     bool _titleBarUpdatePending;
     bool? _compactLayout;
     internal bool IsCompactLayout => _compactLayout ?? false;
-    readonly MiniDashboardController _miniDashboard;
-    readonly ConfigViewModel _config;
+    readonly MiniDashboardController? _miniDashboard;
+    readonly ConfigViewModel? _config;
     bool _setupNavigationRequested;
     readonly MountDiagnosticsViewModel _mountReport;
 
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
 
     void ConfigureNetwork_Click(object sender, RoutedEventArgs e) => OpenNetworkSetup();
 
-    void OnPowerScheduleRequested(object sender, EventArgs e)
+    void OnPowerScheduleRequested(object? sender, EventArgs e)
     {
         ScheduleMenuItem.IsChecked = true;
         NavigateTo("Schedule");
