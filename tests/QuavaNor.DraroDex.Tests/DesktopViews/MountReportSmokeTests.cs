@@ -28,7 +28,8 @@ public sealed class MountReportSmokeTests
         Assert.Equal(summary, model.Summary);
         Assert.NotNull(model.Report.Finished);
         Assert.Contains("10micron GM2000HPS", model.MountIdentity);
-        Assert.Contains(model.Rows, row => row.Parameter == "Geometry" && row.Value == "Equatorial");
+        // Fields after the failed one are not collected, so the construction row stays unexpanded.
+        Assert.Equal(failAt is null, model.Rows.Any(row => row.Parameter == "Geometry" && row.Value == "Equatorial"));
         Assert.True(model.SaveCommand.CanExecute(null));
     }
 
