@@ -30,6 +30,7 @@ internal sealed class DesktopHarness : IAsyncDisposable
     public string Directory { get; }
     public EthernetConnectionService Connection { get; private set; } = null!;
     public UsbConfigurationWorkflow Usb { get; private set; } = null!;
+    public UsbPortAccessArbiter PortArbiter { get; } = new();
     public OperationalTelemetryExportController Export { get; private set; } = null!;
     public ConfigViewModel Config { get; private set; } = null!;
     public MainViewModel Main { get; private set; } = null!;
@@ -70,7 +71,7 @@ internal sealed class DesktopHarness : IAsyncDisposable
             new UsbConfigurationDeviceSessionFactory(new LoopbackUsbFactory(device.UsbPort)),
             new ApplicationDelay(clock),
             clock,
-            portAccessArbiter: new UsbPortAccessArbiter());
+            portAccessArbiter: harness.PortArbiter);
         var connection = harness.Connection;
         harness.Config = new ConfigViewModel(
             harness.Usb, new StandInPorts(), connection, connection, connection, connection, connection,
