@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
-using QuavaNor.DraroDex.Desktop;
 using QuavaNor.DraroDex.Desktop.Infrastructure;
 using QuavaNor.DraroDex.Desktop.ViewModels;
 using QuavaNor.DraroDex.Diagnostics;
@@ -56,7 +55,7 @@ public sealed class AboutViewModelTests
         IFirmwareUpdateDialogService? dialogs = null) =>
         new(
             desktop.Connection,
-            AboutApplicationInformation.Create(typeof(App).Assembly),
+            AboutApplicationInformation.Create(typeof(AboutViewModel).Assembly),
             new NoLinks(),
             new WindowsLogFolderService(logDirectory),
             new NoClipboard(),
