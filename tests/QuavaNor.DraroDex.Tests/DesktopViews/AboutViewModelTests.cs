@@ -21,7 +21,8 @@ public sealed class AboutViewModelTests
         await using var desktop = await DesktopHarness.StartAsync();
         var logs = Directory.CreateDirectory(Path.Combine(desktop.Directory, "Logs")).FullName;
         var todaysLog = $"app-{DateTime.Now:yyyyMMdd}.log";
-        await File.WriteAllTextAsync(Path.Combine(logs, todaysLog), "[ERR] Mount link lost\n");
+        await File.WriteAllTextAsync(Path.Combine(logs, todaysLog), "[INF] Started\n");
+        await File.WriteAllTextAsync(Path.Combine(logs, $"errors-{DateTime.Now:yyyyMMdd}.log"), "[ERR] Mount link lost\n");
         await File.WriteAllTextAsync(Path.Combine(logs, "app-20200101.log"), "[INF] long ago\n");
         var destination = new PackageDestination(Path.Combine(desktop.Directory, "support.zip"));
         var about = CreateAbout(desktop, logs, destination);

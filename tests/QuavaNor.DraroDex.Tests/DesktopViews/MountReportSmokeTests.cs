@@ -43,12 +43,16 @@ public sealed class MountReportSmokeTests
         public Task SaveAsync(MountDiagnosticReport report) => Task.CompletedTask;
     }
 
-    /// <summary>The smoke's clock: timers a hundred times faster.</summary>
+    /// <summary>
+    /// Like the smoke's clock, request pacing runs a hundred times faster; the session's
+    /// four-minute deadline keeps its length, so a loaded machine cannot cut the report short.
+    /// </summary>
     private sealed class FastClock : TimeProvider
     {
         public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
-            => System.CreateTimer(callback, state,
-                dueTime == Timeout.InfiniteTimeSpan ? dueTime : dueTime / 100,
-                period == Timeout.InfiniteTimeSpan ? period : period / 100);
+            => System.CreateTimer(callback, state, Fast(dueTime), Fast(period));
+
+        private static TimeSpan Fast(TimeSpan value) =>
+            value == Timeout.InfiniteTimeSpan || value >= TimeSpan.FromMinutes(1) ? value : value / 100;
     }
 }
