@@ -12,5 +12,9 @@ public enum OperationalConnectionState
     Connecting,
     Identifying,
     Connected,
-    Reconnecting
+    Reconnecting,
+    /// <summary>
+    /// The session ended on an error and the client will not reconnect.
+    /// </summary>
+    Faulted
 }
