@@ -81,7 +81,7 @@ public sealed record AboutDeviceInformation(
     }
 
     /// <summary>
-    /// A missing value or Unavailable quality gives Unavailable, Live gives Live, and every other
+    /// A missing value or Unavailable quality gives Unavailable, Fresh gives Live, and every other
     /// quality is treated as Stale.
     /// </summary>
     private static AboutDataState StateOf<T>(SnapshotValue<T>? value)
@@ -93,7 +93,7 @@ public sealed record AboutDeviceInformation(
             return AboutDataState.Unavailable;
         }
 
-        return value.Quality == DataQuality.Live
+        return value.Quality == DataQuality.Fresh
             ? AboutDataState.Live
             : AboutDataState.Stale;
     }

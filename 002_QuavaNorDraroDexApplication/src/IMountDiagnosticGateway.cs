@@ -13,6 +13,6 @@ public interface IMountDiagnosticGateway
         DeviceSessionKey key,
         string command,
         uint id,
-        int? index,
-        CancellationToken token);
+        int? index = null,
+        CancellationToken token = default);
 }

@@ -12,7 +12,7 @@ public interface IOperationalTelemetryFeed
     /// Latest gives the current snapshot without subscribing; Published delivers each later one in
     /// order.
     /// </summary>
-    OperationalTelemetryFeedSnapshot Latest { get; }
+    OperationalTelemetryFeedSnapshot? Latest { get; }
 
     event EventHandler<OperationalTelemetryPublishedEventArgs> Published;
 }

@@ -38,9 +38,9 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
             var connection = gateway.CaptureReport();
             session = connection.Key ?? throw new InvalidOperationException(connection.Status);
 
-            // Fast pacing requires good-quality device info that lists the capability. Anything
+            // Fast pacing requires fresh device info that lists the capability. Anything
             // else falls back to one-second pacing.
-            var fast = connection.Device.DeviceInfo is { Quality: DataQuality.Good, Value.Capabilities: { IsDefaultOrEmpty: false } capabilities }
+            var fast = connection.Device.DeviceInfo is { Quality: DataQuality.Fresh, Value.Capabilities: { IsDefaultOrEmpty: false } capabilities }
                 && capabilities.Contains("MOUNT_REPORT_FAST_V1");
             var requestInterval = fast ? TimeSpan.FromMilliseconds(150) : TimeSpan.FromSeconds(1);
             var nextPoll = fast ? TimeSpan.FromMilliseconds(250) : TimeSpan.FromSeconds(1);

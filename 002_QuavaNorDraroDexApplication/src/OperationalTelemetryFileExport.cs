@@ -39,7 +39,7 @@ public sealed class OperationalTelemetryFileExport : IAsyncDisposable
         LastSuccessfulSequence: null,
         LastSuccessfulWriteAtUtc: null,
         Error: null,
-        DroppedPending: 0);
+        DroppedCount: 0);
     private DateTimeOffset? _lastQueuedAtUtc;
     private bool _disposed;
 
@@ -142,7 +142,7 @@ public sealed class OperationalTelemetryFileExport : IAsyncDisposable
                         LastSuccessfulSequence: pending.Snapshot.Document.Sequence,
                         LastSuccessfulWriteAtUtc: _timeProvider.GetUtcNow(),
                         Error: null,
-                        DroppedPending: 0));
+                        DroppedCount: 0));
                 }
                 catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { return; }
                 // A file I/O fault is recorded in the status and does not stop the writer loop.

@@ -7,7 +7,7 @@ namespace QuavaNor.DraroDex.Application;
 /// </summary>
 public sealed record UtcSynchronizationSessionState(
     UtcSynchronizationSessionStatus Status,
-    ulong? SynchronizedAtUnixSeconds,
+    ulong? SynchronizedAtUnixSeconds = null,
     string? FailureReason = null);
 
 public sealed class UtcSynchronizationSession
@@ -46,8 +46,8 @@ public sealed class UtcSynchronizationSession
             // A failure reason is passed on only for Failed and for inactive deferral.
             if (!active) return new(UtcSynchronizationSessionStatus.NotSynchronized, verifiedAt, runtimeReason);
             return new(gpsReady
-                ? UtcSynchronizationSessionStatus.Armed
-                : UtcSynchronizationSessionStatus.Waiting, verifiedAt);
+                ? UtcSynchronizationSessionStatus.Waiting
+                : UtcSynchronizationSessionStatus.WaitingForGps, verifiedAt);
         }
 
         // Any other runtime state, including null, reports Synchronized once verified, even when
@@ -58,7 +58,7 @@ public sealed class UtcSynchronizationSession
         }
         if (!active) return new(UtcSynchronizationSessionStatus.NotSynchronized, null);
         return new(gpsReady
-            ? UtcSynchronizationSessionStatus.Armed
-            : UtcSynchronizationSessionStatus.Waiting, null);
+            ? UtcSynchronizationSessionStatus.Waiting
+            : UtcSynchronizationSessionStatus.WaitingForGps, null);
     }
 }

@@ -26,7 +26,7 @@ public sealed record PowerScheduleStatusPresentation(
 
         var deviceInfo = snapshot.DeviceInfo;
         // A missing snapshot gives a null Quality, which is not Fresh, so it shows as Unavailable.
-        if (deviceInfo?.Quality != SnapshotQuality.Fresh || deviceInfo.Value is null)
+        if (deviceInfo?.Quality != DataQuality.Fresh || deviceInfo.Value is null)
         {
             return Unavailable(
                 "Schedule: Unavailable",
@@ -42,7 +42,7 @@ public sealed record PowerScheduleStatusPresentation(
         }
 
         var scheduleSnapshot = snapshot.PowerSchedule;
-        if (scheduleSnapshot?.Quality != SnapshotQuality.Fresh || scheduleSnapshot.Value is null)
+        if (scheduleSnapshot?.Quality != DataQuality.Fresh || scheduleSnapshot.Value is null)
         {
             return Unavailable(
                 "Schedule: Unavailable",

@@ -24,7 +24,7 @@ public sealed record TelemetryTiming(
     TelemetryPps Pps,
     TelemetryUtc Utc);
 
-public sealed record TelemetryPps(bool? Available, string State, ulong? PeriodUs, ulong? EdgeAgeUs);
+public sealed record TelemetryPps(bool? Available, string? State, ulong? PeriodUs, ulong? EdgeAgeUs);
 
 /// <summary>
 /// Value and the validity flags are independent, so Value may be set while Valid is false or null.

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using QuavaNor.DraroDex.Domain;
-using QuavaNor.DraroDex.DeviceSdk.Protocol;
 
 namespace QuavaNor.DraroDex.Application;
 

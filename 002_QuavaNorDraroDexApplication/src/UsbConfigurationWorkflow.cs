@@ -19,7 +19,7 @@ public sealed class UsbConfigurationWorkflow : IUsbConfigurationWorkflow, IAsync
     private static readonly TimeSpan OperationPollingInterval = TimeSpan.FromSeconds(1);
 
     private readonly IConfigurationDeviceSessionFactory _sessionFactory;
-    private readonly IApplicationDelay _delay;
+    private readonly IAsyncDelay _delay;
     private readonly SemaphoreSlim _gate = new(1, 1);
     /// <summary>
     /// Each returned snapshot is tagged with the generation of the connection that produced it, so
@@ -49,7 +49,7 @@ public sealed class UsbConfigurationWorkflow : IUsbConfigurationWorkflow, IAsync
 
     public UsbConfigurationWorkflow(
         IConfigurationDeviceSessionFactory sessionFactory,
-        IApplicationDelay delay,
+        IAsyncDelay delay,
         TimeProvider? timeProvider = null,
         ILogger<UsbConfigurationWorkflow>? logger = null,
         IUsbPortAccessArbiter? portAccessArbiter = null)
@@ -279,11 +279,11 @@ public sealed class UsbConfigurationWorkflow : IUsbConfigurationWorkflow, IAsync
             catch (TransportException exception)
             {
                 _logger.LogWarning(exception, "Configuration write acceptance is unknown; exact retry remains available. OperationId={OperationId}", operationId);
-                return new ConfigurationWriteResult(operationId, OperationState.Unknown, null, exception.Message);
+                return new ConfigurationWriteResult(operationId, OperationState.ResultUnknown, null, exception.Message);
             }
             // An initial Succeeded is still confirmed by read-back. Any state other than the three
             // listed ends the write immediately.
-            if (initial.State is not (OperationState.Queued or OperationState.Starting or OperationState.Succeeded)) { _pendingWrite = null; return initial; }
+            if (initial.State is not (OperationState.Accepted or OperationState.Active or OperationState.Succeeded)) { _pendingWrite = null; return initial; }
             var start = _timeProvider.GetTimestamp();
             // The 15 second deadline is measured with the injected TimeProvider, and waits go
             // through the injected delay. With one-second polling this gives roughly 15 reads.
@@ -325,21 +325,21 @@ public sealed class UsbConfigurationWorkflow : IUsbConfigurationWorkflow, IAsync
                         _logger.LogWarning(
                             "Configuration write terminal read-back. OperationId={OperationId} State={State} Error={Error}",
                             operationId, terminal.Status.KnownValue, terminal.Error);
-                        return new ConfigurationWriteResult(operationId, terminal.Status.KnownValue == "FAILED" ? OperationState.Failed : OperationState.Unknown, terminal.AppliedRevision, terminal.Error);
+                        return new ConfigurationWriteResult(operationId, terminal.Status.KnownValue == "FAILED" ? OperationState.Failed : OperationState.ResultUnknown, terminal.AppliedRevision, terminal.Error);
                     }
                 }
                 catch (TransportException exception)
                 {
                     _logger.LogWarning(exception, "Configuration write read-back was interrupted; exact retry remains available. OperationId={OperationId}", operationId);
                     return new ConfigurationWriteResult(
-                        operationId, OperationState.Unknown, null, exception.Message);
+                        operationId, OperationState.ResultUnknown, null, exception.Message);
                 }
                 await _delay.DelayAsync(OperationPollingInterval, cancellationToken).ConfigureAwait(false);
             }
             _logger.LogWarning(
                 "Configuration write terminal read-back timed out. OperationId={OperationId}",
                 operationId);
-            return new ConfigurationWriteResult(operationId, OperationState.Unknown, null, "Terminal status timeout.");
+            return new ConfigurationWriteResult(operationId, OperationState.ResultUnknown, null, "Terminal status timeout.");
         }
         finally { _gate.Release(); }
     }

@@ -15,10 +15,10 @@ public static class WeatherOffsetStatusCalculator
 
         var configuration = snapshot.Configuration;
         var weather = configuration?.Value?.Weather;
-        // The status is Unknown unless quality is Good and all three offsets are present. One
+        // The status is Unknown unless quality is Fresh and all three offsets are present. One
         // missing offset makes the whole status Unknown.
         if (configuration is null ||
-            configuration.Quality != SnapshotQuality.Good ||
+            configuration.Quality != DataQuality.Fresh ||
             weather?.TemperatureOffsetCelsius is not { } temperature ||
             weather.PressureOffsetHpa is not { } pressure ||
             weather.HumidityOffsetPercent is not { } humidity)

@@ -57,7 +57,7 @@ public sealed class WeatherChartAccumulator
         ArgumentNullException.ThrowIfNull(observation);
         lock (_gate)
         {
-            if (observation.Source == ObservationSource.Disconnected)
+            if (observation.Source == ObservationSource.SessionLost)
             {
                 return AddGap(observation.ReceivedAt, observation.SessionId, observation.Sequence,
                     WeatherChartGapReason.Disconnected);
@@ -84,7 +84,7 @@ public sealed class WeatherChartAccumulator
             var weatherValue = observation.Snapshot.Weather;
             var weather = weatherValue?.Value;
 
-            var invalidQuality = weatherValue is null || weatherValue.Quality != SnapshotQuality.Valid;
+            var invalidQuality = weatherValue is null || weatherValue.Quality != DataQuality.Fresh;
             // Any failed check closes the current bucket and marks a gap instead of averaging a
             // bad value. Humidity of exactly 0 passes here but yields no dew point.
             if (invalidQuality ||

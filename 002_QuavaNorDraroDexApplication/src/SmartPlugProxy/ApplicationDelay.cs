@@ -1,10 +1,12 @@
+using QuavaNor.DraroDex.Transport;
+
 namespace QuavaNor.DraroDex.Application.SmartPlugProxy;
 
 /// <summary>
 /// The delay runs on the injected TimeProvider, so a substituted provider controls when it
 /// completes.
 /// </summary>
-public sealed class ApplicationDelay(TimeProvider timeProvider) : IApplicationDelay
+public sealed class ApplicationDelay(TimeProvider timeProvider) : IAsyncDelay
 {
     public Task DelayAsync(TimeSpan value, CancellationToken cancellationToken)
     {
