@@ -1,0 +1,102 @@
+using System.Net.Sockets;
+using DraroDex.StandIns;
+using QuavaNor.DraroDex.Application;
+using QuavaNor.DraroDex.Application.SmartPlugProxy;
+using QuavaNor.DraroDex.DeviceSdk;
+using QuavaNor.DraroDex.Domain;
+using QuavaNor.DraroDex.Transport;
+
+namespace QuavaNor.DraroDex.Tests.ApplicationJobs;
+
+public sealed class UsbConfigurationWorkflowTests
+{
+    private static readonly NetworkConfiguration Network =
+        new("192.168.7.20", "255.255.255.0", "192.168.7.1", "192.168.7.1", 3491, "192.168.7.30", 3490);
+
+    [Fact]
+    public async Task Workflow_reads_the_device_and_saves_a_static_network_confirmed_by_read_back()
+    {
+        await using var device = new DeviceStandIn(new DeviceStandInOptions { Port = 0, UsbPort = 0 });
+        await device.StartAsync();
+        var arbiter = new UsbPortAccessArbiter();
+        await using var workflow = Workflow(device.UsbPort, arbiter);
+
+        var connected = await workflow.ConnectAsync("COM7");
+        Assert.Equal("QUAVANOR_DRARODEX", connected.Device.ProductId);
+        Assert.Equal("COM7", workflow.ConnectedPortName);
+
+        var result = await workflow.SaveNetworkAsync(Network);
+
+        Assert.Equal(OperationState.Succeeded, result.State);
+        Assert.Equal(connected.Configuration.Revision + 1, result.AppliedRevision);
+        var saved = (await workflow.RefreshConfigurationAsync()).Configuration;
+        Assert.Equal((Network.StaticIp, Network.MountIp, Network.MountPort), (saved.StaticIp, saved.MountIp, saved.MountPort));
+    }
+
+    [Fact]
+    public async Task Port_arbiter_keeps_the_service_session_and_the_firmware_updater_apart()
+    {
+        await using var device = new DeviceStandIn(new DeviceStandInOptions { Port = 0, UsbPort = 0 });
+        await device.StartAsync();
+        var arbiter = new UsbPortAccessArbiter();
+        await using var workflow = Workflow(device.UsbPort, arbiter);
+
+        Assert.True(arbiter.TryAcquire("COM7", UsbPortAccessOwner.FirmwareUpdater, out var updater, out _));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => workflow.ConnectAsync("com7"));
+        Assert.Contains("FirmwareUpdater", refused.Message);
+        updater!.Dispose();
+
+        await workflow.ConnectAsync("COM7");
+        Assert.False(arbiter.TryAcquire("com7", UsbPortAccessOwner.FirmwareUpdater, out _, out var owner));
+        Assert.Equal(UsbPortAccessOwner.Service, owner);
+        await workflow.DisconnectAsync();
+        Assert.True(arbiter.TryAcquire("COM7", UsbPortAccessOwner.FirmwareUpdater, out var lease, out _));
+        lease!.Dispose();
+    }
+
+    [Theory]
+    [InlineData("192.168.7.256", "255.255.255.0", "")]
+    [InlineData("127.0.0.1", "255.255.255.0", "")]
+    [InlineData("224.0.0.5", "255.255.255.0", "")]
+    [InlineData("192.168.7.20", "255.0.255.0", "")]
+    [InlineData("192.168.7.20", "255.255.255.0", "10.0.0.1")]
+    [InlineData(" 192.168.7.20", "255.255.255.0", "")]
+    public async Task Invalid_ipv4_settings_are_refused_before_anything_is_sent(string ip, string subnet, string gateway)
+    {
+        await using var workflow = Workflow(1, new UsbPortAccessArbiter());
+
+        await Assert.ThrowsAsync<ArgumentException>(() =>
+            workflow.SaveNetworkAsync(Network with { StaticIp = ip, StaticSubnet = subnet, StaticGateway = gateway }));
+    }
+
+    private static UsbConfigurationWorkflow Workflow(int usbPort, IUsbPortAccessArbiter arbiter) =>
+        new(new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(usbPort)),
+            new ApplicationDelay(TimeProvider.System),
+            portAccessArbiter: arbiter);
+
+    /// <summary>Opens the stand-in's USB SERVICE port on 127.0.0.1 as the serial link, whatever the port name.</summary>
+    private sealed class LoopbackSerialPorts(int port) : IUsbSerialConnectionFactory
+    {
+        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
+        {
+            var client = new TcpClient();
+            await client.ConnectAsync("127.0.0.1", port, cancellationToken);
+            return new Link(client);
+        }
+
+        private sealed class Link(TcpClient client) : IUsbSerialConnection
+        {
+            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) =>
+                client.GetStream().ReadAsync(buffer, cancellationToken);
+
+            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) =>
+                client.GetStream().WriteAsync(buffer, cancellationToken);
+
+            public ValueTask DisposeAsync()
+            {
+                client.Dispose();
+                return ValueTask.CompletedTask;
+            }
+        }
+    }
+}
