@@ -485,9 +485,13 @@ public sealed class EthernetConnectionService :
                 OperationalConnectionState.Connected => EthernetConnectionState.Connected,
                 OperationalConnectionState.Reconnecting => EthernetConnectionState.Reconnecting,
                 OperationalConnectionState.Faulted => EthernetConnectionState.Failed,
-                _ => _clientConnected && _settings.ReconnectAutomatically
-                    ? EthernetConnectionState.Reconnecting
-                    : EthernetConnectionState.Disconnected,
+                // Stopped comes from a live client only between phases: while it first connects,
+                // or after a lost session that it may retry.
+                _ => !_clientConnected
+                    ? EthernetConnectionState.Connecting
+                    : _settings.ReconnectAutomatically
+                        ? EthernetConnectionState.Reconnecting
+                        : EthernetConnectionState.Disconnected,
             };
             if (args.State == OperationalConnectionState.Connected)
             {
