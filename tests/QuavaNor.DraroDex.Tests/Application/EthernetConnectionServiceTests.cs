@@ -83,8 +83,6 @@ public sealed class EthernetConnectionServiceTests
         Assert.Equal(OperationState.Succeeded, (await ((IDarkModeOperations)service).SetDarkModeAsync(true)).State);
         Assert.Equal(OperationState.Succeeded, (await ((IAutoSyncOperations)service).SetAutoSyncAsync(false)).State);
         Assert.Equal(device.State.PowerScheduleRevision, (await ((IPowerScheduleOperations)service).GetPowerScheduleAsync()).Revision);
-        Assert.Equal(OperationState.Succeeded, (await ((IPowerOperations)service).ToggleMountPowerAsync(false)).State);
-        Assert.False(device.State.MountPowerOn);
 
         IMountDiagnosticGateway gateway = service;
         var connection = gateway.CaptureReport();
@@ -93,6 +91,10 @@ public sealed class EthernetConnectionServiceTests
         Assert.Equal(7u, reply.Id);
         await Assert.ThrowsAsync<InvalidOperationException>(() => gateway.RequestReportAsync(
             connection.Key.Value with { Transport = connection.Key.Value.Transport + 1 }, "GET_MOUNT_REPORT", 7, null, CancellationToken.None));
+
+        // Last: with the mount off the device refuses mount work.
+        Assert.Equal(OperationState.Succeeded, (await ((IPowerOperations)service).ToggleMountPowerAsync(false)).State);
+        Assert.False(device.State.MountPowerOn);
     }
 
     [Theory]
