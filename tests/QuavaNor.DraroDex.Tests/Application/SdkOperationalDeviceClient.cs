@@ -31,8 +31,12 @@ internal sealed class SdkOperationalDeviceClient : IOperationalDeviceClient, IMo
             ReconnectAutomatically = reconnectAutomatically,
             ConnectDeadline = TimeSpan.FromSeconds(2),
         });
-        _client = new DeviceClient(_transport);
-        _powerToggle = new PowerToggleWorkflow(new OperationCoordinator(_transport, new JsonFilePowerOperationStore(Path.Combine(Path.GetTempPath(), $"power-{Guid.NewGuid():N}.json"))), _client.RefreshMountAsync);
+        // The client's polling delays run on a fast clock, as the desktop's smoke modes do.
+        _client = new DeviceClient(_transport, FastClock.Instance);
+        _powerToggle = new PowerToggleWorkflow(
+            new OperationCoordinator(_transport, new JsonFilePowerOperationStore(Path.Combine(Path.GetTempPath(), $"power-{Guid.NewGuid():N}.json"))),
+            _client.RefreshMountAsync,
+            FastClock.Instance);
         _transport.StateChanged += (_, args) =>
         {
             OperationalConnectionState? state = args.State switch
@@ -84,4 +88,15 @@ internal sealed class SdkOperationalDeviceClient : IOperationalDeviceClient, IMo
     }
 
     public ValueTask DisposeAsync() => _client.DisposeAsync();
+
+    /// <summary>Timers run twenty times faster; infinite values pass unchanged.</summary>
+    private sealed class FastClock : TimeProvider
+    {
+        public static readonly FastClock Instance = new();
+
+        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
+            => System.CreateTimer(callback, state,
+                dueTime == Timeout.InfiniteTimeSpan ? dueTime : dueTime / 20,
+                period == Timeout.InfiniteTimeSpan ? period : period / 20);
+    }
 }
