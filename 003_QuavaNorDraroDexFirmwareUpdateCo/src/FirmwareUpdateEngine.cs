@@ -276,8 +276,7 @@ public sealed class FirmwareUpdateEngine
                 FirmwareUpdateState.Completed,
                 "Firmware was programmed, fully read back, verified and booted.",
                 Error: null,
-                package.Approval,
-                ReconnectForApplication: true);
+                VerifiedPackage: package.Approval);
         }
         catch (OperationCanceledException error) when (cancellationToken.IsCancellationRequested)
         {
@@ -301,15 +300,13 @@ public sealed class FirmwareUpdateEngine
             }
 
             Report(progress, FirmwareUpdateState.Cancelled);
-            // Every result from RunAsync sets ReconnectForApplication, and only a completed run
-            // carries the approval.
+            // Only a completed run carries the approval.
             return new FirmwareUpdateResult(
                 FirmwareUpdateOutcome.Cancelled,
                 FirmwareUpdateState.Cancelled,
                 "Firmware update was cancelled before internal Flash erase began.",
                 error,
-                ApprovedPackage: null,
-                ReconnectForApplication: true);
+                VerifiedPackage: null);
         }
         catch (Exception error)
         {
@@ -338,8 +335,7 @@ public sealed class FirmwareUpdateEngine
                 FirmwareUpdateState.Failed,
                 message,
                 error,
-                ApprovedPackage: null,
-                ReconnectForApplication: true);
+                VerifiedPackage: null);
         }
     }
 
@@ -378,8 +374,7 @@ public sealed class FirmwareUpdateEngine
             FirmwareUpdateState.Recovery,
             detail,
             error,
-            ApprovedPackage: null,
-            ReconnectForApplication: true);
+            VerifiedPackage: null);
     }
 
     private static byte[] PadToWord(ReadOnlySpan<byte> image)

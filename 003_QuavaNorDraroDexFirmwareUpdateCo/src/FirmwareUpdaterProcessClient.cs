@@ -351,7 +351,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
         }
 
         // The worker flag always comes last, after the launch arguments.
-        startInfo.ArgumentList.Add("--worker");
+        startInfo.ArgumentList.Add(FirmwareUpdaterProcessProtocol.WorkerArgument);
         return startInfo;
     }
 
@@ -369,7 +369,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
             $"{reason} The firmware may be incomplete. Reconnect USB, select " +
             "recovery mode and retry the complete, signed package. Do not " +
             "disconnect power or USB during recovery.",
-            portReleaseSafe: portReleaseSafe);
+            PortReleaseSafe: portReleaseSafe);
     }
 
     /// <summary>
@@ -545,7 +545,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
                     return InvalidProtocolResult(error);
                 }
 
-                if (message.Kind == "progress")
+                if (message.Kind == FirmwareUpdaterProcessProtocol.ProgressKind)
                 {
                     // Enum.IsDefined also rejects numeric values that the string enum converter
                     // would accept but that name no state.
@@ -581,7 +581,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
                     continue;
                 }
 
-                if (message.Kind == "result")
+                if (message.Kind == FirmwareUpdaterProcessProtocol.ResultKind)
                 {
                     if (message.State is not { } resultState ||
                         !Enum.IsDefined(resultState) ||
@@ -652,16 +652,16 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
                 (DestructivePhaseStarted == false ||
                     terminalOutcome == FirmwareUpdateOutcome.Completed ||
                     terminalOutcome == FirmwareUpdateOutcome.RecoveryRequired) &&
-                (_process.ExitCode == ExpectedExitCode(terminalOutcome) ||
+                (_process.ExitCode == FirmwareUpdaterProcessProtocol.ExitCode(terminalOutcome) ||
                     (terminalOutcome == FirmwareUpdateOutcome.Failed &&
-                    _process.ExitCode == 5)))
+                    _process.ExitCode == FirmwareUpdaterProcessProtocol.StartupFailureExitCode)))
             {
                 return new FirmwareUpdateResult(
                     terminalOutcome,
                     outcomeState,
                     _terminal.Message ?? $"Firmware update ended as {terminalOutcome}.",
-                    verifiedPackage: _terminal.VerifiedPackage,
-                    portReleaseSafe: true);
+                    VerifiedPackage: _terminal.VerifiedPackage,
+                    PortReleaseSafe: true);
             }
 
             var exitReason = string.IsNullOrWhiteSpace(_standardError)
@@ -671,16 +671,6 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
             // exited here.
             return RecoveryAfterCrash($"Firmware Updater stopped unexpectedly ({exitReason}).");
         }
-
-        private static int ExpectedExitCode(FirmwareUpdateOutcome outcome) =>
-            outcome switch
-            {
-                FirmwareUpdateOutcome.Completed => 0,
-                FirmwareUpdateOutcome.Failed => 2,
-                FirmwareUpdateOutcome.RecoveryRequired => 3,
-                FirmwareUpdateOutcome.Cancelled => 4,
-                _ => -1,
-            };
 
         private static FirmwareUpdateState ExpectedTerminalState(FirmwareUpdateOutcome outcome) =>
             outcome switch
@@ -727,7 +717,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
                 "complete, signed package. Do not disconnect power or USB " +
                 "during recovery.",
                 error,
-                portReleaseSafe: !TerminationUnconfirmed);
+                PortReleaseSafe: !TerminationUnconfirmed);
         }
 
         private async Task ReadStandardErrorAsync()
@@ -758,11 +748,11 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
         }
 
         private static bool IsDestructiveOrLater(FirmwareUpdateState state) =>
-            state is FirmwareUpdateState.Erasing or
-                FirmwareUpdateState.Writing or
-                FirmwareUpdateState.Verifying or
-                FirmwareUpdateState.Finalizing or
-                FirmwareUpdateState.Restarting or
+            state is FirmwareUpdateState.EraseInternalFlash or
+                FirmwareUpdateState.Program or
+                FirmwareUpdateState.ReadBack or
+                FirmwareUpdateState.Verify or
+                FirmwareUpdateState.BootApplication or
                 FirmwareUpdateState.Completed or
                 FirmwareUpdateState.Recovery;
 

@@ -15,8 +15,8 @@ public static class FirmwareUpdaterWorker
 
     /// <summary>
     /// Reads one JSON request line, then watches the same input for "cancel" while the engine runs.
-    /// Writes JSON lines to output and returns 0 completed, 2 communication failed, 3 cancelled, 4
-    /// rejected, or 5 otherwise.
+    /// Writes JSON lines to output and returns the exit code of FirmwareUpdaterProcessProtocol.ExitCode
+    /// for the outcome, or its StartupFailureExitCode when the job cannot start.
     /// </summary>
     public static async Task<int> RunAsync(
         string[] args,
@@ -36,7 +36,7 @@ public static class FirmwareUpdaterWorker
         try
         {
             log.Information("Firmware Updater worker started. Waiting for job request.");
-            if (args.Length != 1 || args[0] != "--worker")
+            if (args.Length != 1 || args[0] != FirmwareUpdaterProcessProtocol.WorkerArgument)
             {
                 return await WriteStartupFailureAsync(
                     output,
@@ -45,9 +45,9 @@ public static class FirmwareUpdaterWorker
             }
 
             string? requestText = await input.ReadLineAsync(cancellationToken).ConfigureAwait(false);
-            // Null (end of input), blank, or longer than 32 * 1024 = 32768 characters is rejected
-            // before parsing.
-            if (string.IsNullOrWhiteSpace(requestText) || requestText.Length > 32 * 1024)
+            // Null (end of input), blank, or longer than 32768 characters is rejected before
+            // parsing.
+            if (string.IsNullOrWhiteSpace(requestText) || requestText.Length > FirmwareUpdaterProcessProtocol.MaximumRequestCharacters)
             {
                 return await WriteStartupFailureAsync(
                     output,
@@ -80,15 +80,14 @@ public static class FirmwareUpdaterWorker
             catch (Exception exception)
             {
                 log.Error("Manufacturer key store could not be loaded.", exception);
-                // A key store failure is reported as CommunicationFailed, so the exit code is 2.
+                // A key store failure is reported as Failed, so the exit code is 2.
                 return await WriteResultAsync(
                     output,
                     new FirmwareUpdateResult(
-                        FirmwareUpdateOutcome.CommunicationFailed,
+                        FirmwareUpdateOutcome.Failed,
                         FirmwareUpdateState.Failed,
                         exception.Message,
-                        exception,
-                        HostMessageIsTrusted: true)).ConfigureAwait(false);
+                        exception)).ConfigureAwait(false);
             }
 
             FirmwareUpdateEngine engine = new(
@@ -207,34 +206,27 @@ public static class FirmwareUpdaterWorker
         log.Information("Worker rejected startup. Message=" + message);
         await WriteEventAsync(output,
             new FirmwareUpdaterProcessEvent(
-                "result",
+                FirmwareUpdaterProcessProtocol.ResultKind,
                 FirmwareUpdateState.Failed,
                 0,
                 0,
-                FirmwareUpdateOutcome.CommunicationFailed,
+                FirmwareUpdateOutcome.Failed,
                 message)).ConfigureAwait(false);
-        return 5;
+        return FirmwareUpdaterProcessProtocol.StartupFailureExitCode;
     }
 
     private static async Task<int> WriteResultAsync(TextWriter output, FirmwareUpdateResult result)
     {
         await WriteEventAsync(output,
             new FirmwareUpdaterProcessEvent(
-                "result",
+                FirmwareUpdaterProcessProtocol.ResultKind,
                 result.FinalState,
                 0,
                 0,
                 result.Outcome,
                 result.Message,
                 result.VerifiedPackage)).ConfigureAwait(false);
-        return result.Outcome switch
-        {
-            FirmwareUpdateOutcome.Completed => 0,
-            FirmwareUpdateOutcome.CommunicationFailed => 2,
-            FirmwareUpdateOutcome.Cancelled => 3,
-            FirmwareUpdateOutcome.Rejected => 4,
-            _ => 5,
-        };
+        return FirmwareUpdaterProcessProtocol.ExitCode(result.Outcome);
     }
 
     private static async Task WriteEventAsync(TextWriter output, FirmwareUpdaterProcessEvent value)
@@ -254,7 +246,7 @@ public static class FirmwareUpdaterWorker
         public void Report(FirmwareUpdateProgress value)
         {
             FirmwareUpdaterProcessEvent item = new(
-                "progress",
+                FirmwareUpdaterProcessProtocol.ProgressKind,
                 value.State,
                 value.CompletedBytes,
                 value.TotalBytes,
