@@ -1,0 +1,69 @@
+using System.Net.Sockets;
+using DraroDex.StandIns;
+using QuavaNor.DraroDex.Transport;
+
+namespace QuavaNor.DraroDex.Tests.Transport;
+
+public sealed class UsbDeviceSessionTests
+{
+    /// <summary>The "port" is the stand-in's USB SERVICE socket, read and written as the serial line.</summary>
+    private sealed class LoopbackSerialFactory(int port) : IUsbSerialConnectionFactory
+    {
+        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
+        {
+            var client = new TcpClient();
+            // A missing or busy serial port reports IOException.
+            try { await client.ConnectAsync("127.0.0.1", port, cancellationToken); }
+            catch (SocketException ex) { client.Dispose(); throw new IOException(ex.Message, ex); }
+            return new Connection(client);
+        }
+
+        private sealed class Connection(TcpClient client) : IUsbSerialConnection
+        {
+            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) => client.GetStream().ReadAsync(buffer, cancellationToken);
+            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) => client.GetStream().WriteAsync(buffer, cancellationToken);
+            public ValueTask DisposeAsync() { client.Dispose(); return ValueTask.CompletedTask; }
+        }
+    }
+
+    [Fact]
+    public async Task Service_session_answers_whitelisted_commands_refuses_others_and_ends_on_eof()
+    {
+        await using var device = new DeviceStandIn();
+        await device.StartAsync();
+        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM7" }, new LoopbackSerialFactory(device.UsbPort));
+        var lost = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.SessionLost += (_, _) => lost.TrySetResult();
+
+        await session.StartAsync();
+
+        Assert.Equal(SessionState.Active, session.State);
+        var info = await session.SendAsync("GET_DEVICE_INFO");
+        Assert.Equal("QUAVANOR_DRARODEX", info.Root.GetProperty("data").GetProperty("product_id").GetString());
+        var network = await session.SendAsync("GET_NETWORK");
+        Assert.Equal("OK", network.Result);
+        Assert.True(network.Root.GetProperty("data").TryGetProperty("mac", out _));
+        await Assert.ThrowsAsync<NotSupportedException>(() => session.SendAsync("GET_MOUNT"));
+
+        device.DropConnections();
+
+        await lost.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(SessionState.Stopped, session.State);
+        await Assert.ThrowsAsync<SessionLostException>(() => session.SendAsync("GET_CONFIG"));
+    }
+
+    [Fact]
+    public async Task Port_that_cannot_be_opened_fails_start_with_the_port_name()
+    {
+        var closedPort = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        closedPort.Start();
+        var port = ((System.Net.IPEndPoint)closedPort.LocalEndpoint).Port;
+        closedPort.Stop();
+        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM9" }, new LoopbackSerialFactory(port));
+
+        var failure = await Assert.ThrowsAsync<UsbPortOpenException>(() => session.StartAsync());
+
+        Assert.Contains("COM9", failure.Message);
+        Assert.Equal(SessionState.Stopped, session.State);
+    }
+}
