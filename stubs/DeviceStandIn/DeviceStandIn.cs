@@ -22,6 +22,8 @@ public sealed record DeviceStandInOptions
     public TimeSpan PowerCooldown { get; init; } = TimeSpan.FromSeconds(2);
     /// <summary>Time the 50-field mount report takes to fill.</summary>
     public TimeSpan ReportFillTime { get; init; } = TimeSpan.FromSeconds(3);
+    /// <summary>Interval of the weather pushes to the mount (GET_MOUNT set_weather, telemetry weather_push_state).</summary>
+    public TimeSpan WeatherPushInterval { get; init; } = TimeSpan.FromSeconds(10);
     public string ProductId { get; init; } = "QUAVANOR_DRARODEX";
     public string SerialNumber { get; init; } = "DDX-SI-000001";
     public string FirmwareVersion { get; init; } = "2.4.0";

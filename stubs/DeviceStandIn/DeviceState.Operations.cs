@@ -37,7 +37,11 @@ public sealed partial class DeviceState
         mount["configured"] = true;
         mount["variant"] = "V3";
         mount["power_state_source"] = "AUX_MAIN_ON";
-        mount["mount_status"] = new JsonObject { ["code"] = Array.IndexOf(MountStatuses, status), ["name"] = status, ["age_ms"] = (ulong)(_clock.ElapsedMilliseconds % 500) };
+        mount["mount_status"] = new JsonObject
+        {
+            ["valid"] = connected, ["code"] = Array.IndexOf(MountStatuses, status), ["name"] = status,
+            ["age_ms"] = (ulong)(_clock.ElapsedMilliseconds % 500), ["freshness_ms"] = 500,
+        };
         mount["transport"] = new JsonObject
         {
             ["state"] = connected ? "CONNECTED" : "DISCONNECTED", ["tcp_connected"] = connected, ["reachable"] = connected,
@@ -65,7 +69,7 @@ public sealed partial class DeviceState
             ["boot_inhibit_remaining_ms"] = 0, ["cooldown_remaining_ms"] = 0,
         };
         mount["test"] = View(_test);
-        mount["julian_date"] = View(_julianDate);
+        mount["jd_measurement"] = View(_julianDate);
         mount["set_weather"] = View(_setWeather);
         mount["refraction"] = new JsonObject
         {
@@ -325,7 +329,60 @@ public sealed partial class DeviceState
         AddEvent("MOUNT_STATUS", new JsonObject { ["state"] = _powerOn ? _mountStatus : "UNKNOWN" });
     }
 
+    // ---- Weather push to the mount ----
+
+    private TimeSpan _nextWeatherPush;
+
+    private void PushWeather()
+    {
+        _nextWeatherPush = Uptime + _options.WeatherPushInterval;
+        if ((string?)_setWeather["state"] == "ACTIVE") return;
+        var (temperature, pressure) = (Math.Round(Temperature, 1), Math.Round(Pressure, 1));
+        Begin(_setWeather, step =>
+        {
+            step["state"] = "SUCCEEDED";
+            step["temperature"] = new JsonObject { ["state"] = "SUCCEEDED", ["rtt_ms"] = 9, ["failure_code"] = null };
+            step["pressure"] = new JsonObject { ["state"] = "SUCCEEDED", ["rtt_ms"] = 10, ["failure_code"] = null };
+        });
+        _setWeather.Remove("write");
+        _setWeather.Remove("readback");
+        _setWeather["requested"] = new JsonObject { ["temperature_celsius"] = temperature, ["pressure_hpa"] = pressure };
+        _setWeather["temperature"] = Step("ACTIVE");
+        _setWeather["pressure"] = Step("IDLE");
+    }
+
     // ---- Power schedule ----
+
+    private (uint Day, int Minute) _scheduleHandled;
+    private JsonObject? _scheduleEvent;
+
+    /// <summary>At an enabled schedule's UTC minute the device pulses the mount power if needed (PARKED_ONLY).</summary>
+    private void RunPowerSchedule()
+    {
+        if (!_scheduleEnabled) return;
+        var now = DateTimeOffset.UtcNow;
+        var (day, minute) = ((uint)(now.ToUnixTimeSeconds() / 86400), now.Hour * 60 + now.Minute);
+        var kind = minute == _onMinute ? "TURN_ON" : minute == _offMinute ? "TURN_OFF" : null;
+        if (kind is null || _scheduleHandled == (day, minute)) return;
+        _scheduleHandled = (day, minute);
+        var wanted = kind == "TURN_ON";
+        var (result, reason) = wanted == _powerOn ? ("ALREADY_SATISFIED", "NONE")
+            : _pulseState != "READY" ? ("SKIPPED", _pulseState == "COOLDOWN" ? "PULSE_COOLDOWN" : "MOUNT_BUSY")
+            : _powerOn && _mountStatus != "PARKED" ? ("SKIPPED", "MOUNT_NOT_PARKED")
+            : ("SUCCEEDED", "NONE");
+        uint? operationId = null;
+        if (result == "SUCCEEDED")
+        {
+            operationId = NextOperationId();
+            PowerToggle(new JsonObject { ["operation_id"] = operationId });
+        }
+        _scheduleEvent = new JsonObject
+        {
+            ["kind"] = kind, ["utc_day"] = day, ["utc_minute"] = minute, ["result"] = result, ["reason"] = reason,
+            ["power_operation_id"] = operationId, ["configuration_revision"] = _scheduleRevision,
+        };
+        AddEvent("POWER_SCHEDULE", new JsonObject { ["revision"] = _scheduleRevision, ["action"] = kind, ["result"] = result });
+    }
 
     private JsonObject PowerSchedule()
     {
@@ -351,6 +408,7 @@ public sealed partial class DeviceState
             ["on_utc_minute"] = _onMinute, ["off_utc_minute"] = _offMinute, ["policy"] = "PARKED_ONLY",
             ["last_write"] = _scheduleWrite?.DeepClone(),
             ["clock"] = new JsonObject { ["state"] = "GPS_LOCKED", ["holdover_age_s"] = 0, ["holdover_limit_s"] = 86400 },
+            ["last_event"] = _scheduleEvent?.DeepClone(),
             ["runtime"] = new JsonObject
             {
                 ["state"] = _scheduleEnabled ? "ARMED" : "DISABLED", ["next_action"] = nextAction,
