@@ -15,6 +15,8 @@ public sealed record MountProbeState(
     /// Not positional, so it is set only through an initializer or a with expression.
     /// </summary>
     public string? MountModel { get; init; }
+    public ulong TotalProtocolQueriesSinceReset { get; init; }
+    public ulong FirmwareReceiveCorruptionRecoveriesSinceReset { get; init; }
 
     /// <summary>
     /// Parse gets null rather than a name; the names use IN_PROGRESS where MountTestState uses

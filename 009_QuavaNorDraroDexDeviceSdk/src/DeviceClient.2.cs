@@ -101,7 +101,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         _refreshLock.Dispose();
         _lifetime.Dispose();
         await Observations.DisposeAsync().ConfigureAwait(false);
-        await _transport.DisposeAsync().ConfigureAwait(false);
+        if (_ownsSession) await _transport.DisposeAsync().ConfigureAwait(false);
     }
 
     private void OnSessionEstablished(object? sender, EventArgs args)
@@ -129,7 +129,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             _snapshot = ClearCachedWeatherDelivery(_snapshot);
             // A handshake that PublishObservation rejects leaves the snapshot and revision
             // unchanged. No change is raised here in either case.
-            var update = PublishObservation(_snapshot, ObservationSource.SessionHandshake, ObservationComponents.None, _timeProvider.GetUtcNow());
+            var update = PublishObservation(_snapshot, ObservationSource.SessionEstablished, ObservationComponents.None, _timeProvider.GetUtcNow());
             if (update is not null)
             {
                 _snapshot = update.Snapshot;
@@ -181,7 +181,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
     private async Task RefreshMountAfterBootInhibitAsync(long sessionGeneration, CancellationToken cancellationToken)
     {
-        while (_transport.State == SessionState.Operational && Volatile.Read(ref _sessionGeneration) == sessionGeneration)
+        while (_transport.State == SessionState.Active && Volatile.Read(ref _sessionGeneration) == sessionGeneration)
         {
             var pulse = Snapshot.Mount?.Value?.Pulse;
             if (pulse?.State.KnownValue != "BOOT_INHIBIT") return;
@@ -192,7 +192,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             await Task.Delay(TimeSpan.FromMilliseconds(delayMs), _timeProvider, cancellationToken).ConfigureAwait(false);
             // The session may have changed during the delay, and this loop must not issue a mount
             // read-back for a newer session.
-            if (_transport.State != SessionState.Operational || Volatile.Read(ref _sessionGeneration) != sessionGeneration) return;
+            if (_transport.State != SessionState.Active || Volatile.Read(ref _sessionGeneration) != sessionGeneration) return;
             await RefreshMountAsync(cancellationToken).ConfigureAwait(false);
         }
     }
@@ -213,7 +213,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             ClearMountModelForSessionChange();
             // Unlike the handshake, a loss is committed even when PublishObservation rejects it.
             // The plain disconnected snapshot is stored, and a new revision is always raised.
-            var update = PublishObservation(_snapshot.MarkDisconnected(), ObservationSource.SessionLoss, ObservationComponents.All, _timeProvider.GetUtcNow());
+            var update = PublishObservation(_snapshot.MarkDisconnected(), ObservationSource.SessionLost, ObservationComponents.All, _timeProvider.GetUtcNow());
             snapshot = update?.Snapshot ?? _snapshot.MarkDisconnected();
             _snapshot = snapshot;
             revision = ++_snapshotRevision;
@@ -223,7 +223,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
     private void OnTelemetryReceived(object? sender, WireMessage message)
     {
-        if (_transport.State != SessionState.Operational) return;
+        if (_transport.State != SessionState.Active) return;
         var data = Object(message.Root, "data");
         var mountPayload = Object(data, "mount");
         var weatherPayload = Object(data, "weather");
@@ -262,19 +262,19 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 // unreachable ticks, or an unknown previous state, do not.
                 refreshMountAfterAuthoritativeTcpLoss = mount.Transport.Reachable == false
                     && telemetrySnapshot.Mount?.Value?.Transport.Reachable == true;
-                telemetrySnapshot = telemetrySnapshot with { Mount = new SnapshotValue<MountState>(mount, DataQuality.Complete, stamp, observationUptime) };
+                telemetrySnapshot = telemetrySnapshot with { Mount = new SnapshotValue<MountState>(mount, DataQuality.Fresh, stamp, observationUptime) };
                 observedComponents |= ObservationComponents.Mount;
             }
             if (weatherPayload.ValueKind == JsonValueKind.Object)
             {
                 var weather = MapWeatherTelemetry(weatherPayload, telemetrySnapshot.Weather?.Value);
-                telemetrySnapshot = telemetrySnapshot with { Weather = new SnapshotValue<WeatherState>(weather, DataQuality.Complete, stamp, observationUptime) };
+                telemetrySnapshot = telemetrySnapshot with { Weather = new SnapshotValue<WeatherState>(weather, DataQuality.Fresh, stamp, observationUptime) };
                 observedComponents |= ObservationComponents.Weather;
             }
             if (gpsPayload.ValueKind == JsonValueKind.Object)
             {
                 var gps = MapGpsTelemetry(gpsPayload, telemetrySnapshot.Gps?.Value);
-                telemetrySnapshot = telemetrySnapshot with { Gps = new SnapshotValue<GpsState>(gps, DataQuality.Complete, stamp, observationUptime) };
+                telemetrySnapshot = telemetrySnapshot with { Gps = new SnapshotValue<GpsState>(gps, DataQuality.Fresh, stamp, observationUptime) };
                 observedComponents |= ObservationComponents.Gps;
             }
             if (autoSyncPayload.ValueKind == JsonValueKind.Object)
@@ -285,7 +285,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 if (configuration is not null)
                 {
                     var updatedConfiguration = configuration with { AutoSync = MapAutoSyncTelemetry(autoSyncPayload, configuration.AutoSync) };
-                    telemetrySnapshot = telemetrySnapshot with { Configuration = new SnapshotValue<ConfigurationState>(updatedConfiguration, DataQuality.Complete, stamp, observationUptime) };
+                    telemetrySnapshot = telemetrySnapshot with { Configuration = new SnapshotValue<ConfigurationState>(updatedConfiguration, DataQuality.Fresh, stamp, observationUptime) };
                     observedComponents |= ObservationComponents.Configuration;
                 }
 
@@ -295,12 +295,12 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 if (mount is not null)
                 {
                     var updatedMount = mount with { LocationSynchronization = MapLocationSynchronizationTelemetry(Object(autoSyncPayload, "location"), mount.LocationSynchronization) };
-                    telemetrySnapshot = telemetrySnapshot with { Mount = new SnapshotValue<MountState>(updatedMount, DataQuality.Complete, stamp, observationUptime) };
+                    telemetrySnapshot = telemetrySnapshot with { Mount = new SnapshotValue<MountState>(updatedMount, DataQuality.Fresh, stamp, observationUptime) };
                     observedComponents |= ObservationComponents.Mount;
                 }
             }
             var observedGps = telemetrySnapshot.Gps?.Value;
-            updateRecord = PublishObservation(telemetrySnapshot, ObservationSource.DeviceTelemetry, observedComponents, stamp, observationUptime, observedGps?.Utc.EstimateAtSnapshot(observedGps.Timing), observationSequence: UInt32(message.Root, "seq"));
+            updateRecord = PublishObservation(telemetrySnapshot, ObservationSource.Telemetry, observedComponents, stamp, observationUptime, observedGps?.Utc.EstimateAtSnapshot(observedGps.Timing), observationSequence: UInt32(message.Root, "seq"));
             if (updateRecord is not null)
             {
                 _snapshot = telemetrySnapshot = updateRecord.Snapshot;
@@ -377,7 +377,10 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                             || probe?.TotalProtocolQueriesSinceReset != 0
                             || probe.FirmwareReceiveCorruptionRecoveriesSinceReset != 0)
                             return;
-                        var update = PublishObservation(_snapshot, ObservationSource.MountTelemetry, ObservationComponents.Mount, _timeProvider.GetUtcNow(), response.UptimeMs, observationSequence: response.Sequence);
+                        // The detailed read-back supplies the probe identity; the cached mount keeps
+                        // its live telemetry fields.
+                        var detailed = _snapshot with { Mount = _snapshot.Mount! with { Value = _snapshot.Mount.Value! with { Probe = MapMount(response.Data).Probe } } };
+                        var update = PublishObservation(detailed, ObservationSource.MountReadback, ObservationComponents.Mount, _timeProvider.GetUtcNow(), response.UptimeMs, observationSequence: response.Sequence);
                         if (update is null) return;
                         _snapshot = update.Snapshot;
                         _mountModelRevision++;
@@ -442,7 +445,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             }
             updateRecord = PublishObservation(
                 snapshot,
-                ObservationSource.DeviceEvent,
+                ObservationSource.Event,
                 powerOperationAccepted ? ObservationComponents.Mount : ObservationComponents.None,
                 observedAt,
                 observedUptime,
@@ -490,7 +493,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // Keys look like 6|42|FAILED or 6|EVENT-17|RESULT_UNKNOWN. Including the generation
             // lets a later session capture the same operation again.
             var key = $"{sessionGeneration}|{operation}|{terminalState}";
-            if (_disposed || _transport.State != SessionState.Operational || !_scheduledUtcSyncDiagnostics.Add(key)) return;
+            if (_disposed || _transport.State != SessionState.Active || !_scheduledUtcSyncDiagnostics.Add(key)) return;
             // The set is bounded at 1024 keys. Adding the 1025th clears it and keeps only the
             // current key, so an older terminal state may be scheduled once more.
             if (_scheduledUtcSyncDiagnostics.Count > 1024)
@@ -531,13 +534,13 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     await _refreshLock.WaitAsync(_lifetime.Token).ConfigureAwait(false);
                     try
                     {
-                        if (_transport.State != SessionState.Operational || Volatile.Read(ref _sessionGeneration) != sessionGeneration)
+                        if (_transport.State != SessionState.Active || Volatile.Read(ref _sessionGeneration) != sessionGeneration)
                             return;
                         var configuration = await GetDataAsync("GET_CONFIG", cancellationToken: _lifetime.Token).ConfigureAwait(false);
                         var mount = await GetDataAsync("GET_MOUNT", cancellationToken: _lifetime.Token).ConfigureAwait(false);
                         // Re-checked after the requests, so data read across a session change is
                         // not logged against the triggering operation.
-                        if (_transport.State != SessionState.Operational || Volatile.Read(ref _sessionGeneration) != sessionGeneration)
+                        if (_transport.State != SessionState.Active || Volatile.Read(ref _sessionGeneration) != sessionGeneration)
                             return;
                         LogUtcSyncDiagnosticSnapshot(triggerOperationId, triggerState, configuration.Data, mount.Data);
                         // Set only after logging. A return on a session change leaves it false, so

@@ -110,7 +110,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 // Reschedule only when the session is unchanged and a read-back is still pending
                 // for a newer epoch than this worker captured. The slot was cleared just above, so
                 // the guard in SchedulePowerPulseRefresh lets the new worker through.
-                if (_transport.State == SessionState.Ready &&
+                if (_transport.State == SessionState.Active &&
                     Volatile.Read(ref _sessionGeneration) == sessionGeneration &&
                     ShouldRestartPowerPulseRefresh(workerEpoch)) {
                     SchedulePowerPulseRefresh();
@@ -139,14 +139,14 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
                 // Checked before waiting on _refreshLock and again after it, because a reconnect
                 // can bump the generation while this worker waits; a stale worker exits quietly.
-                if (_transport.State != SessionState.Ready ||
+                if (_transport.State != SessionState.Active ||
                     Volatile.Read(ref _sessionGeneration) != sessionGeneration) {
                     return;
                 }
 
                 await _refreshLock.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try {
-                    if (_transport.State != SessionState.Ready ||
+                    if (_transport.State != SessionState.Active ||
                         Volatile.Read(ref _sessionGeneration) != sessionGeneration) {
                         return;
                     }
@@ -167,7 +167,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     }
                     // The session may have changed during the request, and a response from an
                     // older session must not be applied.
-                    if (_transport.State != SessionState.Ready ||
+                    if (_transport.State != SessionState.Active ||
                         Volatile.Read(ref _sessionGeneration) != sessionGeneration) {
                         return;
                     }
@@ -327,7 +327,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // ReconcileMountModelReadback, so PublishObservation must not repeat it.
             var observation = PublishObservation(
                 snapshot,
-                ObservationSource.ReadbackRefresh,
+                ObservationSource.SnapshotReadback,
                 ObservationComponents.All,
                 _timeProvider.GetUtcNow(),
                 deviceUptimeMs,
@@ -457,9 +457,10 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         DateTimeOffset receivedAt,
         ulong? deviceUptimeMs = null,
         DateTimeOffset? deviceTime = null,
-        uint? sourceSequence = null,
+        uint? observationSequence = null,
         DeviceEvent? deviceEvent = null,
-        bool mountModelResetChecked = false) {
+        bool mountModelResetChecked = false,
+        bool useQualityTimestamps = false) {
         // Read before PrepareMountModelForUptimeReset so both steps judge the same uptime.
         var uptimeReset = Observations.IsUptimeReset(deviceUptimeMs);
         if (!mountModelResetChecked) {
@@ -469,15 +470,20 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         // Read-back sources reconcile weather delivery themselves, so only other sources clear it
         // here.
         if (uptimeReset && source != ObservationSource.MountReadback &&
-            source != ObservationSource.ReadbackRefresh) {
-            snapshot = ClearCachedWeatherDelivery(snapshot, source == ObservationSource.SensorTelemetry);
+            source != ObservationSource.SnapshotReadback) {
+            snapshot = ClearCachedWeatherDelivery(snapshot, source == ObservationSource.Telemetry);
             if (snapshot.Mount is not null) {
                 changedComponents |= ObservationComponents.Mount;
             }
         }
+        // With quality timestamps, a changed mount section is stamped with this observation's
+        // receipt time, so its freshness counts from this read-back.
+        if (useQualityTimestamps && snapshot.Mount is { } stampedMount && changedComponents.HasFlag(ObservationComponents.Mount)) {
+            snapshot = snapshot with { Mount = stampedMount with { ReceivedAt = receivedAt } };
+        }
         var observation = Observations.Publish(
             snapshot, source, changedComponents, receivedAt, deviceUptimeMs,
-            deviceTime, sourceSequence, deviceEvent);
+            deviceTime, observationSequence, deviceEvent);
         // A new device session makes weather revisions captured by in-flight read-backs stale, and
         // the stored uptimes no longer compare with the new counter.
         if (observation?.BeginsNewSession == true) {

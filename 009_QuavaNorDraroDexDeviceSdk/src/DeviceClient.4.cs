@@ -147,10 +147,10 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
 <ResponseData> GetDataAsync(
         string command,
-        object parameters,
-        CancellationToken cancellationToken)
+        object? parameters = null,
+        CancellationToken cancellationToken = default)
     {
-        WireMessage response = await _transport.SendAsync(command, parameters, cancellationToken:
+        WireMessage response = await _transport.SendAsync(command, parameters, _requestTimeout, cancellationToken:
             cancellationToken).ConfigureAwait(false);
 
         // GetProperty throws KeyNotFoundException when the reply has no "data" member.
@@ -160,7 +160,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         JsonElement copiedData = data.Clone();
         LogOperationReadback(command, copiedData);
         // Uptime is read from the reply root, not from "data".
-        return new ResponseData(copiedData, UInt64(response.Root, "uptime_ms"));
+        return new ResponseData(copiedData, UInt64(response.Root, "uptime_ms")) { Sequence = UInt32(response.Root, "seq") };
     }
 
     private async Task<WireMessage> SendOperationAsync(
@@ -168,7 +168,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         object parameters,
         CancellationToken cancellationToken)
     {
-        WireMessage response = await _transport.SendAsync(command, parameters, cancellationToken:
+        WireMessage response = await _transport.SendAsync(command, parameters, _requestTimeout, cancellationToken:
             cancellationToken).ConfigureAwait(false);
         // The element is read only during this call and is not cloned.
         LogOperationReadback(command, response.Root.GetProperty("data"));
@@ -452,13 +452,13 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         value == "0.0.0.0" ? null : value;
 
     /// <summary>
-    /// Every progress state collapses to Initializing. Any unrecognised text maps to ResultUnknown
+    /// Every progress state collapses to Active. Any unrecognised text maps to ResultUnknown
     /// rather than throwing.
     /// </summary>
     private static OperationState ParseOperationState(string value) => value switch
     {
         "ACCEPTED" => OperationState.Accepted,
-        "INITIALIZING" or "IDLE" or "ACTIVE" or "SAVING" => OperationState.Initializing,
+        "INITIALIZING" or "IDLE" or "ACTIVE" or "SAVING" => OperationState.Active,
         "SUCCEEDED" => OperationState.Succeeded,
         "DEFERRED" or "EFFECTS_DISARMED" => OperationState.Deferred,
         "FAILED" => OperationState.Failed,
@@ -467,7 +467,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     };
 
     /// <summary>
-    /// Initializing serves as the "not terminal" marker. Any unlisted value returns false and is
+    /// Active serves as the "not terminal" marker. Any unlisted value returns false and is
     /// treated as still running, so a new terminal state name must be added here.
     /// </summary>
     private static bool TryParseManualTerminalState(
@@ -481,9 +481,9 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             "FAILED" or "HISTORY_FAILED" => OperationState.Failed,
             "REJECTED" => OperationState.Rejected,
             "RESULT_UNKNOWN" => OperationState.ResultUnknown,
-            _ => OperationState.Initializing
+            _ => OperationState.Active
         };
-        return state != OperationState.Initializing;
+        return state != OperationState.Active;
     }
 
     /// <summary>

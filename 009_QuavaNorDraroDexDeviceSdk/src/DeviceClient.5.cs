@@ -728,7 +728,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 reconciled,
                 response.UptimeMs,
                 context,
-                forceNewCompletion: false);
+                allowUptimeReset: false);
             updated = _snapshot with
             {
                 Mount = _snapshot.Mount with
@@ -743,7 +743,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // locally built one before it is stored.
             var mountObservation = PublishObservation(
                 updated,
-                ObservationSource.Inventory,
+                ObservationSource.MountReadback,
                 ObservationComponents.Mount,
                 _timeProvider.GetUtcNow(),
                 useQualityTimestamps: true);

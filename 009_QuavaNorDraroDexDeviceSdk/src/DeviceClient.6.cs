@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using QuavaNor.DraroDex.Domain;
 using QuavaNor.DraroDex.Protocol;
 using QuavaNor.DraroDex.Protocol.Messages;
-using QuavaNor.DraroDex.Protocol.Payloads;
 using QuavaNor.DraroDex.Transport;
 
 namespace QuavaNor.DraroDex.DeviceSdk;
@@ -22,6 +21,11 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     private static readonly TimeSpan PowerScheduleWriteTimeout = TimeSpan.FromSeconds(12);
 
     private sealed record SnapshotNotification(DeviceSnapshotSessionEventArgs EventArgs, long Revision);
+    /// <summary>A cloned response data element with the reply's root uptime and optional root sequence.</summary>
+    private readonly record struct ResponseData(JsonElement Data, ulong? UptimeMs)
+    {
+        public uint? Sequence { get; init; }
+    }
     private readonly partial record struct MountReadbackContext(
         long PowerPulseEpoch,
         long ModelRevision,
@@ -101,7 +105,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         var value = MapPowerSchedule(response.Data);
         // Stores the readback in the snapshot, stamped with the device uptime from the same
         // response.
-        UpdateReadback(ObservationSource.PowerSchedule, ObservationComponents.PowerSchedule, response.UptimeMs,
+        UpdateReadback(ObservationSource.PowerScheduleReadback, ObservationComponents.PowerSchedule, response.UptimeMs,
             (snapshot,now)=>snapshot with{PowerSchedule=Fresh(value,now,response.UptimeMs)});
         return value;
     }
@@ -139,7 +143,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // not Failed, so the outcome is treated as unknown.
             if (!IsPowerScheduleAcceptanceStatus(String(data, "status"))
                 || acceptedOperation != operationId)
-                return new(OperationState.TimedOut, operationId, null, null, "INVALID_ACCEPTANCE");
+                return new(OperationState.ResultUnknown, operationId, null, null, "INVALID_ACCEPTANCE");
         }
         catch (DeviceRejectedException exception)
         {
@@ -147,11 +151,11 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         catch (TransportException exception)
         {
-            return new(OperationState.TimedOut, operationId, null, null, exception.Message);
+            return new(OperationState.ResultUnknown, operationId, null, null, exception.Message);
         }
         catch (Exception exception) when (IsMalformedPowerScheduleReadback(exception))
         {
-            return new(OperationState.TimedOut, operationId, null, null, "MALFORMED_ACCEPTANCE");
+            return new(OperationState.ResultUnknown, operationId, null, null, "MALFORMED_ACCEPTANCE");
         }
 
         // The 12 s limit starts after acceptance. With the 1 s interval, this allows roughly a
@@ -179,7 +183,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                                 && state.Revision == nextRevision;
                             var configurationMatches = PowerScheduleConfigurationMatches(state.Configuration, configuration);
                             return transitionMatches && configurationMatches
-                                ? new(OperationState.Completed, operationId, nextRevision, state, null)
+                                ? new(OperationState.Succeeded, operationId, nextRevision, state, null)
                                 : new(OperationState.Failed, operationId, write.AppliedRevision, state,
                                     transitionMatches ? "READBACK_MISMATCH" : "CAS_READBACK_MISMATCH");
                         case "FAILED":
@@ -188,27 +192,27 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                         // RESULT_UNKNOWN and statuses outside the known set end polling as
                         // TimedOut, because the effect cannot be confirmed.
                         case var status when status == "RESULT_UNKNOWN" || !write.Status.IsKnown:
-                            return new(OperationState.TimedOut, operationId, write.AppliedRevision, state,
+                            return new(OperationState.ResultUnknown, operationId, write.AppliedRevision, state,
                                 write.Error ?? (status == null ? "UNKNOWN_TERMINAL_STATUS" : "RESULT_UNKNOWN"));
                     }
                 }
                 else if (state.Revision != expectedRevision && write.OperationId != null)
-                    return new(OperationState.TimedOut, operationId, state.Revision, state, "WRITE_SUPERSEDED");
+                    return new(OperationState.ResultUnknown, operationId, state.Revision, state, "WRITE_SUPERSEDED");
             }
             catch (TransportException exception)
             {
                 // A transport error during polling ends the wait. It is not retried.
-                return new(OperationState.TimedOut, operationId, null, null, exception.Message);
+                return new(OperationState.ResultUnknown, operationId, null, null, exception.Message);
             }
             catch (Exception exception) when (IsMalformedPowerScheduleReadback(exception))
             {
-                return new(OperationState.TimedOut, operationId, null, null, "MALFORMED_READBACK");
+                return new(OperationState.ResultUnknown, operationId, null, null, "MALFORMED_READBACK");
             }
             // The delay goes through _timeProvider, so the same clock governs both the deadline
             // and the wait.
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
-        return new(OperationState.TimedOut, operationId, null, null, "TERMINAL_STATUS_TIMEOUT");
+        return new(OperationState.ResultUnknown, operationId, null, null, "TERMINAL_STATUS_TIMEOUT");
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // than Rejected, and no polling is done.
             if (String(acceptedData, "status") != "ACCEPTED" || operationId is null)
             {
-                return new WeatherOffsetsResult(OperationState.Unknown, operationId, null, "INVALID_ACCEPTANCE");
+                return new WeatherOffsetsResult(OperationState.ResultUnknown, operationId, null, "INVALID_ACCEPTANCE");
             }
         }
         catch (DeviceRejectedException exception)
@@ -47,7 +47,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         catch (TransportException exception)
         {
-            return new WeatherOffsetsResult(OperationState.Unknown, operationId, null, exception.Message);
+            return new WeatherOffsetsResult(OperationState.ResultUnknown, operationId, null, exception.Message);
         }
 
         // The deadline is 12 s from acceptance and is checked only before each poll. A slow
@@ -74,18 +74,18 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                         return SameTenth(weather.TemperatureOffsetCelsius, temperatureCelsius)
                             && SameTenth(weather.PressureOffsetHpa, pressureHpa)
                             && SameTenth(weather.HumidityOffsetPercent, humidityPercent)
-                            ? new WeatherOffsetsResult(OperationState.Verified, operationId, weather, null)
-                            : new WeatherOffsetsResult(OperationState.FaultedBeforeVerification, operationId, weather, "READBACK_MISMATCH");
+                            ? new WeatherOffsetsResult(OperationState.Succeeded, operationId, weather, null)
+                            : new WeatherOffsetsResult(OperationState.Failed, operationId, weather, "READBACK_MISMATCH");
                     }
                     if (operation.State.KnownValue == "FAILED")
                     {
                         // Every FAILED state is reported with the fixed code EEPROM_ERROR. No
                         // detail from the device is passed on.
-                        return new WeatherOffsetsResult(OperationState.FaultedBeforeVerification, operationId, null, "EEPROM_ERROR");
+                        return new WeatherOffsetsResult(OperationState.Failed, operationId, null, "EEPROM_ERROR");
                     }
                     if (operation.State.KnownValue == "RESULT_UNKNOWN")
                     {
-                        return new WeatherOffsetsResult(OperationState.Unknown, operationId, null, "RESULT_UNKNOWN");
+                        return new WeatherOffsetsResult(OperationState.ResultUnknown, operationId, null, "RESULT_UNKNOWN");
                     }
                 }
             }
@@ -93,7 +93,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             {
                 // A transport failure while polling ends the wait at once with Unknown instead of
                 // retrying. The change may already have been applied.
-                return new WeatherOffsetsResult(OperationState.Unknown, operationId, null, exception.Message);
+                return new WeatherOffsetsResult(OperationState.ResultUnknown, operationId, null, exception.Message);
             }
 
             // The delay runs on _timeProvider, so a fake clock drives this loop. If the token is
@@ -104,7 +104,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
         // No terminal state for this id arrived before the deadline. The device may or may not
         // hold the new values.
-        return new WeatherOffsetsResult(OperationState.Unknown, operationId, null, "TERMINAL_STATUS_TIMEOUT");
+        return new WeatherOffsetsResult(OperationState.ResultUnknown, operationId, null, "TERMINAL_STATUS_TIMEOUT");
     }
 
     public async Task<DarkModeResult> SetDarkModeAsync(
@@ -119,7 +119,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             operationId = UInt32(acceptedData, "operation_id");
             if (String(acceptedData, "status") != "ACCEPTED" || operationId is null)
             {
-                return new DarkModeResult(OperationState.Unknown, operationId, null, "INVALID_ACCEPTANCE");
+                return new DarkModeResult(OperationState.ResultUnknown, operationId, null, "INVALID_ACCEPTANCE");
             }
         }
         catch (DeviceRejectedException exception)
@@ -128,7 +128,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         catch (TransportException exception)
         {
-            return new DarkModeResult(OperationState.Unknown, operationId, null, exception.Message);
+            return new DarkModeResult(OperationState.ResultUnknown, operationId, null, exception.Message);
         }
 
         var deadline = _timeProvider.GetUtcNow() + TimeSpan.FromSeconds(12);
@@ -148,28 +148,28 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                         // The device's DarkMode value is returned whether or not it matches the
                         // request.
                         return configuration.DarkMode == enabled
-                            ? new DarkModeResult(OperationState.Verified, operationId, configuration.DarkMode, null)
-                            : new DarkModeResult(OperationState.FaultedBeforeVerification, operationId, configuration.DarkMode, "READBACK_MISMATCH");
+                            ? new DarkModeResult(OperationState.Succeeded, operationId, configuration.DarkMode, null)
+                            : new DarkModeResult(OperationState.Failed, operationId, configuration.DarkMode, "READBACK_MISMATCH");
                     }
                     if (operation.State.KnownValue == "FAILED")
                     {
-                        return new DarkModeResult(OperationState.FaultedBeforeVerification, operationId, null, "EEPROM_ERROR");
+                        return new DarkModeResult(OperationState.Failed, operationId, null, "EEPROM_ERROR");
                     }
                     if (operation.State.KnownValue == "RESULT_UNKNOWN")
                     {
-                        return new DarkModeResult(OperationState.Unknown, operationId, null, "RESULT_UNKNOWN");
+                        return new DarkModeResult(OperationState.ResultUnknown, operationId, null, "RESULT_UNKNOWN");
                     }
                 }
             }
             catch (TransportException exception)
             {
-                return new DarkModeResult(OperationState.Unknown, operationId, null, exception.Message);
+                return new DarkModeResult(OperationState.ResultUnknown, operationId, null, exception.Message);
             }
 
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
 
-        return new DarkModeResult(OperationState.Unknown, operationId, null, "TERMINAL_STATUS_TIMEOUT");
+        return new DarkModeResult(OperationState.ResultUnknown, operationId, null, "TERMINAL_STATUS_TIMEOUT");
     }
 
     public Task<AutoSyncResult> SetAutoSyncAsync(
@@ -215,7 +215,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             operationId = UInt32(acceptedData, "operation_id");
             if (String(acceptedData, "status") != "ACCEPTED" || operationId is null)
             {
-                return new AutoSyncResult(OperationState.Unknown, operationId, null, "INVALID_ACCEPTANCE");
+                return new AutoSyncResult(OperationState.ResultUnknown, operationId, null, "INVALID_ACCEPTANCE");
             }
         }
         catch (DeviceRejectedException exception)
@@ -224,7 +224,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         catch (TransportException exception)
         {
-            return new AutoSyncResult(OperationState.Unknown, operationId, null, exception.Message);
+            return new AutoSyncResult(OperationState.ResultUnknown, operationId, null, exception.Message);
         }
 
         var deadline = _timeProvider.GetUtcNow() + TimeSpan.FromSeconds(12);
@@ -244,28 +244,45 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                         var configured = configuration.AutoSync.Enabled == enabled &&
                             (locationEnabled is null || configuration.AutoSync.LocationEnabled == locationEnabled) &&
                             (timeSyncIntervalSeconds is null || configuration.AutoSync.TimeSyncIntervalSeconds == timeSyncIntervalSeconds) &&
-                            (timeSyncMode is null || configuration.AutoSync.TimeSyncMode == timeSyncMode);
+                            (timeSyncMode is null || configuration.AutoSync.TimeSyncMode.RawValue == timeSyncMode);
                         return configured
-                            ? new AutoSyncResult(OperationState.Verified, operationId, configuration.AutoSync.Enabled, null)
-                            : new AutoSyncResult(OperationState.FaultedBeforeVerification, operationId, configuration.AutoSync.Enabled, "READBACK_MISMATCH");
+                            ? new AutoSyncResult(OperationState.Succeeded, operationId, configuration.AutoSync.Enabled, null)
+                            : new AutoSyncResult(OperationState.Failed, operationId, configuration.AutoSync.Enabled, "READBACK_MISMATCH");
                     }
                     if (operation.State.KnownValue == "FAILED")
                     {
-                        return new AutoSyncResult(OperationState.FaultedBeforeVerification, operationId, null, "EEPROM_ERROR");
+                        return new AutoSyncResult(OperationState.Failed, operationId, null, "EEPROM_ERROR");
                     }
                     if (operation.State.KnownValue == "RESULT_UNKNOWN")
                     {
-                        return new AutoSyncResult(OperationState.Unknown, operationId, null, "RESULT_UNKNOWN");
+                        return new AutoSyncResult(OperationState.ResultUnknown, operationId, null, "RESULT_UNKNOWN");
                     }
                 }
             }
             catch (TransportException exception)
             {
-                return new AutoSyncResult(OperationState.Unknown, operationId, null, exception.Message);
+                return new AutoSyncResult(OperationState.ResultUnknown, operationId, null, exception.Message);
             }
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
-        return new AutoSyncResult(OperationState.Unknown, operationId, null, "TERMINAL_STATUS_TIMEOUT");
+        return new AutoSyncResult(OperationState.ResultUnknown, operationId, null, "TERMINAL_STATUS_TIMEOUT");
+    }
+
+    /// <summary>
+    /// A null argument was not requested and is left out of the params, so the device keeps its
+    /// stored value.
+    /// </summary>
+    private static Dictionary<string, object> EncodeParameters(
+        bool enabled,
+        bool? locationEnabled,
+        int? timeSyncIntervalSeconds,
+        string? timeSyncMode)
+    {
+        var parameters = new Dictionary<string, object> { ["enabled"] = enabled };
+        if (locationEnabled is { } location) parameters["sync_location_enabled"] = location;
+        if (timeSyncIntervalSeconds is { } interval) parameters["time_sync_interval_s"] = interval;
+        if (timeSyncMode is not null) parameters["time_sync_mode"] = timeSyncMode;
+        return parameters;
     }
 
     public async Task<ManualSynchronizationResult> SynchronizeTimeAsync(
@@ -338,16 +355,16 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     return new ManualSynchronizationResult(
                         terminal,
                         operationId,
-                        terminal == OperationState.Verified ? null : autoSync.RuntimeReason.RawValue ?? autoSync.RuntimeState.RawValue);
+                        terminal == OperationState.Succeeded ? null : autoSync.RuntimeReason.RawValue ?? autoSync.RuntimeState.RawValue);
                 }
             }
             catch (TransportException exception)
             {
-                return new ManualSynchronizationResult(OperationState.Unknown, operationId, exception.Message);
+                return new ManualSynchronizationResult(OperationState.ResultUnknown, operationId, exception.Message);
             }
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
-        return new ManualSynchronizationResult(OperationState.Unknown, operationId, "TERMINAL_STATUS_TIMEOUT");
+        return new ManualSynchronizationResult(OperationState.ResultUnknown, operationId, "TERMINAL_STATUS_TIMEOUT");
     }
 
     private async Task<ManualSynchronizationResult> WaitForLocationSynchronizationReadbackAsync(
@@ -369,16 +386,16 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     return new ManualSynchronizationResult(
                         terminal,
                         operationId,
-                        terminal == OperationState.Verified ? null : operation.State.RawValue);
+                        terminal == OperationState.Succeeded ? null : operation.State.RawValue);
                 }
             }
             catch (TransportException exception)
             {
-                return new ManualSynchronizationResult(OperationState.Unknown, operationId, exception.Message);
+                return new ManualSynchronizationResult(OperationState.ResultUnknown, operationId, exception.Message);
             }
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
-        return new ManualSynchronizationResult(OperationState.Unknown, operationId, "TERMINAL_STATUS_TIMEOUT");
+        return new ManualSynchronizationResult(OperationState.ResultUnknown, operationId, "TERMINAL_STATUS_TIMEOUT");
     }
 
     private async Task<ManualSynchronizationResult> BeginManualSynchronizationAsync(
@@ -395,7 +412,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // gives Unknown with INVALID_ACCEPTANCE.
             return String(data, "status") == "ACCEPTED" && operationId is not null
                 ? new ManualSynchronizationResult(OperationState.Accepted, operationId, null)
-                : new ManualSynchronizationResult(OperationState.Unknown, operationId, "INVALID_ACCEPTANCE");
+                : new ManualSynchronizationResult(OperationState.ResultUnknown, operationId, "INVALID_ACCEPTANCE");
         }
         catch (DeviceRejectedException exception)
         {
@@ -404,7 +421,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         catch (TransportException exception)
         {
             // No id was received before the failure, so none is reported.
-            return new ManualSynchronizationResult(OperationState.Unknown, null, exception.Message);
+            return new ManualSynchronizationResult(OperationState.ResultUnknown, null, exception.Message);
         }
     }
 
@@ -446,7 +463,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             operationId = UInt32(acceptedData, "operation_id");
             if (String(acceptedData, "status") != "ACCEPTED" || operationId is null)
             {
-                return new GpsPolicyResult(OperationState.Unknown, operationId, null, "INVALID_ACCEPTANCE");
+                return new GpsPolicyResult(OperationState.ResultUnknown, operationId, null, "INVALID_ACCEPTANCE");
             }
         }
         catch (DeviceRejectedException exception)
@@ -455,7 +472,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         catch (TransportException exception)
         {
-            return new GpsPolicyResult(OperationState.Unknown, operationId, null, exception.Message);
+            return new GpsPolicyResult(OperationState.ResultUnknown, operationId, null, exception.Message);
         }
 
         var deadline = _timeProvider.GetUtcNow() + TimeSpan.FromSeconds(12);
@@ -483,28 +500,28 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                             maximumUtcAgeSeconds,
                             requiredStableFixSeconds,
                             requireValidElevation)
-                            ? new GpsPolicyResult(OperationState.Verified, operationId, lastReadback, null)
-                            : new GpsPolicyResult(OperationState.FaultedBeforeVerification, operationId, lastReadback, "READBACK_MISMATCH");
+                            ? new GpsPolicyResult(OperationState.Succeeded, operationId, lastReadback, null)
+                            : new GpsPolicyResult(OperationState.Failed, operationId, lastReadback, "READBACK_MISMATCH");
                     }
                     if (operation.State.KnownValue == "FAILED")
                     {
-                        return new GpsPolicyResult(OperationState.FaultedBeforeVerification, operationId, lastReadback, "EEPROM_ERROR");
+                        return new GpsPolicyResult(OperationState.Failed, operationId, lastReadback, "EEPROM_ERROR");
                     }
                     if (operation.State.KnownValue == "RESULT_UNKNOWN")
                     {
-                        return new GpsPolicyResult(OperationState.Unknown, operationId, lastReadback, "RESULT_UNKNOWN");
+                        return new GpsPolicyResult(OperationState.ResultUnknown, operationId, lastReadback, "RESULT_UNKNOWN");
                     }
                 }
             }
             catch (TransportException exception)
             {
-                return new GpsPolicyResult(OperationState.Unknown, operationId, lastReadback, exception.Message);
+                return new GpsPolicyResult(OperationState.ResultUnknown, operationId, lastReadback, exception.Message);
             }
 
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
 
-        return new GpsPolicyResult(OperationState.Unknown, operationId, lastReadback, "TERMINAL_STATUS_TIMEOUT");
+        return new GpsPolicyResult(OperationState.ResultUnknown, operationId, lastReadback, "TERMINAL_STATUS_TIMEOUT");
     }
 
     public async Task<GpsState> GetGpsAsync(CancellationToken cancellationToken = default)
@@ -513,7 +530,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         var value = MapGps(response.Data);
         // The with-expression replaces only Gps, so other parts of the snapshot keep their earlier
         // values. The device uptime of this reply is stored with the value.
-        UpdateReadback(ObservationSource.Gps, ObservationComponents.Gps, response.UptimeMs, (snapshot, now) => snapshot with
+        UpdateReadback(ObservationSource.GpsReadback, ObservationComponents.Gps, response.UptimeMs, (snapshot, now) => snapshot with
         {
             Gps = Fresh(value, now, response.UptimeMs)
         }, value.Utc.EstimateAtSnapshot(value.Timing));
@@ -531,7 +548,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             .ConfigureAwait(false);
         var value = MapEvents(response.Data);
         // Only Events is replaced. Unlike GPS, no UTC estimate is passed with this update.
-        UpdateReadback(ObservationSource.Events, ObservationComponents.Events, response.UptimeMs, (snapshot, now) => snapshot with
+        UpdateReadback(ObservationSource.EventsReadback, ObservationComponents.Events, response.UptimeMs, (snapshot, now) => snapshot with
         {
             Events = Fresh(value, now, response.UptimeMs)
         });

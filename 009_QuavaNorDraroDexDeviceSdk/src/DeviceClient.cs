@@ -12,6 +12,8 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     private readonly IDeviceTransport _transport;
     private readonly TimeProvider _timeProvider;
     private readonly bool _refreshAllOnSessionEstablished;
+    private readonly bool _ownsSession = true;
+    private readonly TimeSpan? _requestTimeout;
     private readonly Microsoft.Extensions.Logging.ILogger<DeviceClient> _logger;
     private readonly SemaphoreSlim _refreshLock = new(1, 1);
     private readonly object _reconnectRefreshGate = new();
@@ -79,6 +81,22 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         _transport.EventReceived += OnEventReceived;
     }
 
+    /// <summary>
+    /// The configuration-session client: establishing the session completes ConnectAsync without the
+    /// full read-back, since a USB service session allows only GET_DEVICE_INFO, GET_NETWORK,
+    /// GET_CONFIG and PATCH_CONFIG. A client that does not own the session leaves it undisposed.
+    /// </summary>
+    public DeviceClient(
+        IDeviceTransport transport,
+        TimeSpan? requestTimeout,
+        bool ownsSession,
+        Microsoft.Extensions.Logging.ILogger<DeviceClient>? logger = null)
+        : this(transport, null, false, null, logger)
+    {
+        _requestTimeout = requestTimeout;
+        _ownsSession = ownsSession;
+    }
+
     public DeviceObservationPipeline Observations { get; }
 
     public DeviceSnapshot Snapshot
@@ -126,7 +144,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     /// This reads the transport state at the moment of the call, so it can change right after it
     /// returns.
     /// </summary>
-    public bool IsConnected => _transport.State == SessionState.Connected;
+    public bool IsConnected => _transport.State == SessionState.Active;
 
     public event EventHandler? SessionLost
     {
@@ -150,7 +168,13 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
+        // A failed first read-back is not final: a later connect waits on a new signal, and reads
+        // back again itself when the session is already up.
+        var retry = _firstRefresh.Task.IsFaulted;
+        if (retry) _firstRefresh = NewSignal();
         await _transport.StartAsync(cancellationToken).ConfigureAwait(false);
+        if (retry && _transport.State == SessionState.Active && !_firstRefresh.Task.IsCompleted)
+            await RefreshAllAsync(cancellationToken).ConfigureAwait(false);
         // The connect call finishes only after the first refresh completes. If that never happens,
         // only the cancellation token can end the wait.
         await _firstRefresh.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -287,7 +311,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // cannot be polled, so Unknown is returned rather than Rejected.
             if (String(data, "status") != "ACCEPTED" || operationId is null)
             {
-                return new MountTestResult(OperationState.Unknown, operationId, null, null, "INVALID_ACCEPTANCE");
+                return new MountTestResult(OperationState.ResultUnknown, operationId, null, null, "INVALID_ACCEPTANCE");
             }
         }
         catch (DeviceRejectedException exception)
@@ -299,7 +323,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         {
             // operationId may already be set if the failure came after the id was parsed, so it is
             // passed through.
-            return new MountTestResult(OperationState.Unknown, operationId, null, null, exception.Message);
+            return new MountTestResult(OperationState.ResultUnknown, operationId, null, null, exception.Message);
         }
 
         // The deadline starts after acceptance and is read from _timeProvider, so a fake clock
@@ -337,13 +361,13 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             }
             catch (TransportException exception)
             {
-                return new MountTestResult(OperationState.Unknown, operationId, null, null, exception.Message);
+                return new MountTestResult(OperationState.ResultUnknown, operationId, null, null, exception.Message);
             }
             // Cancellation during the delay or a refresh propagates as an exception. It is not
             // turned into a result.
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken).ConfigureAwait(false);
         }
-        return new MountTestResult(OperationState.Unknown, operationId, null, null, "TERMINAL_STATUS_TIMEOUT");
+        return new MountTestResult(OperationState.ResultUnknown, operationId, null, null, "TERMINAL_STATUS_TIMEOUT");
     }
 
     public async Task<MountJulianDateMeasurementResult> MeasureMountJulianDateAsync(
@@ -361,7 +385,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             if (String(data, "status") != "ACCEPTED" || operationId is null)
             {
                 return new MountJulianDateMeasurementResult(
-                    OperationState.Unknown,
+                    OperationState.ResultUnknown,
                     operationId,
                     null,
                     "INVALID_ACCEPTANCE");
@@ -378,7 +402,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         catch (TransportException exception)
         {
             return new MountJulianDateMeasurementResult(
-                OperationState.Unknown,
+                OperationState.ResultUnknown,
                 operationId,
                 null,
                 exception.Message);
@@ -422,7 +446,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     if (state.State.KnownValue == "RESULT_UNKNOWN")
                     {
                         return new MountJulianDateMeasurementResult(
-                            OperationState.Unknown,
+                            OperationState.ResultUnknown,
                             operationId,
                             state.Sample,
                             state.FailureCode ?? "RESULT_UNKNOWN");
@@ -432,7 +456,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             catch (TransportException exception)
             {
                 return new MountJulianDateMeasurementResult(
-                    OperationState.Unknown,
+                    OperationState.ResultUnknown,
                     operationId,
                     null,
                     exception.Message);
@@ -442,7 +466,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 .ConfigureAwait(false);
         }
         return new MountJulianDateMeasurementResult(
-            OperationState.Unknown,
+            OperationState.ResultUnknown,
             operationId,
             null,
             "TERMINAL_STATUS_TIMEOUT");
@@ -488,7 +512,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             if (String(data, "status") != "ACCEPTED" || operationId is null)
             {
                 return new RefractionResult(
-                    OperationState.Unknown,
+                    OperationState.ResultUnknown,
                     operationId,
                     null,
                     "INVALID_ACCEPTANCE");
@@ -505,7 +529,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         catch (TransportException exception)
         {
             return new RefractionResult(
-                OperationState.Unknown,
+                OperationState.ResultUnknown,
                 operationId,
                 null,
                 exception.Message);
@@ -550,7 +574,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     if (setState.State.KnownValue == "RESULT_UNKNOWN")
                     {
                         return new RefractionResult(
-                            OperationState.Unknown,
+                            OperationState.ResultUnknown,
                             operationId,
                             mount.Refraction.Mode.KnownValue,
                             setState.Readback.FailureCode ?? setState.Write.FailureCode ?? "RESULT_UNKNOWN");
@@ -559,14 +583,14 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             }
             catch (TransportException exception)
             {
-                return new RefractionResult(OperationState.Unknown, operationId, null, exception.Message);
+                return new RefractionResult(OperationState.ResultUnknown, operationId, null, exception.Message);
             }
 
             await Task.Delay(OperationPollingInterval, _timeProvider, cancellationToken)
                 .ConfigureAwait(false);
         }
         return new RefractionResult(
-            OperationState.Unknown,
+            OperationState.ResultUnknown,
             operationId,
             null,
             "TERMINAL_STATUS_TIMEOUT");

@@ -133,7 +133,7 @@ public sealed partial class DeviceObservationPipeline : IDeviceObservationSource
         {
             if (_disposed) return null;
 
-            var reconnected = source == ObservationSource.Connected;
+            var reconnected = source == ObservationSource.SessionEstablished;
             // The reset check must run before the largest uptime is updated further down.
             var uptimeReset = IsUptimeReset(deviceUptimeMs);
             if (reconnected || uptimeReset)
@@ -149,13 +149,13 @@ public sealed partial class DeviceObservationPipeline : IDeviceObservationSource
 
             // A rejected telemetry or event item does not consume a pipeline sequence number, so
             // published sequences stay contiguous.
-            if (source is ObservationSource.Telemetry or ObservationSource.DeviceEvent && sourceSequence is { } sequence && !AcceptSourceSequence(source, sequence))
+            if (source is ObservationSource.Telemetry or ObservationSource.Event && sourceSequence is { } sequence && !AcceptSourceSequence(source, sequence))
             {
                 _duplicateOrOutOfOrderCount++;
                 return null;
             }
 
-            if (reconnected || source == ObservationSource.Disconnected) snapshot = snapshot.MarkDisconnected();
+            if (reconnected || source == ObservationSource.SessionLost) snapshot = snapshot.MarkDisconnected();
             // After an uptime reset, only the components flagged as changed are taken from the
             // incoming snapshot. The rest keep their previous values, marked Stale.
             if (uptimeReset) snapshot = MergeAfterUptimeReset(snapshot, changedComponents);
@@ -164,13 +164,13 @@ public sealed partial class DeviceObservationPipeline : IDeviceObservationSource
             // The largest uptime only grows. A small regression within tolerance leaves it
             // unchanged.
             if (deviceUptimeMs is { } uptime && (_largestUptimeMs is null || uptime > _largestUptimeMs.Value)) _largestUptimeMs = uptime;
-            // Device events are always Live. Other sources with no changed components are Unknown.
+            // Device events are always Fresh. Other sources with no changed components are Unknown.
             var quality = source switch
             {
-                ObservationSource.DeviceEvent => DataQuality.Live,
-                ObservationSource.Disconnected => DataQuality.Stale,
+                ObservationSource.Event => DataQuality.Fresh,
+                ObservationSource.SessionLost => DataQuality.Stale,
                 _ when changedComponents == ObservationComponents.None => DataQuality.Unknown,
-                _ => DataQuality.Live,
+                _ => DataQuality.Fresh,
             };
 
             var observation = new DeviceObservation(++_sequence, _sessionId, source, changedComponents, receivedAt, deviceUptimeMs, deviceTime, quality, snapshot)
@@ -226,7 +226,7 @@ public sealed partial class DeviceObservationPipeline : IDeviceObservationSource
         Select(_currentSnapshot.Mount, proposed.Mount, changed.HasFlag(ObservationComponents.Mount)),
         Select(_currentSnapshot.Weather, proposed.Weather, changed.HasFlag(ObservationComponents.Weather)),
         Select(_currentSnapshot.Gps, proposed.Gps, changed.HasFlag(ObservationComponents.Gps)),
-        Select(_currentSnapshot.Events, proposed.Events, changed.HasFlag(ObservationComponents.EventPage)),
+        Select(_currentSnapshot.Events, proposed.Events, changed.HasFlag(ObservationComponents.Events)),
         Select(_currentSnapshot.PowerSchedule, proposed.PowerSchedule, changed.HasFlag(ObservationComponents.PowerSchedule)));
 
     private static SnapshotValue<T> Select<T>(SnapshotValue<T> previous, SnapshotValue<T> proposed, bool changed) =>

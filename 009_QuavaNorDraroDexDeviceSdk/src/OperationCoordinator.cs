@@ -30,17 +30,17 @@ public sealed class OperationCoordinator(
         uint? operationId = null,
         CancellationToken cancellationToken = default)
     {
-        // Sent is published before sending, so observers see it even when the send throws an
+        // Requested is published before sending, so observers see it even when the send throws an
         // exception that is not caught below.
-        Publish(new OperationStatus(command, OperationState.Sent, operationId));
+        Publish(new OperationStatus(command, OperationState.Requested, operationId));
         try
         {
             var response = (await transport.SendAsync(command, parameters, cancellationToken: cancellationToken).ConfigureAwait(false)).Root
                 .GetProperty("data");
             var reported = response.TryGetProperty("status", out var status) ? status.GetString() : null;
-            // Any status other than ACCEPTED, including a missing one, counts as Timeout rather
+            // Any status other than ACCEPTED, including a missing one, counts as ResultUnknown rather
             // than a failure.
-            var state = reported == "ACCEPTED" ? OperationState.Accepted : OperationState.Timeout;
+            var state = reported == "ACCEPTED" ? OperationState.Accepted : OperationState.ResultUnknown;
             return Publish(new OperationStatus(command, state, operationId, reported));
         }
         catch (DeviceRejectedException rejected)
@@ -49,7 +49,7 @@ public sealed class OperationCoordinator(
         }
         catch (Exception exception) when (exception is RequestDeadlineExceededException or SessionLostException)
         {
-            return Publish(new OperationStatus(command, OperationState.Timeout, operationId, null, exception.Message));
+            return Publish(new OperationStatus(command, OperationState.ResultUnknown, operationId, null, exception.Message));
         }
     }
 
@@ -57,8 +57,8 @@ public sealed class OperationCoordinator(
     {
         // Zero is never used as an operation ID; NextOperationId skips it on wraparound.
         if (operationId == 0) throw new ArgumentOutOfRangeException(nameof(operationId));
-        var record = new PowerOperationRecord(deviceIdentity, operationId, OperationState.Sent);
-        // The record is saved as Sent before the command goes out, so the ID survives a crash or
+        var record = new PowerOperationRecord(deviceIdentity, operationId, OperationState.Requested);
+        // The record is saved as Requested before the command goes out, so the ID survives a crash or
         // exception during sending and can be resent.
         await powerStore.SaveAsync(record, cancellationToken).ConfigureAwait(false);
         var result = await ExecuteAsync("POWER_TOGGLE", new { operation_id = operationId }, operationId, cancellationToken).ConfigureAwait(false);
@@ -80,24 +80,24 @@ public sealed class OperationCoordinator(
     public async Task<OperationStatus> ResolvePowerToggleAsync(string deviceIdentity, MountState readBack, CancellationToken cancellationToken = default)
     {
         var record = await powerStore.LoadAsync(deviceIdentity, cancellationToken).ConfigureAwait(false);
-        // A read-back naming another ID says nothing about this operation. The result is Timeout
+        // A read-back naming another ID says nothing about this operation. The result is ResultUnknown
         // and the record is left unchanged.
         if (record is null || readBack.PulseOperationId != record.OperationId)
         {
             return Publish(new OperationStatus(
                 "POWER_TOGGLE",
-                OperationState.Timeout,
+                OperationState.ResultUnknown,
                 record?.OperationId,
                 Detail: "GET_MOUNT did not identify the pending operation."));
         }
 
-        // Any raw value other than these three is treated as still Pending.
+        // Any raw value other than these three is treated as still Active.
         var state = readBack.PulseResult.RawValue switch
         {
             "SUCCEEDED" => OperationState.Succeeded,
             "FAILED" => OperationState.Failed,
-            "RESULT_UNKNOWN" => OperationState.Timeout,
-            _ => OperationState.Pending
+            "RESULT_UNKNOWN" => OperationState.ResultUnknown,
+            _ => OperationState.Active
         };
         await powerStore.SaveAsync(record with { State = state }, cancellationToken).ConfigureAwait(false);
         return Publish(new OperationStatus("POWER_TOGGLE", state, record.OperationId, readBack.PulseResult.RawValue));
@@ -114,23 +114,23 @@ public sealed class OperationCoordinator(
         string detail,
         CancellationToken cancellationToken = default)
     {
-        // Overwrites any record for the device as Timeout, which the workflow treats as
+        // Overwrites any record for the device as ResultUnknown, which the workflow treats as
         // unresolved.
-        var record = new PowerOperationRecord(deviceIdentity, operationId, OperationState.Timeout);
+        var record = new PowerOperationRecord(deviceIdentity, operationId, OperationState.ResultUnknown);
         await powerStore.SaveAsync(record, cancellationToken).ConfigureAwait(false);
         return Publish(new OperationStatus(
             "POWER_TOGGLE",
-            OperationState.Timeout,
+            OperationState.ResultUnknown,
             operationId,
             Detail: detail));
     }
 
     private OperationStatus Publish(OperationStatus status)
     {
-        // Rejected, Timeout and Failed are logged as warnings; all other states are logged as
+        // Rejected, ResultUnknown and Failed are logged as warnings; all other states are logged as
         // information.
         logger?.Log(
-            status.State is OperationState.Rejected or OperationState.Timeout or OperationState.Failed
+            status.State is OperationState.Rejected or OperationState.ResultUnknown or OperationState.Failed
                 ? LogLevel.Warning
                 : LogLevel.Information,
             "Operation state changed. Command={Command} OperationId={OperationId} State={State} Detail={Detail}",

@@ -45,13 +45,13 @@ public sealed class PowerToggleWorkflow(
         {
             // The device already reported a final result, so nothing is resent.
             if (IsTerminal(submitted.State)) return submitted;
-            // Without confirmation nothing is sent and this Timeout status is returned
+            // Without confirmation nothing is sent and this ResultUnknown status is returned
             // unpublished. The toggle is non-idempotent, so a resend must be confirmed.
             if (!retryConfirmed)
             {
                 return new OperationStatus(
                     "POWER_TOGGLE",
-                    OperationState.Timeout,
+                    OperationState.ResultUnknown,
                     pending!.OperationId,
                     Detail: OperationCoordinator.RetryConfirmationRequired);
             }
@@ -74,7 +74,7 @@ public sealed class PowerToggleWorkflow(
                 cancellationToken).ConfigureAwait(false);
         }
 
-        // Rejected ends the run. Every other state, including Timeout, goes on to polling.
+        // Rejected ends the run. Every other state, including ResultUnknown, goes on to polling.
         if (status.State == OperationState.Rejected) return status;
         var operationId = status.OperationId
             ?? throw new InvalidOperationException("POWER_TOGGLE did not preserve its operation ID.");
@@ -112,7 +112,7 @@ public sealed class PowerToggleWorkflow(
         }
 
         logger?.LogWarning("POWER_TOGGLE terminal read-back timed out. OperationId={OperationId}", operationId);
-        // Stored as Timeout, so the next run re-checks the device and needs confirmation before
+        // Stored as ResultUnknown, so the next run re-checks the device and needs confirmation before
         // resending.
         return await coordinator.RecordPowerToggleResultUnknownAsync(
             deviceIdentity,
@@ -127,7 +127,7 @@ public sealed class PowerToggleWorkflow(
         {
             var mount = await refreshMount(cancellationToken).ConfigureAwait(false);
             var result = await coordinator.ResolvePowerToggleAsync(deviceIdentity, mount, cancellationToken).ConfigureAwait(false);
-            if (result.State != OperationState.Timeout) return result;
+            if (result.State != OperationState.ResultUnknown) return result;
             // The read-back either is not yet about this ID or has no result yet (NONE), so
             // polling continues; otherwise the device itself reported the result as unknown.
             if (mount.PulseOperationId != operationId || mount.PulseResult.RawValue == "NONE")
@@ -167,7 +167,7 @@ public sealed class PowerToggleWorkflow(
     }
 
     private static bool IsUnresolved(OperationState state) =>
-        state is OperationState.Sent or OperationState.Accepted or OperationState.Pending or OperationState.Timeout;
+        state is OperationState.Requested or OperationState.Accepted or OperationState.Active or OperationState.ResultUnknown;
 
     private static bool IsTerminal(OperationState state) =>
         state is OperationState.Succeeded or OperationState.Failed or OperationState.Rejected;

@@ -30,7 +30,7 @@ public sealed class UsbConfigurationDeviceSessionFactory : IConfigurationDeviceS
         var client = new DeviceClient(
             transport,
             requestTimeout: null,
-            ownsSession: false,
+            ownsSession: true,
             logger: _loggerFactory.CreateLogger<DeviceClient>());
         return new ConfigurationDeviceSession(client);
     }
