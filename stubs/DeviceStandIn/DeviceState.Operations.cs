@@ -69,7 +69,7 @@ public sealed partial class DeviceState
             ["boot_inhibit_remaining_ms"] = 0, ["cooldown_remaining_ms"] = 0,
         };
         mount["test"] = View(_test);
-        mount["jd_measurement"] = View(_julianDate);
+        mount["julian_date"] = View(_julianDate);
         mount["set_weather"] = View(_setWeather);
         mount["refraction"] = new JsonObject
         {
@@ -211,7 +211,7 @@ public sealed partial class DeviceState
     {
         var enabled = Flag(p, "enabled");
         var utc = OptionalFlag(p, "sync_utc_enabled");
-        var location = OptionalFlag(p, "sync_location_enabled") ?? OptionalFlag(p, "location_enabled");
+        var location = OptionalFlag(p, "sync_location_enabled");
         int? interval = p.ContainsKey("time_sync_interval_s") && p["time_sync_interval_s"] is not null ? (int)Number(p, "time_sync_interval_s", 60, 3600) : null;
         string? mode = p.ContainsKey("time_sync_mode") && p["time_sync_mode"] is not null ? Text(p, "time_sync_mode") : null;
         if (p.ContainsKey("time_sync_mode") && p["time_sync_mode"] is not null && mode is not ("STATIONARY_FULL" or "TRACKING_FINE_ALLOWED"))
