@@ -50,7 +50,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 
     public bool IsReady => trustProvider.IsConfigured;
 
-    public string? ReadinessMessage => trustProvider.ReadinessMessage;
+    public string ReadinessMessage => trustProvider.ReadinessMessage;
 
     public Task<FirmwarePackage> ValidatePackageAsync(FirmwarePackageSource source, CancellationToken cancellationToken = default)
     {
@@ -79,6 +79,26 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         IProgress<FirmwareUpdateProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
+        // The operational connection reports the update for the whole run (the ASCOM setup's guard).
+        ethernetConnection.SetFirmwareUpdateInProgress(true);
+        try
+        {
+            return await RunCoreAsync(portName, source, approvedPackage, deviceBaseline, progress, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            ethernetConnection.SetFirmwareUpdateInProgress(false);
+        }
+    }
+
+    private async Task<FirmwareUpdateCoordinatorResult> RunCoreAsync(
+        string portName,
+        FirmwarePackageSource source,
+        FirmwarePackageApproval approvedPackage,
+        FirmwareUpdateDeviceBaseline? deviceBaseline,
+        IProgress<FirmwareUpdateProgress>? progress,
+        CancellationToken cancellationToken)
+    {
         ArgumentException.ThrowIfNullOrWhiteSpace(portName);
         ArgumentNullException.ThrowIfNull(source);
         ArgumentNullException.ThrowIfNull(approvedPackage);
@@ -89,7 +109,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 
         // Read before DisconnectAsync, because afterwards the state no longer shows whether a
         // session existed. Restore only reconnects when this is true.
-        bool shouldRestoreOperationalConnection = ethernetConnection.Status.State != EthernetConnectionState.Idle;
+        bool shouldRestoreOperationalConnection = ethernetConnection.Status.State != EthernetConnectionState.Disconnected;
         try
         {
             // The outcome is bounded by both the timeout and the caller's token. On failure
@@ -161,7 +181,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         // restored.
         if (!portAccessArbiter.TryAcquire(
             portName,
-            UsbPortAccessOwner.FirmwareUpdate,
+            UsbPortAccessOwner.FirmwareUpdater,
             out IUsbPortAccessLease? portLease,
             out UsbPortAccessOwner? blockingOwner))
         {
@@ -201,10 +221,10 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                 // Preset before the process starts. If this block is left without a new result,
                 // the outcome stays unknown and the port stays reserved.
                 processResult = new FirmwareUpdateResult(
-                    FirmwareUpdateOutcome.VerificationFailed,
-                    FirmwareUpdateState.Unknown,
+                    FirmwareUpdateOutcome.RecoveryRequired,
+                    FirmwareUpdateState.Recovery,
                     "Firmware Updater state is unknown after its process was started. The firmware may be incomplete. Reconnect USB, select recovery mode and retry the complete, signed package. Do not disconnect power or USB during recovery.",
-                    portReleaseSafe: false);
+                    PortReleaseSafe: false);
                 try
                 {
                     processResult = await processClient
@@ -222,16 +242,16 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                         FirmwareUpdateState.Cancelled,
                         "Firmware update cancellation escaped the updater process boundary before process termination was confirmed.",
                         ex,
-                        portReleaseSafe: false);
+                        PortReleaseSafe: false);
                 }
                 catch (Exception ex)
                 {
                     processResult = new FirmwareUpdateResult(
-                        FirmwareUpdateOutcome.VerificationFailed,
-                        FirmwareUpdateState.Unknown,
+                        FirmwareUpdateOutcome.RecoveryRequired,
+                        FirmwareUpdateState.Recovery,
                         $"Firmware Updater state is unknown after its process was started: {ex.Message} The firmware may be incomplete. Reconnect USB, select recovery mode and retry the complete, signed package. Do not disconnect power or USB during recovery.",
                         ex,
-                        portReleaseSafe: false);
+                        PortReleaseSafe: false);
                 }
             }
         }
@@ -257,12 +277,12 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 
         if (!processResult.PortReleaseSafe)
         {
-            // A quarantined port forces VerificationFailed/Unknown whatever the process reported,
+            // A quarantined port forces RecoveryRequired/Recovery whatever the process reported,
             // so the branches below never reconnect or restore the operational session for it.
             processResult = processResult with
             {
-                Outcome = FirmwareUpdateOutcome.VerificationFailed,
-                FinalState = FirmwareUpdateState.Unknown,
+                Outcome = FirmwareUpdateOutcome.RecoveryRequired,
+                FinalState = FirmwareUpdateState.Recovery,
                 Message = $"{processResult.Message} Serial port {portName} remains quarantined until QuavaNor DRARODEX is restarted because Firmware Updater termination was not confirmed.",
             };
         }
@@ -270,7 +290,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         FirmwareUpdateDeviceBaseline? postflightDevice = null;
         string? postflightFailure = null;
         Exception? postflightException = null;
-        if (processResult.Outcome == FirmwareUpdateOutcome.Succeeded)
+        if (processResult.Outcome == FirmwareUpdateOutcome.Completed)
         {
             // A null attestation counts as a mismatch. The updater must name the exact approved
             // package, not just report success.
@@ -296,10 +316,10 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
             }
         }
 
-        // Succeeded continues only if USB postflight passed. VerificationFailed gets no restore,
+        // Completed continues only if USB postflight passed. RecoveryRequired gets no restore,
         // because the flash may have completed. Every other outcome reached this point with its
         // port released, so the prior session is restored.
-        if (processResult.Outcome == FirmwareUpdateOutcome.Succeeded)
+        if (processResult.Outcome == FirmwareUpdateOutcome.Completed)
         {
             if (postflightFailure is not null)
             {
@@ -310,7 +330,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                     postflightException);
             }
         }
-        else if (processResult.Outcome == FirmwareUpdateOutcome.VerificationFailed)
+        else if (processResult.Outcome == FirmwareUpdateOutcome.RecoveryRequired)
         {
             // A resolved updater process may already have completed the flash. Never
             // infer bootloader failure from a missing status line or automatically
@@ -404,6 +424,19 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
             {
                 try
                 {
+                    // The USB session was closed before the handoff, so the flashed firmware's port
+                    // is opened again before its snapshot is captured.
+                    Task<UsbConfigurationSnapshot> connectTask = usbWorkflow.ConnectAsync(portName, cancellation.Token);
+                    try
+                    {
+                        await connectTask.WaitAsync(cancellation.Token).ConfigureAwait(false);
+                    }
+                    catch when (!connectTask.IsCompleted)
+                    {
+                        _ = DisconnectAfterLateUsbConnectAsync(connectTask);
+                        throw;
+                    }
+
                     snapshot = await usbWorkflow.CaptureAndDisconnectForFirmwareUpdateAsync(
                         portName,
                         cancellation.Token).ConfigureAwait(false);

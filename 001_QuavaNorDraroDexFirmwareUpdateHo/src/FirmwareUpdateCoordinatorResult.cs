@@ -8,7 +8,7 @@ namespace QuavaNor.DraroDex.FirmwareUpdate.Host;
 public sealed record FirmwareUpdateCoordinatorResult(
     FirmwareUpdateResult Result,
     bool DeviceVersionVerified,
-    string ObservedFirmwareVersion,
+    string? ObservedFirmwareVersion,
     bool DeviceIdentityVerified = false,
     bool ConfigurationPreserved = false,
     string? ObservedSourceRevision = null,

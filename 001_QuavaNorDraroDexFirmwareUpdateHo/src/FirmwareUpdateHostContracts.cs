@@ -166,7 +166,7 @@ public interface IFirmwareUpdateCoordinator
         string portName,
         FirmwarePackageSource source,
         FirmwarePackageApproval approvedPackage,
-        FirmwareUpdateDeviceBaseline deviceBaseline,
+        FirmwareUpdateDeviceBaseline? deviceBaseline,
         IProgress<FirmwareUpdateProgress>? progress = null,
         CancellationToken cancellationToken = default);
 }
