@@ -7,7 +7,7 @@ namespace QuavaNor.DraroDex.FirmwareUpdate.Host;
 
 public sealed record FirmwareUpdateDeviceBaseline(
     string ProductId,
-    string Product,
+    string? Product,
     string FirmwareVersion,
     string? SourceRevision,
     string? BuildProfile,
