@@ -27,6 +27,8 @@ public sealed record DeviceStandInOptions
     public string ProductId { get; init; } = "QUAVANOR_DRARODEX";
     public string SerialNumber { get; init; } = "DDX-SI-000001";
     public string FirmwareVersion { get; init; } = "2.4.0";
+    /// <summary>build.source_revision of the running firmware (40 lower-case hex digits).</summary>
+    public string SourceRevision { get; init; } = "0123456789abcdef0123456789abcdef01234567";
     /// <summary>Commands that get no answer at all (to let a client's deadline run out).</summary>
     public IReadOnlySet<string> IgnoredCommands { get; init; } = new HashSet<string>();
 }
@@ -34,7 +36,6 @@ public sealed record DeviceStandInOptions
 /// <summary>The device stand-in: StartAsync binds the ports, DisposeAsync stops it.</summary>
 public sealed class DeviceStandIn : IAsyncDisposable
 {
-    private static readonly HashSet<string> UsbCommands = ["GET_DEVICE_INFO", "GET_NETWORK", "GET_CONFIG", "PATCH_CONFIG"];
     private readonly DeviceStandInOptions _options;
     private readonly CancellationTokenSource _stop = new();
     private readonly List<Client> _clients = [];
@@ -53,6 +54,8 @@ public sealed class DeviceStandIn : IAsyncDisposable
     public int UsbPort { get; private set; }
     /// <summary>The kept device state (configuration, operations, events, ...).</summary>
     public DeviceState State { get; }
+    /// <summary>Sets the running firmware (as a completed flash would); GET_DEVICE_INFO reports it at once.</summary>
+    public void SetFirmware(string version, string sourceRevision) => State.SetFirmware(version, sourceRevision);
     /// <summary>Number of connected operational (TCP) clients.</summary>
     public int ClientCount { get { lock (_clients) return _clients.Count(c => !c.Usb); } }
 
@@ -104,7 +107,7 @@ public sealed class DeviceStandIn : IAsyncDisposable
                 var line = await reader.ReadLineAsync(_stop.Token).ConfigureAwait(false);
                 if (line is null) break;
                 if (line.Length == 0) continue;
-                var (reply, command) = State.Handle(line, client.Usb ? UsbCommands : null);
+                var (reply, command) = State.Handle(line, client.Usb);
                 if (command is not null && _options.IgnoredCommands.Contains(command)) continue;
                 if (reply is not null) await client.SendAsync(Lines([reply])).ConfigureAwait(false);
                 Broadcast(State.TakeOutgoing());
