@@ -320,8 +320,8 @@ public partial class App : System.Windows.Application
         services.AddSingleton<QuavaNor.DraroDex.Transport.IUsbSerialConnectionFactory, WindowsUsbSerialConnectionFactory>();
         services.AddSingleton<IConfigurationDeviceSessionFactory, UsbConfigurationDeviceSessionFactory>();
         services.AddSingleton<IUsbPortAccessArbiter, UsbPortAccessArbiter>();
-        services.AddSingleton<IApplicationDelay>(serviceProvider =>
-            new ApplicationDelay(serviceProvider.GetRequiredService<TimeProvider>()));
+        services.AddSingleton<QuavaNor.DraroDex.Transport.IAsyncDelay>(serviceProvider =>
+            new QuavaNor.DraroDex.Application.SmartPlugProxy.ApplicationDelay(serviceProvider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<IUsbConfigurationWorkflow, UsbConfigurationWorkflow>();
         services.AddSingleton<IFirmwarePackageSelectionService, WindowsFirmwarePackageSelectionService>();
         services.AddSingleton<IFirmwareUpdateDialogService, MessageBoxFirmwareUpdateDialogService>();
