@@ -231,17 +231,17 @@ public sealed class TcpOperationalDeviceClient : IOperationalDeviceClient, IAsyn
         object? sender,
         SessionStateChangedEventArgs args)
     {
-        // Transport Connected maps only to SessionOpening. SessionOpen is raised later, from the
-        // session-generation event. Closed raises nothing, and any unlisted state is reported as
-        // Disconnected.
+        // Transport Active maps only to Identifying. Connected is raised later, from the
+        // session-generation event. Stopped raises nothing, and any unlisted state is reported as
+        // Stopped.
         var state = args.State switch
         {
             SessionState.Connecting => (OperationalConnectionState?)
                 OperationalConnectionState.Connecting,
-            SessionState.Connected => OperationalConnectionState.SessionOpening,
-            SessionState.Closed => null,
+            SessionState.Active => OperationalConnectionState.Identifying,
+            SessionState.Stopped => null,
             SessionState.Faulted => OperationalConnectionState.Faulted,
-            _ => OperationalConnectionState.Disconnected
+            _ => OperationalConnectionState.Stopped
         };
         if (state is { } publicState)
         {
@@ -273,7 +273,7 @@ public sealed class TcpOperationalDeviceClient : IOperationalDeviceClient, IAsyn
         ConnectionStateChanged?.Invoke(
             this,
             new OperationalConnectionStateChangedEventArgs(
-                OperationalConnectionState.SessionOpen,
+                OperationalConnectionState.Connected,
                 args.SessionGeneration));
     }
 }
