@@ -26,7 +26,7 @@ public sealed class AlpacaWeatherProbe : IAlpacaWeatherProbe
     /// Reads /management/v1/configureddevices and returns the single ObservingConditions entry.
     /// None or several are refused, so setup never guesses which device to register.
     /// </summary>
-    public async Task<AlpacaWeatherDevice> DiscoverAsync(string host, CancellationToken cancellationToken)
+    public async Task<AlpacaWeatherDevice> DiscoverAsync(string host, CancellationToken cancellationToken = default)
     {
         var uri = new UriBuilder(Uri.UriSchemeHttp, host, _port, "/management/v1/configureddevices").Uri;
         using var response = await _httpClient.GetAsync(uri, cancellationToken).ConfigureAwait(false);
