@@ -7,7 +7,7 @@ namespace QuavaNor.DraroDex.FirmwareUpdate.Host;
 
 public sealed record FirmwareUpdateDeviceBaseline(
     string ProductId,
-    string Product,
+    string? Product,
     string FirmwareVersion,
     string? SourceRevision,
     string? BuildProfile,
@@ -166,7 +166,7 @@ public interface IFirmwareUpdateCoordinator
         string portName,
         FirmwarePackageSource source,
         FirmwarePackageApproval approvedPackage,
-        FirmwareUpdateDeviceBaseline deviceBaseline,
+        FirmwareUpdateDeviceBaseline? deviceBaseline,
         IProgress<FirmwareUpdateProgress>? progress = null,
         CancellationToken cancellationToken = default);
 }
