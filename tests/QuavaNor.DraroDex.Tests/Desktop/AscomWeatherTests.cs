@@ -31,6 +31,37 @@ public sealed class AscomWeatherTests
         Assert.Equal((created.Registration.ProgId, "127.0.0.1", 11112, 1, true), (entry.ProgId, entry.Host, entry.Port, entry.DeviceNumber, entry.ComRegistered));
     }
 
+    [Fact]
+    public void Endpoint_update_refuses_a_profile_that_changed_since_it_was_listed()
+    {
+        var uniqueId = Guid.NewGuid().ToString();
+        var device = new AlpacaWeatherDevice("127.0.0.1", 11111, 0, uniqueId, "Weather " + uniqueId);
+        var gateway = new WindowsAscomPlatformGateway(NullLogger<WindowsAscomPlatformGateway>.Instance);
+        gateway.CreateWeatherRegistration(device);
+        var listed = gateway.GetWeatherRegistrations().Single(r => r.UniqueId == uniqueId);
+
+        Assert.Throws<InvalidOperationException>(() => gateway.UpdateWeatherEndpoint(listed with { Port = 1 }, device with { Port = 2 }));
+        Assert.Equal(11111, gateway.GetWeatherRegistrations().Single(r => r.UniqueId == uniqueId).Port);
+    }
+
+    [Theory]
+    [InlineData("P.X", AscomComServerKind.InProcess, "present.dll", true, true, true)]
+    [InlineData("p.x", AscomComServerKind.OutOfProcess, null, true, true, true)]
+    [InlineData("P.X", AscomComServerKind.InProcess, "missing.dll", true, true, false)]
+    [InlineData("P.X", AscomComServerKind.Unknown, "present.dll", true, true, false)]
+    [InlineData("P.Y", AscomComServerKind.OutOfProcess, null, true, true, false)]
+    [InlineData("P.X", AscomComServerKind.OutOfProcess, null, false, true, false)]
+    [InlineData("P.X", AscomComServerKind.OutOfProcess, null, true, false, false)]
+    public void Com_registration_is_usable_for_64_bit_clients_only_when_registered_and_served(
+        string returnedProgId, AscomComServerKind kind, string? dll, bool registered, bool x64, bool usable)
+    {
+        var inspector = new AscomComRegistrationInspector(
+            _ => new AscomComMetadata(returnedProgId, registered, kind, dll, "X64", true, x64),
+            path => path == "present.dll");
+
+        Assert.Equal(usable, inspector.Inspect("P.X").UsableFor64BitClients);
+    }
+
     [Theory]
     [InlineData("""[{"DeviceName":"Mount","DeviceType":"Telescope","DeviceNumber":0,"UniqueID":"t-1"},{"DeviceName":"QuavaNor Weather","DeviceType":"ObservingConditions","DeviceNumber":2,"UniqueID":"w-1"}]""", true)]
     [InlineData("""[{"DeviceName":"Mount","DeviceType":"Telescope","DeviceNumber":0,"UniqueID":"t-1"}]""", false)]
