@@ -280,20 +280,18 @@ public sealed class ConfigViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// The last read-only identity check before the firmware updater takes the port; the SERVICE
-    /// session is closed afterwards on every path.
+    /// Reads the connected device's identity and EEPROM-backed configuration afresh for the update
+    /// confirmation. The SERVICE session stays open: the coordinator makes its own final capture
+    /// before it takes the port.
     /// </summary>
     public async Task<UsbConfigurationSnapshot> CaptureFirmwareUpdateBaselineAsync(string port)
     {
-        try
-        {
-            return await _usbConfiguration.CaptureAndDisconnectForFirmwareUpdateAsync(port).ConfigureAwait(true);
-        }
-        finally
-        {
-            _serviceSnapshot = null;
-            RaiseServiceState();
-        }
+        if (!IsConnected || !string.Equals(ConnectedServicePort, port, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException($"USB SERVICE is not connected on {port}.");
+        var snapshot = await _usbConfiguration.RefreshAsync().ConfigureAwait(true);
+        _serviceSnapshot = snapshot;
+        RaiseServiceState();
+        return snapshot;
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using QuavaNor.DraroDex.Desktop.ViewModels;
 using QuavaNor.DraroDex.Diagnostics;
 using QuavaNor.DraroDex.FirmwareUpdate.Core;
 using QuavaNor.DraroDex.FirmwareUpdate.Host;
+using QuavaNor.DraroDex.Tests.FirmwareUpdate;
 
 namespace QuavaNor.DraroDex.Tests.DesktopViews;
 
@@ -47,13 +48,45 @@ public sealed class AboutViewModelTests
         Assert.Contains("Firmware version: 2.4.0", await information.ReadToEndAsync());
     }
 
+    /// <summary>
+    /// A firmware update from the About page over a connected USB SERVICE port: the signed test
+    /// package is chosen and validated, the desktop's coordinator hands the port to the updater (the
+    /// worker's stand-in start flashing the bootloader stand-in), then verifies the device over USB
+    /// and Ethernet.
+    /// </summary>
+    [Fact]
+    public async Task FirmwareUpdateFromTheAboutPageSucceeds()
+    {
+        var kit = FirmwareTestKit.Shared;
+        Environment.SetEnvironmentVariable(FirmwareUpdaterLaunchProvider.UpdaterPathEnvironmentVariable,
+            Path.Combine(AppContext.BaseDirectory, "Stm32BootloaderStandIn.dll"));
+        await using var desktop = await DesktopHarness.StartAsync();
+        var package = kit.CreatePackage(firmwareVersion: "2.5.0");
+        var about = CreateAbout(desktop, desktop.Directory, new PackageDestination(Path.Combine(desktop.Directory, "unused.zip")),
+            new OnePackage(package), processClient: new RebootsIntoFlashedFirmware(desktop, "2.5.0"));
+        await desktop.Main.InitializeAsync();
+        await DesktopHarness.WaitUntilAsync(() => desktop.Connection.Status.State == EthernetConnectionState.Connected, "connected");
+        await DesktopHarness.RunAsync(desktop.Config.ConnectServiceCommand);
+
+        await DesktopHarness.RunAsync(about.ChooseFirmwarePackageCommand);
+        Assert.True(about.IsFirmwareUpdateAvailable, about.FirmwareUpdateStatus);
+        Assert.Equal("2.5.0", about.FirmwareUpdateTargetVersion);
+        await DesktopHarness.RunAsync(about.StartFirmwareUpdaterCommand);
+
+        Assert.True(about.FirmwareRecoveryGuidance == "Firmware update completed and verified. Device running version 2.5.0.",
+            about.FirmwareUpdateStatus);
+        Assert.Equal(100, about.FirmwareUpdateProgress);
+        Assert.False(desktop.Connection.IsFirmwareUpdateInProgress);
+    }
+
     /// <summary>AboutViewModel as App composes it, with the real coordinator over the harness's services.</summary>
     internal static AboutViewModel CreateAbout(
         DesktopHarness desktop,
         string logDirectory,
         IDiagnosticPackageDestinationService destination,
         IFirmwarePackageSelectionService? packages = null,
-        IFirmwareUpdateDialogService? dialogs = null) =>
+        IFirmwareUpdateDialogService? dialogs = null,
+        IFirmwareUpdaterProcessClient? processClient = null) =>
         new(
             desktop.Connection,
             AboutApplicationInformation.Create(typeof(AboutViewModel).Assembly),
@@ -67,7 +100,7 @@ public sealed class AboutViewModelTests
             new FirmwareUpdateCoordinator(
                 new FirmwareTrustProvider(),
                 new FirmwareUpdaterLaunchProvider(),
-                new FirmwareUpdaterProcessClient(),
+                processClient ?? new FirmwareUpdaterProcessClient(),
                 desktop.Usb,
                 desktop.PortArbiter,
                 desktop.Connection),
@@ -84,6 +117,27 @@ public sealed class AboutViewModelTests
     internal sealed class Confirm : IFirmwareUpdateDialogService
     {
         public bool ConfirmStart(FirmwareUpdateConfirmation confirmation) => true;
+    }
+
+    private sealed class OnePackage(FirmwarePackageSource source) : IFirmwarePackageSelectionService
+    {
+        public FirmwarePackageSource? SelectPackage() => source;
+    }
+
+    /// <summary>
+    /// The real process client; once the updater has flashed the chip stand-in, the device stand-in
+    /// starts reporting the flashed firmware, as the device does after its restart.
+    /// </summary>
+    private sealed class RebootsIntoFlashedFirmware(DesktopHarness desktop, string version) : IFirmwareUpdaterProcessClient
+    {
+        public async Task<FirmwareUpdateResult> RunAsync(
+            FirmwareUpdaterLaunch launch, FirmwareUpdaterProcessRequest request,
+            IProgress<FirmwareUpdateProgress>? progress = null, CancellationToken cancellationToken = default)
+        {
+            var result = await new FirmwareUpdaterProcessClient().RunAsync(launch, request, progress, cancellationToken);
+            if (result.IsSuccess) desktop.Device.SetFirmware(version, FirmwareTestKit.Revision);
+            return result;
+        }
     }
 
     private sealed class NoPackage : IFirmwarePackageSelectionService
