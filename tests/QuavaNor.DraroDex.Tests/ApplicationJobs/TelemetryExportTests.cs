@@ -45,7 +45,7 @@ public sealed class TelemetryExportTests : IDisposable
     public async Task Api_answers_only_get_on_its_path_and_limits_the_request_rate()
     {
         var feed = new PublishingFeed();
-        await using var server = new OperationalTelemetryHttpServer(feed, IPAddress.Loopback, 0);
+        await using var server = new OperationalTelemetryHttpServer(feed, IPAddress.Loopback, 0, minimumRequestInterval: TimeSpan.FromMinutes(1));
         using var http = new HttpClient();
         var root = $"http://127.0.0.1:{server.Port}";
 
