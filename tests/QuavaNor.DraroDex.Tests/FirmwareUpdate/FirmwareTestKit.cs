@@ -53,7 +53,8 @@ internal sealed class FirmwareTestKit
         byte[]? image = null,
         string firmwareVersion = "2.1.0",
         string minimumAppVersion = "1.0.0",
-        string keyId = KeyId)
+        string keyId = KeyId,
+        string revision = Revision)
     {
         image ??= RandomNumberGenerator.GetBytes(1001);
         var folder = System.IO.Directory.CreateDirectory(Path.Combine(Directory, Guid.NewGuid().ToString("N"))).FullName;
@@ -72,7 +73,7 @@ internal sealed class FirmwareTestKit
             ["flash_address"] = 0x08000000,
             ["external_eeprom_policy"] = "preserve",
             ["firmware_version"] = firmwareVersion,
-            ["source_revision"] = Revision,
+            ["source_revision"] = revision,
             ["toolchain"] = "arm-none-eabi-gcc 13.2",
             ["supported_mount_variants"] = new[] { "V2", "V3" },
             ["image"] = new Dictionary<string, object>

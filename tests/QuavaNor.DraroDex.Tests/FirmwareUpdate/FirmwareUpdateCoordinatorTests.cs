@@ -1,0 +1,164 @@
+using System.Net.Sockets;
+using DraroDex.StandIns;
+using QuavaNor.DraroDex.Application;
+using QuavaNor.DraroDex.Application.SmartPlugProxy;
+using QuavaNor.DraroDex.DeviceSdk;
+using QuavaNor.DraroDex.Domain;
+using QuavaNor.DraroDex.FirmwareUpdate.Core;
+using QuavaNor.DraroDex.FirmwareUpdate.Host;
+using QuavaNor.DraroDex.Tests.Application;
+using QuavaNor.DraroDex.Transport;
+
+namespace QuavaNor.DraroDex.Tests.FirmwareUpdate;
+
+/// <summary>
+/// The coordinator as the desktop builds it: the real USB configuration workflow over the device
+/// stand-in's USB SERVICE session, the real process client launching the updater (its stand-in
+/// start flashing the STM32 bootloader stand-in) and the real Ethernet connection service.
+/// </summary>
+public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
+{
+    private const string Port = "COM7";
+    private const string NewRevision = "fedcba9876543210fedcba9876543210fedcba98";
+    private readonly FirmwareTestKit _kit = FirmwareTestKit.Shared;
+    private readonly DeviceStandIn _device = new(new DeviceStandInOptions { TelemetryInterval = TimeSpan.FromMilliseconds(100) });
+    private readonly UsbPortAccessArbiter _arbiter = new();
+    private UsbConfigurationWorkflow _usb = null!;
+    private EthernetConnectionService _ethernet = null!;
+
+    public async Task InitializeAsync()
+    {
+        await _device.StartAsync();
+        _usb = new UsbConfigurationWorkflow(
+            new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(_device.UsbPort)),
+            new ApplicationDelay(TimeProvider.System),
+            portAccessArbiter: _arbiter);
+        _ethernet = new EthernetConnectionService(
+            new SdkOperationalDeviceClientFactory(), new FixedSettingsStore(new("127.0.0.1", _device.Port, true, false)), TimeProvider.System);
+        await _ethernet.InitializeAsync();
+        await _ethernet.ConnectAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _ethernet.DisposeAsync();
+        await _usb.DisposeAsync();
+        await _device.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task Update_runs_end_to_end_and_verifies_the_new_firmware_over_usb_and_ethernet()
+    {
+        var baseline = FirmwareUpdateDeviceBaseline.From(await _usb.ConnectAsync(Port));
+        var coordinator = Coordinator();
+        var source = _kit.CreatePackage(firmwareVersion: "2.5.0", revision: NewRevision);
+        var approval = (await coordinator.ValidatePackageAsync(source)).Approval;
+        var guardTripped = false;
+        var progress = new FirmwareUpdaterProcessClientTests.SyncProgress(value =>
+        {
+            guardTripped |= _ethernet.IsFirmwareUpdateInProgress && _ethernet.Status.State == EthernetConnectionState.Disconnected;
+            // The booted application is the new firmware.
+            if (value.State == FirmwareUpdateState.BootApplication) _device.SetFirmware("2.5.0", NewRevision);
+        });
+
+        var result = await coordinator.RunAsync(Port, source, approval, baseline, progress);
+
+        Assert.True(result.Result.IsSuccess, result.Result.Message);
+        Assert.Equal("2.5.0", result.ObservedFirmwareVersion);
+        Assert.True(result.DeviceVersionVerified && result.DeviceIdentityVerified && result.ConfigurationPreserved);
+        Assert.True(guardTripped);
+        Assert.False(_ethernet.IsFirmwareUpdateInProgress);
+        Assert.Equal(EthernetConnectionState.Connected, _ethernet.Status.State);
+    }
+
+    [Fact]
+    public async Task Baseline_changed_after_confirmation_is_refused_before_the_port_is_handed_over()
+    {
+        var baseline = FirmwareUpdateDeviceBaseline.From(await _usb.ConnectAsync(Port));
+        await _usb.SaveNetworkAsync(new NetworkConfiguration("192.168.7.20", "255.255.255.0", "192.168.7.1", "192.168.7.1", 3491, "192.168.7.30", 3490));
+        var source = _kit.CreatePackage();
+        var states = new List<FirmwareUpdateState>();
+
+        var result = await Coordinator().RunAsync(
+            Port, source, await _kit.ApproveAsync(source), baseline, new FirmwareUpdaterProcessClientTests.SyncProgress(value => states.Add(value.State)));
+
+        Assert.Equal(FirmwareUpdateOutcome.Failed, result.Result.Outcome);
+        Assert.Contains("changed after confirmation", result.Result.Message);
+        Assert.Empty(states);
+        Assert.Equal(EthernetConnectionState.Connected, _ethernet.Status.State);
+    }
+
+    [Fact]
+    public async Task Failed_flash_ends_failed_and_restores_the_operational_connection()
+    {
+        var baseline = FirmwareUpdateDeviceBaseline.From(await _usb.ConnectAsync(Port));
+        var source = _kit.CreatePackage();
+
+        var result = await Coordinator(["--mcu-id", "0419"]).RunAsync(Port, source, await _kit.ApproveAsync(source), baseline);
+
+        Assert.Equal(FirmwareUpdateOutcome.Failed, result.Result.Outcome);
+        Assert.Contains("Unexpected MCU", result.Result.Message);
+        Assert.Null(result.ObservedFirmwareVersion);
+        Assert.Equal(EthernetConnectionState.Connected, _ethernet.Status.State);
+        Assert.False(_ethernet.IsFirmwareUpdateInProgress);
+    }
+
+    private FirmwareUpdateCoordinator Coordinator(string[]? chipArguments = null) => new(
+        new KitTrustProvider(_kit),
+        new FixedLaunch(FirmwareUpdaterProcessClientTests.StandInLaunch with
+        {
+            Arguments = [.. FirmwareUpdaterProcessClientTests.StandInLaunch.Arguments, .. chipArguments ?? []],
+        }),
+        new FirmwareUpdaterProcessClient(),
+        _usb,
+        _arbiter,
+        _ethernet,
+        TimeSpan.FromSeconds(10));
+
+    private sealed class KitTrustProvider(FirmwareTestKit kit) : IFirmwareTrustProvider
+    {
+        public bool IsConfigured => true;
+
+        public string ReadinessMessage => "Ready";
+
+        public IFirmwarePackageValidator CreateValidator() => kit.CreateValidator();
+    }
+
+    private sealed class FixedLaunch(FirmwareUpdaterLaunch launch) : IFirmwareUpdaterLaunchProvider
+    {
+        public FirmwareUpdaterLaunch? Resolve() => launch;
+    }
+
+    private sealed class FixedSettingsStore(ApplicationConnectionSettings settings) : IApplicationSettingsStore
+    {
+        public Task<ApplicationConnectionSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(settings);
+
+        public Task SaveAsync(ApplicationConnectionSettings value, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    /// <summary>Opens the stand-in's USB SERVICE port on 127.0.0.1 as the serial link, whatever the port name.</summary>
+    private sealed class LoopbackSerialPorts(int port) : IUsbSerialConnectionFactory
+    {
+        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
+        {
+            var client = new TcpClient();
+            await client.ConnectAsync("127.0.0.1", port, cancellationToken);
+            return new Link(client);
+        }
+
+        private sealed class Link(TcpClient client) : IUsbSerialConnection
+        {
+            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) =>
+                client.GetStream().ReadAsync(buffer, cancellationToken);
+
+            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) =>
+                client.GetStream().WriteAsync(buffer, cancellationToken);
+
+            public ValueTask DisposeAsync()
+            {
+                client.Dispose();
+                return ValueTask.CompletedTask;
+            }
+        }
+    }
+}
