@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using QuavaNor.DraroDex.Desktop.Infrastructure;
 using QuavaNor.DraroDex.FirmwareUpdate.Core;
 
 namespace QuavaNor.DraroDex.Tests.FirmwareUpdate;
@@ -8,10 +9,13 @@ namespace QuavaNor.DraroDex.Tests.FirmwareUpdate;
 /// <summary>
 /// A test-only ECDSA P-256 manufacturer key, its key store file and packages signed with it. No key
 /// ships with the product; the key store is made known to the updater (and the desktop's trust
-/// provider) through QUAVANOR_DRARODEX_FIRMWARE_KEYS, set once for the whole test run.
+/// provider) through QUAVANOR_DRARODEX_FIRMWARE_KEYS, and the updater's stand-in start to the
+/// desktop's launch provider through QUAVANOR_DRARODEX_UPDATER_PATH, set once for the whole run.
 /// </summary>
 internal sealed class FirmwareTestKit
 {
+    /// <summary>Tests that start the updater or read these variables run one at a time.</summary>
+    public const string EnvironmentCollection = "Firmware environment";
     public const string KeyId = "test-key-1";
     public const string Revision = "0123456789abcdef0123456789abcdef01234567";
     private static readonly Lazy<FirmwareTestKit> SharedKit = new(() => new FirmwareTestKit());
@@ -23,6 +27,8 @@ internal sealed class FirmwareTestKit
         KeyStorePath = Path.Combine(Directory, ManufacturerKeyStore.DefaultFileName);
         File.WriteAllText(KeyStorePath, KeyStoreJson((KeyId, _key.ExportSubjectPublicKeyInfo())));
         Environment.SetEnvironmentVariable(ManufacturerKeyStore.EnvironmentVariable, KeyStorePath);
+        Environment.SetEnvironmentVariable(
+            FirmwareUpdaterLaunchProvider.UpdaterPathEnvironmentVariable, Path.Combine(AppContext.BaseDirectory, "Stm32BootloaderStandIn.dll"));
     }
 
     public static FirmwareTestKit Shared => SharedKit.Value;

@@ -2,6 +2,7 @@ using System.Net.Sockets;
 using DraroDex.StandIns;
 using QuavaNor.DraroDex.Application;
 using QuavaNor.DraroDex.Application.SmartPlugProxy;
+using QuavaNor.DraroDex.Desktop.Infrastructure;
 using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
 using QuavaNor.DraroDex.FirmwareUpdate.Core;
@@ -12,10 +13,12 @@ using QuavaNor.DraroDex.Transport;
 namespace QuavaNor.DraroDex.Tests.FirmwareUpdate;
 
 /// <summary>
-/// The coordinator as the desktop builds it: the real USB configuration workflow over the device
-/// stand-in's USB SERVICE session, the real process client launching the updater (its stand-in
-/// start flashing the STM32 bootloader stand-in) and the real Ethernet connection service.
+/// The coordinator as the desktop builds it: the desktop's trust and launch providers, the real USB
+/// configuration workflow over the device stand-in's USB SERVICE session, the real process client
+/// launching the updater (its stand-in start flashing the STM32 bootloader stand-in) and the real
+/// Ethernet connection service.
 /// </summary>
+[Collection(FirmwareTestKit.EnvironmentCollection)]
 public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
 {
     private const string Port = "COM7";
@@ -44,6 +47,23 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
         await _ethernet.DisposeAsync();
         await _usb.DisposeAsync();
         await _device.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task Coordinator_is_ready_only_with_an_installed_key_store_and_validates_signed_packages()
+    {
+        var ready = Coordinator();
+        var package = await ready.ValidatePackageAsync(_kit.CreatePackage());
+        Environment.SetEnvironmentVariable(ManufacturerKeyStore.EnvironmentVariable, Path.Combine(_kit.Directory, "absent.json"));
+        var notReady = Coordinator(trust: new FirmwareTrustProvider());
+        Environment.SetEnvironmentVariable(ManufacturerKeyStore.EnvironmentVariable, _kit.KeyStorePath);
+
+        Assert.True(ready.IsReady);
+        Assert.Contains("1 trusted manufacturer key", ready.ReadinessMessage);
+        Assert.Equal(FirmwareTestKit.KeyId, package.SigningKeyId);
+        Assert.False(notReady.IsReady);
+        Assert.Contains("not installed", notReady.ReadinessMessage);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => notReady.ValidatePackageAsync(_kit.CreatePackage()));
     }
 
     [Fact]
@@ -94,7 +114,8 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
         var baseline = FirmwareUpdateDeviceBaseline.From(await _usb.ConnectAsync(Port));
         var source = _kit.CreatePackage();
 
-        var result = await Coordinator(["--mcu-id", "0419"]).RunAsync(Port, source, await _kit.ApproveAsync(source), baseline);
+        var launch = FirmwareUpdaterProcessClientTests.StandInLaunch;
+        var result = await Coordinator(launch: new FixedLaunch(launch with { Arguments = [.. launch.Arguments, "--mcu-id", "0419"] })).RunAsync(Port, source, await _kit.ApproveAsync(source), baseline);
 
         Assert.Equal(FirmwareUpdateOutcome.Failed, result.Result.Outcome);
         Assert.Contains("Unexpected MCU", result.Result.Message);
@@ -103,26 +124,14 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
         Assert.False(_ethernet.IsFirmwareUpdateInProgress);
     }
 
-    private FirmwareUpdateCoordinator Coordinator(string[]? chipArguments = null) => new(
-        new KitTrustProvider(_kit),
-        new FixedLaunch(FirmwareUpdaterProcessClientTests.StandInLaunch with
-        {
-            Arguments = [.. FirmwareUpdaterProcessClientTests.StandInLaunch.Arguments, .. chipArguments ?? []],
-        }),
+    private FirmwareUpdateCoordinator Coordinator(IFirmwareTrustProvider? trust = null, IFirmwareUpdaterLaunchProvider? launch = null) => new(
+        trust ?? new FirmwareTrustProvider(),
+        launch ?? new FirmwareUpdaterLaunchProvider(),
         new FirmwareUpdaterProcessClient(),
         _usb,
         _arbiter,
         _ethernet,
         TimeSpan.FromSeconds(10));
-
-    private sealed class KitTrustProvider(FirmwareTestKit kit) : IFirmwareTrustProvider
-    {
-        public bool IsConfigured => true;
-
-        public string ReadinessMessage => "Ready";
-
-        public IFirmwarePackageValidator CreateValidator() => kit.CreateValidator();
-    }
 
     private sealed class FixedLaunch(FirmwareUpdaterLaunch launch) : IFirmwareUpdaterLaunchProvider
     {

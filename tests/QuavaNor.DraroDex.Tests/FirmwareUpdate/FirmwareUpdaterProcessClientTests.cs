@@ -6,6 +6,7 @@ namespace QuavaNor.DraroDex.Tests.FirmwareUpdate;
 /// The desktop's process client launching the updater worker as a real process: the stand-in start
 /// of the worker (stubs/Stm32BootloaderStandIn) flashing the ROM bootloader stand-in.
 /// </summary>
+[Collection(FirmwareTestKit.EnvironmentCollection)]
 public sealed class FirmwareUpdaterProcessClientTests
 {
     private readonly FirmwareTestKit _kit = FirmwareTestKit.Shared;
