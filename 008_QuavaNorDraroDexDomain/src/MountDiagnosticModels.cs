@@ -8,7 +8,7 @@ namespace QuavaNor.DraroDex.Domain;
 /// </summary>
 public sealed record MountDiagnosticField(int Index, string Quality, string Raw, uint OffsetMs);
 
-public sealed record MountDiagnosticReply(uint Id, uint Session, string State, int Completed, MountDiagnosticField Field);
+public sealed record MountDiagnosticReply(uint Id, uint Session, string State, int Completed, MountDiagnosticField? Field);
 
 public sealed record MountDiagnosticReport(
     uint Id, string Device, DateTimeOffset Started, DateTimeOffset? Finished, double DurationSeconds,
