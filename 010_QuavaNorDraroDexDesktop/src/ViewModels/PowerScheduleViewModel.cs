@@ -9,12 +9,18 @@ namespace QuavaNor.DraroDex.Desktop.ViewModels;
 
 /// <summary>
 /// View model for the Schedule page. It reads the device's power schedule and writes it back
-/// against the revision it read, with times entered as UTC "HH:mm" (blank for no action).
+/// against the revision it read, with times entered as UTC "HH:mm" (blank for no action). It reads
+/// again whenever the Ethernet connection comes up, since the start does not wait for it.
 /// </summary>
 public sealed class PowerScheduleViewModel : INotifyPropertyChanged
 {
     private readonly IPowerScheduleOperations _operations;
     private readonly ILogger<PowerScheduleViewModel> _logger;
+    /// <summary>
+    /// Captured at construction; connection events arrive on other threads and are posted here.
+    /// Without a context they run inline.
+    /// </summary>
+    private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
     private PowerScheduleState? _state;
     private bool _isEnabled;
     private string _onUtcTime = string.Empty;
@@ -22,12 +28,16 @@ public sealed class PowerScheduleViewModel : INotifyPropertyChanged
     private string _statusText = "Power schedule not read yet.";
     private bool _isBusy;
 
-    public PowerScheduleViewModel(IPowerScheduleOperations operations, ILogger<PowerScheduleViewModel> logger)
+    public PowerScheduleViewModel(
+        IPowerScheduleOperations operations,
+        IEthernetConnectionService ethernetConnection,
+        ILogger<PowerScheduleViewModel> logger)
     {
         _operations = operations;
         _logger = logger;
         RefreshCommand = new AsyncCommand(RefreshAsync, () => !IsBusy);
         SaveCommand = new AsyncCommand(SaveAsync, () => !IsBusy && _state?.Revision is not null);
+        ethernetConnection.StatusChanged += OnEthernetStatusChanged;
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -134,6 +144,13 @@ public sealed class PowerScheduleViewModel : INotifyPropertyChanged
         {
             IsBusy = false;
         }
+    }
+
+    private void OnEthernetStatusChanged(object? sender, EthernetConnectionStatusChangedEventArgs args)
+    {
+        if (args.Status.State != EthernetConnectionState.Connected) return;
+        if (_uiContext is null) RefreshCommand.Execute(null);
+        else _uiContext.Post(_ => RefreshCommand.Execute(null), null);
     }
 
     private void Apply(PowerScheduleState state)

@@ -10,15 +10,20 @@ namespace QuavaNor.DraroDex.Tests.DesktopViews;
 /// <summary>The Schedule, Charts and data export pages over the connected stand-in.</summary>
 public sealed class PageJobTests
 {
+    /// <summary>
+    /// Started as App starts it (right after MainViewModel, without waiting for the connection), the
+    /// Schedule page reads the schedule once the device is connected, then saves a new one.
+    /// </summary>
     [Fact]
     public async Task PowerScheduleIsReadAndSaved()
     {
-        await using var desktop = await ConnectedAsync();
-        var schedule = new PowerScheduleViewModel(desktop.Connection, NullLogger<PowerScheduleViewModel>.Instance);
-
+        await using var desktop = await DesktopHarness.StartAsync();
+        var schedule = new PowerScheduleViewModel(desktop.Connection, desktop.Connection, NullLogger<PowerScheduleViewModel>.Instance);
+        await desktop.Main.InitializeAsync();
         await schedule.InitializeAsync();
+
         var revision = desktop.Device.State.PowerScheduleRevision;
-        Assert.Equal(revision, schedule.Revision);
+        await DesktopHarness.WaitUntilAsync(() => schedule.Revision == revision && !schedule.IsBusy, "the schedule read");
 
         schedule.IsEnabled = true;
         schedule.OnUtcTime = "21:30";
