@@ -2,14 +2,17 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using DraroDex.StandIns;
+using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
+using QuavaNor.DraroDex.Desktop.Infrastructure;
+using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
 
 namespace QuavaNor.DraroDex.Tests.Application;
 
 /// <summary>
-/// The desktop's connection service, telemetry feed and chart session over the TCP client against
-/// the device stand-in on 127.0.0.1.
+/// The desktop's connection service, telemetry feed and chart session over the desktop's TCP client
+/// (as App.xaml.cs registers them) against the device stand-in on 127.0.0.1.
 /// </summary>
 public sealed class EthernetConnectionServiceTests
 {
@@ -78,7 +81,7 @@ public sealed class EthernetConnectionServiceTests
         await using var service = await ConnectAsync(device);
 
         Assert.Equal("ON", (await ((IMountOperations)service).RefreshMountAsync()).PowerState.KnownValue);
-        Assert.Equal(OperationState.Succeeded, (await ((IWeatherOperations)service).SetWeatherOffsetsAsync(1.5, -2, 3)).State);
+        Assert.NotNull((await ((IWeatherOperations)service).RefreshWeatherAsync()).TemperatureCelsius);
         Assert.Equal(OperationState.Succeeded, (await ((IGpsPolicyOperations)service).SetGpsPolicyAsync(6, 2.5, 10, 1.5, 5, true)).State);
         Assert.Equal(OperationState.Succeeded, (await ((IDarkModeOperations)service).SetDarkModeAsync(true)).State);
         Assert.Equal(OperationState.Succeeded, (await ((IAutoSyncOperations)service).SetAutoSyncAsync(false)).State);
@@ -190,7 +193,13 @@ public sealed class EthernetConnectionServiceTests
     }
 
     private static EthernetConnectionService NewService(IApplicationSettingsStore store)
-        => new(new SdkOperationalDeviceClientFactory(), store, TimeProvider.System);
+        => new(
+            new TcpOperationalDeviceClientFactory(
+                new JsonFilePowerOperationStore(Path.Combine(Path.GetTempPath(), $"power-{Guid.NewGuid():N}.json")),
+                NullLoggerFactory.Instance,
+                TimeProvider.System),
+            store,
+            TimeProvider.System);
 
     private static async Task<EthernetConnectionService> ConnectAsync(DeviceStandIn device)
     {
