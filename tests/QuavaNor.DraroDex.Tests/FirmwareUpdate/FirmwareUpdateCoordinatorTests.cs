@@ -37,7 +37,11 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
             new ApplicationDelay(TimeProvider.System),
             portAccessArbiter: _arbiter);
         _ethernet = new EthernetConnectionService(
-            new SdkOperationalDeviceClientFactory(), new FixedSettingsStore(new("127.0.0.1", _device.Port, true, false)), TimeProvider.System);
+            new TcpOperationalDeviceClientFactory(
+                new JsonFilePowerOperationStore(Path.Combine(Path.GetTempPath(), $"power-{Guid.NewGuid():N}.json")),
+                Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance,
+                TimeProvider.System),
+            new FixedSettingsStore(new("127.0.0.1", _device.Port, true, false)), TimeProvider.System);
         await _ethernet.InitializeAsync();
         await _ethernet.ConnectAsync();
     }
