@@ -139,7 +139,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 cancellationToken).ConfigureAwait(false)).Root;
             var data = acceptance.GetProperty("data");
             acceptedOperation = UInt32(data, "operation_id");
-            // An unrecognised status or an echoed id that doesn't match is reported as TimedOut,
+            // An unrecognised status or an echoed id that doesn't match is reported as ResultUnknown,
             // not Failed, so the outcome is treated as unknown.
             if (!IsPowerScheduleAcceptanceStatus(String(data, "status"))
                 || acceptedOperation != operationId)
@@ -190,7 +190,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                             return new(OperationState.Failed, operationId, write.AppliedRevision, state,
                                 write.Error ?? "WRITE_FAILED");
                         // RESULT_UNKNOWN and statuses outside the known set end polling as
-                        // TimedOut, because the effect cannot be confirmed.
+                        // ResultUnknown, because the effect cannot be confirmed.
                         case var status when status == "RESULT_UNKNOWN" || !write.Status.IsKnown:
                             return new(OperationState.ResultUnknown, operationId, write.AppliedRevision, state,
                                 write.Error ?? (status == null ? "UNKNOWN_TERMINAL_STATUS" : "RESULT_UNKNOWN"));
