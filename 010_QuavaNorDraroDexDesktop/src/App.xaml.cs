@@ -298,8 +298,10 @@ public partial class App : System.Windows.Application
             // The error is logged before the log session is disposed so it still reaches the
             // diagnostic log.
             _logger.LogError(ex, "Host disposal failed");
-            _diagnostics.Dispose();
         }
+
+        // Disposed on every exit path, so the log session's async buffer is flushed.
+        _diagnostics.Dispose();
         // This is set even when stopping or disposing threw, so OnExit does not try again.
         _shutdownCompleted = true;
     }
@@ -318,8 +320,8 @@ public partial class App : System.Windows.Application
         services.AddSingleton<QuavaNor.DraroDex.Transport.IUsbSerialConnectionFactory, WindowsUsbSerialConnectionFactory>();
         services.AddSingleton<IConfigurationDeviceSessionFactory, UsbConfigurationDeviceSessionFactory>();
         services.AddSingleton<IUsbPortAccessArbiter, UsbPortAccessArbiter>();
-        services.AddSingleton<IApplicationDelay>(serviceProvider =>
-            new ApplicationDelay(serviceProvider.GetRequiredService<TimeProvider>()));
+        services.AddSingleton<QuavaNor.DraroDex.Transport.IAsyncDelay>(serviceProvider =>
+            new QuavaNor.DraroDex.Application.SmartPlugProxy.ApplicationDelay(serviceProvider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<IUsbConfigurationWorkflow, UsbConfigurationWorkflow>();
         services.AddSingleton<IFirmwarePackageSelectionService, WindowsFirmwarePackageSelectionService>();
         services.AddSingleton<IFirmwareUpdateDialogService, MessageBoxFirmwareUpdateDialogService>();

@@ -64,7 +64,13 @@ public sealed record FirmwareUpdateConfirmation(
     FirmwarePackageApproval ApprovedPackage,
     string PortName,
     bool RecoveryMode,
-    FirmwareUpdateDeviceBaseline Device);
+    FirmwareUpdateDeviceBaseline? Device);
+
+/// <summary>Shows the operator what a confirmed firmware update will do.</summary>
+public interface IFirmwareUpdateDialogService
+{
+    bool ConfirmStart(FirmwareUpdateConfirmation confirmation);
+}
 
 /// <summary>Verifies firmware packages against the installed manufacturer key store.</summary>
 public sealed class FirmwareTrustProvider : IFirmwareTrustProvider
