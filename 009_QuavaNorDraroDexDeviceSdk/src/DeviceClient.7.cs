@@ -15,7 +15,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         var transport = Object(data, "transport");
         var probe = Object(data, "probe");
         var test = Object(data, "test");
-        var measurement = Object(data, "jd_measurement");
+        var measurement = Object(data, "julian_date");
         var sample = Object(measurement, "sample");
         var setWeather = Object(data, "set_weather");
         var requested = Object(setWeather, "requested");
