@@ -10,6 +10,8 @@ using QuavaNor.DraroDex.Tests.FirmwareUpdate;
 
 namespace QuavaNor.DraroDex.Tests.DesktopViews;
 
+/// <summary>In the firmware collection: the update reads the key store and updater variables the kit sets.</summary>
+[Collection(FirmwareTestKit.EnvironmentCollection)]
 public sealed class AboutViewModelTests
 {
     /// <summary>
@@ -58,8 +60,6 @@ public sealed class AboutViewModelTests
     public async Task FirmwareUpdateFromTheAboutPageSucceeds()
     {
         var kit = FirmwareTestKit.Shared;
-        Environment.SetEnvironmentVariable(FirmwareUpdaterLaunchProvider.UpdaterPathEnvironmentVariable,
-            Path.Combine(AppContext.BaseDirectory, "Stm32BootloaderStandIn.dll"));
         await using var desktop = await DesktopHarness.StartAsync();
         var package = kit.CreatePackage(firmwareVersion: "2.5.0");
         var about = CreateAbout(desktop, desktop.Directory, new PackageDestination(Path.Combine(desktop.Directory, "unused.zip")),
