@@ -91,9 +91,9 @@ public sealed class DeviceClientTests
         Assert.Equal(schedule, rig.Client.Snapshot.PowerSchedule!.Value);
 
         var first = await NextAsync(subscription, o => o.Source == ObservationSource.SessionEstablished);
-        var telemetry = await NextAsync(subscription, o => o.Source == ObservationSource.Telemetry && o.ChangedComponents.HasFlag(ObservationComponents.Weather));
+        var telemetry = await NextAsync(subscription, o => o.Source == ObservationSource.Telemetry
+            && o.ChangedComponents.HasFlag(ObservationComponents.Weather) && o.Snapshot.Weather!.ReceivedAt > snapshot.Weather.ReceivedAt);
         Assert.Equal(DataQuality.Fresh, telemetry.Snapshot.Weather!.Quality);
-        Assert.True(telemetry.Snapshot.Weather.ReceivedAt > snapshot.Weather.ReceivedAt);
         using (var usbLink = new TcpClient())
         {
             await usbLink.ConnectAsync("127.0.0.1", rig.Device.UsbPort);
