@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using DraroDex.StandIns;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
@@ -68,7 +67,7 @@ internal sealed class DesktopHarness : IAsyncDisposable
             new JsonOperationalTelemetryExportSettingsStore(exportDefaults, Path.Combine(directory, "telemetry-export-settings.json")),
             exportDefaults);
         harness.Usb = new UsbConfigurationWorkflow(
-            new UsbConfigurationDeviceSessionFactory(new LoopbackUsbFactory(device.UsbPort)),
+            new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(device.UsbPort)),
             new ApplicationDelay(clock),
             clock,
             portAccessArbiter: harness.PortArbiter);
@@ -130,22 +129,4 @@ internal sealed class DesktopHarness : IAsyncDisposable
         public void ShowError(string message, Exception exception) => throw new InvalidOperationException(message, exception);
     }
 
-    /// <summary>The stand-in's USB SERVICE port is a loopback TCP port: it takes the COM port's place.</summary>
-    private sealed class LoopbackUsbFactory(int port) : IUsbSerialConnectionFactory
-    {
-        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
-        {
-            var client = new TcpClient();
-            await client.ConnectAsync("127.0.0.1", port, cancellationToken);
-            return new Connection(client);
-        }
-
-        private sealed class Connection(TcpClient client) : IUsbSerialConnection
-        {
-            private readonly NetworkStream _stream = client.GetStream();
-            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) => _stream.ReadAsync(buffer, cancellationToken);
-            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) => _stream.WriteAsync(buffer, cancellationToken);
-            public ValueTask DisposeAsync() { client.Dispose(); return ValueTask.CompletedTask; }
-        }
-    }
 }

@@ -253,30 +253,12 @@ public sealed class DeviceClientTests
         Assert.Equal(DataQuality.Fresh, rig.Client.Snapshot.Gps!.Quality);
     }
 
-    /// <summary>The "port" is the stand-in's USB SERVICE socket, read and written as the serial line.</summary>
-    private sealed class LoopbackSerialFactory(int port) : IUsbSerialConnectionFactory
-    {
-        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
-        {
-            var client = new TcpClient();
-            await client.ConnectAsync("127.0.0.1", port, cancellationToken);
-            return new Connection(client);
-        }
-
-        private sealed class Connection(TcpClient client) : IUsbSerialConnection
-        {
-            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) => client.GetStream().ReadAsync(buffer, cancellationToken);
-            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) => client.GetStream().WriteAsync(buffer, cancellationToken);
-            public ValueTask DisposeAsync() { client.Dispose(); return ValueTask.CompletedTask; }
-        }
-    }
-
     [Fact]
     public async Task Usb_configuration_session_connects_reads_and_patches_the_network()
     {
         await using var device = new DeviceStandIn(new DeviceStandInOptions { OperationDelay = TimeSpan.FromMilliseconds(30) });
         await device.StartAsync();
-        await using var session = new UsbConfigurationDeviceSessionFactory(new LoopbackSerialFactory(device.UsbPort)).CreateUsb("COM7");
+        await using var session = new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(device.UsbPort)).CreateUsb("COM7");
 
         await session.ConnectAsync().WaitAsync(Wait);
         var info = await session.GetDeviceInfoAsync();

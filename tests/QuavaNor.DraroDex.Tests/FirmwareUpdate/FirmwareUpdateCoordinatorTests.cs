@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using DraroDex.StandIns;
 using QuavaNor.DraroDex.Application;
 using QuavaNor.DraroDex.Application.SmartPlugProxy;
@@ -149,29 +148,4 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
         public Task SaveAsync(ApplicationConnectionSettings value, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 
-    /// <summary>Opens the stand-in's USB SERVICE port on 127.0.0.1 as the serial link, whatever the port name.</summary>
-    private sealed class LoopbackSerialPorts(int port) : IUsbSerialConnectionFactory
-    {
-        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
-        {
-            var client = new TcpClient();
-            await client.ConnectAsync("127.0.0.1", port, cancellationToken);
-            return new Link(client);
-        }
-
-        private sealed class Link(TcpClient client) : IUsbSerialConnection
-        {
-            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) =>
-                client.GetStream().ReadAsync(buffer, cancellationToken);
-
-            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) =>
-                client.GetStream().WriteAsync(buffer, cancellationToken);
-
-            public ValueTask DisposeAsync()
-            {
-                client.Dispose();
-                return ValueTask.CompletedTask;
-            }
-        }
-    }
 }

@@ -6,32 +6,13 @@ namespace QuavaNor.DraroDex.Tests.Transport;
 
 public sealed class UsbDeviceSessionTests
 {
-    /// <summary>The "port" is the stand-in's USB SERVICE socket, read and written as the serial line.</summary>
-    private sealed class LoopbackSerialFactory(int port) : IUsbSerialConnectionFactory
-    {
-        public async ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
-        {
-            var client = new TcpClient();
-            // A missing or busy serial port reports IOException.
-            try { await client.ConnectAsync("127.0.0.1", port, cancellationToken); }
-            catch (SocketException ex) { client.Dispose(); throw new IOException(ex.Message, ex); }
-            return new Connection(client);
-        }
-
-        private sealed class Connection(TcpClient client) : IUsbSerialConnection
-        {
-            public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken) => client.GetStream().ReadAsync(buffer, cancellationToken);
-            public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) => client.GetStream().WriteAsync(buffer, cancellationToken);
-            public ValueTask DisposeAsync() { client.Dispose(); return ValueTask.CompletedTask; }
-        }
-    }
 
     [Fact]
     public async Task Service_session_answers_whitelisted_commands_refuses_others_and_ends_on_eof()
     {
         await using var device = new DeviceStandIn();
         await device.StartAsync();
-        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM7" }, new LoopbackSerialFactory(device.UsbPort));
+        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM7" }, new LoopbackSerialPorts(device.UsbPort));
         var lost = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         session.SessionLost += (_, _) => lost.TrySetResult();
 
@@ -59,7 +40,7 @@ public sealed class UsbDeviceSessionTests
         closedPort.Start();
         var port = ((System.Net.IPEndPoint)closedPort.LocalEndpoint).Port;
         closedPort.Stop();
-        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM9" }, new LoopbackSerialFactory(port));
+        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM9" }, new LoopbackSerialPorts(port));
 
         var failure = await Assert.ThrowsAsync<UsbPortOpenException>(() => session.StartAsync());
 
