@@ -234,7 +234,7 @@ public sealed class DeviceClientTests
         Assert.Equal("Complete", status.State);
         var pages = new List<MountDiagnosticField>();
         for (var index = 0; index < 50; index++)
-            pages.Add((await rig.Client.MountReportAsync("GET_MOUNT_REPORT", id, index, default)).Field);
+            pages.Add((await rig.Client.MountReportAsync("GET_MOUNT_REPORT", id, index, default)).Field!);
         Assert.Equal(Enumerable.Range(0, 50), pages.Select(field => field.Index));
         Assert.All(pages, field => Assert.False(string.IsNullOrEmpty(field.Quality)));
         await Assert.ThrowsAsync<ArgumentException>(() => rig.Client.MountReportAsync("GET_MOUNT_REPORT", id, 50, default));
