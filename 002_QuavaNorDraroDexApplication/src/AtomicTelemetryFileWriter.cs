@@ -24,7 +24,6 @@ public sealed class AtomicTelemetryFileWriter : IAtomicTelemetryFileWriter
 
     public async Task WriteAsync(string content, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(content);
         var directory = Path.GetDirectoryName(_path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
         var temporaryPath = $"{_path}.{Guid.NewGuid():N}.tmp";

@@ -57,8 +57,8 @@ public sealed class EthernetConnectionService :
         TimeProvider? timeProvider = null,
         ILogger<EthernetConnectionService>? logger = null)
     {
-        _clientFactory = clientFactory ?? throw new ArgumentNullException(nameof(clientFactory));
-        _settingsStore = settingsStore ?? throw new ArgumentNullException(nameof(settingsStore));
+        _clientFactory = clientFactory;
+        _settingsStore = settingsStore;
         _timeProvider = timeProvider ?? TimeProvider.System;
         _logger = logger ?? NullLogger<EthernetConnectionService>.Instance;
     }
@@ -111,7 +111,6 @@ public sealed class EthernetConnectionService :
         ApplicationConnectionSettings settings,
         CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(settings);
         using var lease = await _gate.EnterExclusiveAsync(cancellationToken).ConfigureAwait(false);
         await _settingsStore.SaveAsync(settings, cancellationToken).ConfigureAwait(false);
         var previous = Settings;
@@ -154,7 +153,6 @@ public sealed class EthernetConnectionService :
         TimeSpan timeout,
         CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(verifier);
         using var deadline = new CancellationTokenSource(timeout, _timeProvider);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, deadline.Token);
         DeviceInfo? mismatch = null;

@@ -30,7 +30,7 @@ public sealed class WeatherChartSession : IWeatherChartSession, IAsyncDisposable
         WeatherChartAccumulatorOptions? options = null,
         ILogger<WeatherChartSession>? logger = null)
     {
-        _connection = connection ?? throw new ArgumentNullException(nameof(connection));
+        _connection = connection;
         _timeProvider = timeProvider ?? TimeProvider.System;
         _logger = logger ?? NullLogger<WeatherChartSession>.Instance;
         options ??= new WeatherChartAccumulatorOptions();

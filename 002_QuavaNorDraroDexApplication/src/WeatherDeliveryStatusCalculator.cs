@@ -9,7 +9,6 @@ public static class WeatherDeliveryStatusCalculator
 {
     public static WeatherDeliveryStatus FromSnapshot(DeviceSnapshot snapshot, bool connected)
     {
-        ArgumentNullException.ThrowIfNull(snapshot);
 
         // Without a connection or fresh mount data nothing is known about delivery.
         var mount = snapshot.Mount;

@@ -7,7 +7,7 @@ namespace QuavaNor.DraroDex.FirmwareUpdate.Core;
 /// The application/updater version that a manifest's minimum_app_version is compared with:
 /// major.minor.patch with an optional pre-release suffix, which sorts before its release.
 /// </summary>
-public sealed class FirmwareApplicationVersion : IComparable<FirmwareApplicationVersion>
+public sealed class FirmwareApplicationVersion
 {
     private readonly int[] _numbers;
     private readonly string? _preRelease;
@@ -48,7 +48,6 @@ public sealed class FirmwareApplicationVersion : IComparable<FirmwareApplication
     /// </summary>
     public static FirmwareApplicationVersion FromAssembly(Assembly assembly)
     {
-        ArgumentNullException.ThrowIfNull(assembly);
         var informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(informational))
             return Parse(informational.Split('+')[0]);

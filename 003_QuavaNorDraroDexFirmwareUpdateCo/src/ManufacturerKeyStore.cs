@@ -11,7 +11,6 @@ public static class ManufacturerKeyStore
 
     public static string ResolvePath(string applicationDirectory)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(applicationDirectory);
         // A non-blank variable replaces the default file in applicationDirectory; an unset or
         // blank one falls back to it.
         var overridePath = Environment.GetEnvironmentVariable(EnvironmentVariable);
@@ -30,7 +29,6 @@ public static class ManufacturerKeyStore
     /// </summary>
     public static IReadOnlyList<ManufacturerPublicKey> Load(string path)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(path);
         if (!File.Exists(path))
             throw new FirmwarePackageValidationException("Manufacturer firmware key store is not installed: " + path);
         try

@@ -40,16 +40,8 @@ public sealed class TcpDeviceSession : IDeviceTransport
         ReconnectPolicy? reconnectPolicy = null,
         IAsyncDelay? delay = null)
     {
-        _options = options ?? throw new ArgumentNullException(nameof(options));
+        _options = options;
         _timeProvider = timeProvider ?? TimeProvider.System;
-        ArgumentException.ThrowIfNullOrWhiteSpace(options.Host);
-        if (options.Port is < 1 or > 65535) throw new ArgumentOutOfRangeException(nameof(options));
-        if (options.ConnectDeadline <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(options));
-        if (options.HandshakeDeadline <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(options));
-        if (options.RequestDeadline <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(options));
-        if (options.HeartbeatInterval <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(options));
-        if (options.HeartbeatDeadline <= TimeSpan.Zero) throw new ArgumentOutOfRangeException(nameof(options));
-        if (options.MaximumInFlightRequests is < 1 or > 32) throw new ArgumentOutOfRangeException(nameof(options));
         _backpressure = new RequestBackpressure(options.MaximumInFlightRequests);
         _logger = logger ?? NullLogger<TcpDeviceSession>.Instance;
         _reconnectPolicy = reconnectPolicy ?? new ReconnectPolicy();

@@ -18,6 +18,4 @@ public class PlotView : Control
         get => (PlotModel?)GetValue(ModelProperty);
         set => SetValue(ModelProperty, value);
     }
-
-    public void InvalidatePlot(bool updateData = true) => InvalidateVisual();
 }

@@ -138,8 +138,6 @@ public sealed class Stm32BootloaderStandInPortFactory(Stm32BootloaderStandIn chi
 {
     public Task<IFirmwareBootloaderSession> AcquireAsync(string portName, CancellationToken cancellationToken)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(portName);
-        cancellationToken.ThrowIfCancellationRequested();
         IFirmwareBootloaderSession session = new Stm32RomBootloaderSession(new StandInChannel(chip));
         return Task.FromResult(session);
     }

@@ -15,8 +15,6 @@ public sealed class WindowsUsbSerialConnectionFactory : IUsbSerialConnectionFact
     /// </summary>
     public ValueTask<IUsbSerialConnection> OpenAsync(string portName, CancellationToken cancellationToken)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(portName);
-        cancellationToken.ThrowIfCancellationRequested();
         SerialPort port = new(portName, 115_200, Parity.None, 8, StopBits.One)
         {
             Handshake = Handshake.None
