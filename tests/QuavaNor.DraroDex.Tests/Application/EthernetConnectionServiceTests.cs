@@ -1,12 +1,10 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using DraroDex.StandIns;
-using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
-using QuavaNor.DraroDex.Desktop.Infrastructure;
 using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
+using static QuavaNor.DraroDex.Tests.TestSupport;
 
 namespace QuavaNor.DraroDex.Tests.Application;
 
@@ -24,7 +22,7 @@ public sealed class EthernetConnectionServiceTests
         await using var first = await StartDeviceAsync();
         await using var second = await StartDeviceAsync();
         var store = new MemorySettingsStore(new("127.0.0.1", first.Port, true, false));
-        await using var service = NewService(store);
+        await using var service = EthernetService(store);
         var settingsChanges = 0;
         service.SettingsChanged += (_, _) => settingsChanges++;
 
@@ -56,11 +54,7 @@ public sealed class EthernetConnectionServiceTests
     [Fact]
     public async Task ADeviceThatIsNotThereGivesAFailedStatusAndNoAddressIsRefused()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        await using var service = NewService(new MemorySettingsStore(new("127.0.0.1", closedPort, true, true)));
+        await using var service = EthernetService(new MemorySettingsStore(new("127.0.0.1", FreeLoopbackPort(), true, true)));
         await service.InitializeAsync();
 
         await Assert.ThrowsAnyAsync<Exception>(() => service.ConnectAsync());
@@ -106,7 +100,7 @@ public sealed class EthernetConnectionServiceTests
     public async Task ConnectAndVerifyFreshDeviceAcceptsOnlyTheExpectedIdentity(bool matches)
     {
         await using var device = await StartDeviceAsync();
-        await using var service = NewService(new MemorySettingsStore(new("127.0.0.1", device.Port, true, false)));
+        await using var service = EthernetService(new MemorySettingsStore(new("127.0.0.1", device.Port, true, false)));
         await service.InitializeAsync();
         IEthernetConnectionService connection = service;
         var flags = new List<bool>();
@@ -178,58 +172,12 @@ public sealed class EthernetConnectionServiceTests
         Assert.Equal(WeatherChartGapReason.TelemetrySilence, chart.Snapshot.Points[^1].GapReason);
     }
 
-    private static async Task<DeviceStandIn> StartDeviceAsync()
-    {
-        var device = new DeviceStandIn(new DeviceStandInOptions
-        {
-            TelemetryInterval = TimeSpan.FromMilliseconds(100),
-            OperationDelay = TimeSpan.FromMilliseconds(20),
-            PowerPulseDuration = TimeSpan.FromMilliseconds(20),
-            PowerCooldown = TimeSpan.Zero,
-            ReportFillTime = TimeSpan.FromMilliseconds(100),
-        });
-        await device.StartAsync();
-        return device;
-    }
-
-    private static EthernetConnectionService NewService(IApplicationSettingsStore store)
-        => new(
-            new TcpOperationalDeviceClientFactory(
-                new JsonFilePowerOperationStore(Path.Combine(Path.GetTempPath(), $"power-{Guid.NewGuid():N}.json")),
-                NullLoggerFactory.Instance,
-                TimeProvider.System),
-            store,
-            TimeProvider.System);
-
     private static async Task<EthernetConnectionService> ConnectAsync(DeviceStandIn device)
     {
-        var service = NewService(new MemorySettingsStore(new("127.0.0.1", device.Port, true, false)));
+        var service = EthernetService(new MemorySettingsStore(new("127.0.0.1", device.Port, true, false)));
         await service.InitializeAsync();
         await service.ConnectAsync();
         return service;
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow + Wait;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Condition not reached in time.");
-            await Task.Delay(20);
-        }
-    }
-
-    private sealed class MemorySettingsStore(ApplicationConnectionSettings settings) : IApplicationSettingsStore
-    {
-        public ApplicationConnectionSettings? Saved { get; private set; }
-
-        public Task<ApplicationConnectionSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(settings);
-
-        public Task SaveAsync(ApplicationConnectionSettings value, CancellationToken cancellationToken = default)
-        {
-            Saved = value;
-            return Task.CompletedTask;
-        }
     }
 
     /// <summary>Keeps the last timer's callback so the test fires it instead of waiting.</summary>

@@ -1,8 +1,8 @@
 using System.Net;
-using System.Net.Sockets;
 using QuavaNor.DraroDex.Application;
 using QuavaNor.DraroDex.Domain;
 using static QuavaNor.DraroDex.Tests.ApplicationJobs.TelemetryFixtures;
+using static QuavaNor.DraroDex.Tests.TestSupport;
 
 namespace QuavaNor.DraroDex.Tests.ApplicationJobs;
 
@@ -31,7 +31,7 @@ public sealed class TelemetryExportTests : IDisposable
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync(url)).StatusCode);
 
         var published = feed.Publish(Document(sequence: 3));
-        await WaitUntil(() => controller.Snapshot is { JsonFile.LastSuccessfulSequence: 3, CsvFile.LastSuccessfulSequence: 3, BoltwoodFile.LastSuccessfulSequence: 3 });
+        await WaitUntilAsync(() => controller.Snapshot is { JsonFile.LastSuccessfulSequence: 3, CsvFile.LastSuccessfulSequence: 3, BoltwoodFile.LastSuccessfulSequence: 3 });
 
         Assert.Equal(published.Json, await http.GetStringAsync(url));
         Assert.Equal(published.Json, await File.ReadAllTextAsync(settings.JsonFilePath));
@@ -98,28 +98,10 @@ public sealed class TelemetryExportTests : IDisposable
         await using var export = new OperationalTelemetryFileExport(feed, new AtomicTelemetryFileWriter(Path.Combine(blocked, "telemetry.json")));
 
         feed.Publish(Document(sequence: 1));
-        await WaitUntil(() => export.Status.Error is not null);
+        await WaitUntilAsync(() => export.Status.Error is not null);
 
         Assert.Null(export.Status.LastSuccessfulSequence);
         Assert.True(export.Status.Enabled);
-    }
-
-    internal static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            if (waited > 5000) throw new TimeoutException("Condition not reached.");
-            await Task.Delay(20);
-        }
-    }
-
-    private static int FreeLoopbackPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private sealed class MemorySettingsStore : IOperationalTelemetryExportSettingsStore

@@ -1,9 +1,6 @@
-using DraroDex.StandIns;
 using QuavaNor.DraroDex.Application;
-using QuavaNor.DraroDex.Application.SmartPlugProxy;
-using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
-using QuavaNor.DraroDex.Transport;
+using static QuavaNor.DraroDex.Tests.TestSupport;
 
 namespace QuavaNor.DraroDex.Tests.ApplicationJobs;
 
@@ -15,10 +12,9 @@ public sealed class UsbConfigurationWorkflowTests
     [Fact]
     public async Task Workflow_reads_the_device_and_saves_a_static_network_confirmed_by_read_back()
     {
-        await using var device = new DeviceStandIn(new DeviceStandInOptions { Port = 0, UsbPort = 0 });
-        await device.StartAsync();
+        await using var device = await StartDeviceAsync();
         var arbiter = new UsbPortAccessArbiter();
-        await using var workflow = Workflow(device.UsbPort, arbiter);
+        await using var workflow = UsbWorkflow(device.UsbPort, arbiter);
 
         var connected = await workflow.ConnectAsync("COM7");
         Assert.Equal("QUAVANOR_DRARODEX", connected.Device.ProductId);
@@ -35,10 +31,9 @@ public sealed class UsbConfigurationWorkflowTests
     [Fact]
     public async Task Port_arbiter_keeps_the_service_session_and_the_firmware_updater_apart()
     {
-        await using var device = new DeviceStandIn(new DeviceStandInOptions { Port = 0, UsbPort = 0 });
-        await device.StartAsync();
+        await using var device = await StartDeviceAsync();
         var arbiter = new UsbPortAccessArbiter();
-        await using var workflow = Workflow(device.UsbPort, arbiter);
+        await using var workflow = UsbWorkflow(device.UsbPort, arbiter);
 
         Assert.True(arbiter.TryAcquire("COM7", UsbPortAccessOwner.FirmwareUpdater, out var updater, out _));
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => workflow.ConnectAsync("com7"));
@@ -62,15 +57,9 @@ public sealed class UsbConfigurationWorkflowTests
     [InlineData(" 192.168.7.20", "255.255.255.0", "")]
     public async Task Invalid_ipv4_settings_are_refused_before_anything_is_sent(string ip, string subnet, string gateway)
     {
-        await using var workflow = Workflow(1, new UsbPortAccessArbiter());
+        await using var workflow = UsbWorkflow(1, new UsbPortAccessArbiter());
 
         await Assert.ThrowsAsync<ArgumentException>(() =>
             workflow.SaveNetworkAsync(Network with { StaticIp = ip, StaticSubnet = subnet, StaticGateway = gateway }));
     }
-
-    private static UsbConfigurationWorkflow Workflow(int usbPort, IUsbPortAccessArbiter arbiter) =>
-        new(new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(usbPort)),
-            new ApplicationDelay(TimeProvider.System),
-            portAccessArbiter: arbiter);
-
 }

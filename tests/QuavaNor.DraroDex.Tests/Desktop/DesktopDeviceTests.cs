@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using DraroDex.StandIns;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
 using QuavaNor.DraroDex.Desktop.Infrastructure;
@@ -17,12 +16,7 @@ public sealed class DesktopDeviceTests : IDisposable
     [Fact]
     public async Task Power_toggle_through_the_desktop_factory_pulses_the_mount_and_records_the_operation()
     {
-        await using var device = new DeviceStandIn(new DeviceStandInOptions
-        {
-            OperationDelay = TimeSpan.FromMilliseconds(50),
-            PowerPulseDuration = TimeSpan.FromMilliseconds(100)
-        });
-        await device.StartAsync();
+        await using var device = await TestSupport.StartDeviceAsync();
         var store = new JsonFilePowerOperationStore(Path.Combine(_directory, "power-operations.json"));
         var factory = new TcpOperationalDeviceClientFactory(store, NullLoggerFactory.Instance, TimeProvider.System);
         var client = factory.Create(new EthernetEndpoint("127.0.0.1", device.Port), reconnectAutomatically: false);
@@ -43,8 +37,7 @@ public sealed class DesktopDeviceTests : IDisposable
     [Fact]
     public async Task Usb_service_port_opens_a_pseudo_terminal_and_reads_the_device_identity()
     {
-        await using var device = new DeviceStandIn();
-        await device.StartAsync();
+        await using var device = await TestSupport.StartDeviceAsync();
         var tty = Path.Combine(_directory, "ttyDDX");
         // socat bridges a pseudo-terminal to the stand-in's USB SERVICE port, as the cable would.
         using var socat = Process.Start(new ProcessStartInfo("socat",

@@ -31,7 +31,7 @@ public sealed class AboutViewModelTests
         var about = CreateAbout(desktop, logs, destination);
 
         await desktop.Main.InitializeAsync();
-        await DesktopHarness.WaitUntilAsync(() => about.DeviceDataState == "LIVE", "live device identity");
+        await TestSupport.WaitUntilAsync(() => about.DeviceDataState == "LIVE", "live device identity");
         Assert.Equal("DDX-SI-000001", about.SerialNumber);
         Assert.Equal("2.4.0", about.FirmwareVersion);
 
@@ -65,7 +65,7 @@ public sealed class AboutViewModelTests
         var about = CreateAbout(desktop, desktop.Directory, new PackageDestination(Path.Combine(desktop.Directory, "unused.zip")),
             new OnePackage(package), processClient: new RebootsIntoFlashedFirmware(desktop, "2.5.0"));
         await desktop.Main.InitializeAsync();
-        await DesktopHarness.WaitUntilAsync(() => desktop.Connection.Status.State == EthernetConnectionState.Connected, "connected");
+        await TestSupport.WaitUntilAsync(() => desktop.Connection.Status.State == EthernetConnectionState.Connected, "connected");
         await DesktopHarness.RunAsync(desktop.Config.ConnectServiceCommand);
 
         await DesktopHarness.RunAsync(about.ChooseFirmwarePackageCommand);

@@ -85,7 +85,7 @@ public sealed class ConfigViewModelTests
             Assert.Equal(label + " applied.", config.OperationStatus);
         }
 
-        await DesktopHarness.WaitUntilAsync(() => desktop.Main.IsDarkModeEnabled && desktop.Main.RefractionStatusText == "Continuous",
+        await TestSupport.WaitUntilAsync(() => desktop.Main.IsDarkModeEnabled && desktop.Main.RefractionStatusText == "Continuous",
             "the written settings read back");
     }
 }

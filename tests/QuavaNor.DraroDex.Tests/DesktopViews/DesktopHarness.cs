@@ -1,11 +1,8 @@
 using DraroDex.StandIns;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
-using QuavaNor.DraroDex.Application.SmartPlugProxy;
 using QuavaNor.DraroDex.Desktop.Infrastructure;
 using QuavaNor.DraroDex.Desktop.ViewModels;
-using QuavaNor.DraroDex.DeviceSdk;
-using QuavaNor.DraroDex.Transport;
 
 namespace QuavaNor.DraroDex.Tests.DesktopViews;
 
@@ -42,35 +39,20 @@ internal sealed class DesktopHarness : IAsyncDisposable
     public static async Task<DesktopHarness> StartAsync(bool withAddress = true)
     {
         SynchronizationContext.SetSynchronizationContext(null);
-        var device = new DeviceStandIn(new DeviceStandInOptions
-        {
-            TelemetryInterval = TimeSpan.FromMilliseconds(100),
-            OperationDelay = TimeSpan.FromMilliseconds(50),
-            PowerPulseDuration = TimeSpan.FromMilliseconds(50),
-            PowerCooldown = TimeSpan.Zero,
-            ReportFillTime = TimeSpan.FromMilliseconds(200),
-        });
-        await device.StartAsync();
+        var device = await TestSupport.StartDeviceAsync();
         var directory = System.IO.Directory.CreateTempSubdirectory("deskui-").FullName;
         var harness = new DesktopHarness(device, directory);
         var settings = new JsonApplicationSettingsStore(Path.Combine(directory, "settings.json"));
         if (withAddress) await settings.SaveAsync(new ApplicationConnectionSettings("127.0.0.1", device.Port, true, true));
         var clock = TimeProvider.System;
-        harness.Connection = new EthernetConnectionService(
-            new TcpOperationalDeviceClientFactory(
-                new JsonFilePowerOperationStore(Path.Combine(directory, "power-operations.json")), NullLoggerFactory.Instance, clock),
-            settings, clock);
+        harness.Connection = TestSupport.EthernetService(settings, Path.Combine(directory, "power-operations.json"));
         var feed = new OperationalTelemetryFeed(harness.Connection, clock);
         var exportDefaults = OperationalTelemetryExportSettings.CreateDefault(Path.Combine(directory, "telemetry"));
         harness.Export = new OperationalTelemetryExportController(
             feed,
             new JsonOperationalTelemetryExportSettingsStore(exportDefaults, Path.Combine(directory, "telemetry-export-settings.json")),
             exportDefaults);
-        harness.Usb = new UsbConfigurationWorkflow(
-            new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(device.UsbPort)),
-            new ApplicationDelay(clock),
-            clock,
-            portAccessArbiter: harness.PortArbiter);
+        harness.Usb = TestSupport.UsbWorkflow(device.UsbPort, harness.PortArbiter);
         var connection = harness.Connection;
         harness.Config = new ConfigViewModel(
             harness.Usb, new StandInPorts(), connection, connection, connection, connection, connection,
@@ -79,17 +61,6 @@ internal sealed class DesktopHarness : IAsyncDisposable
         harness.Main = new MainViewModel(
             harness.Config, connection, connection, connection, harness.Dialogs, NullLogger<MainViewModel>.Instance);
         return harness;
-    }
-
-    /// <summary>Waits (polling, at most 15 s) until the condition holds.</summary>
-    public static async Task WaitUntilAsync(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(15);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
-            await Task.Delay(25);
-        }
     }
 
     public static async Task RunAsync(AsyncCommand command)

@@ -15,7 +15,7 @@ public sealed class MainViewModelTests
         var main = desktop.Main;
 
         await main.InitializeAsync();
-        await DesktopHarness.WaitUntilAsync(() => main.IsMountOn && main.IsWeatherSensorConnected && main.IsGpsHealthy
+        await TestSupport.WaitUntilAsync(() => main.IsMountOn && main.IsWeatherSensorConnected && main.IsGpsHealthy
             && main.CanToggleMountPower, "a connected, fresh device");
 
         Assert.Equal("CONNECTED", main.StatusBarConnectionState);
@@ -30,7 +30,7 @@ public sealed class MainViewModelTests
         Assert.Equal("Turn OFF", main.MountPowerButtonText);
 
         await DesktopHarness.RunAsync(main.PowerToggleCommand);
-        await DesktopHarness.WaitUntilAsync(() => main.IsMountExplicitlyOff, "the mount reported off");
+        await TestSupport.WaitUntilAsync(() => main.IsMountExplicitlyOff, "the mount reported off");
 
         Assert.False(desktop.Device.State.MountPowerOn);
         Assert.Equal("Power pulse completed successfully.", main.PowerToggleStatusText);

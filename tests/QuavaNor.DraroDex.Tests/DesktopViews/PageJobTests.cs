@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using OxyPlot.Series;
 using QuavaNor.DraroDex.Application;
@@ -23,7 +22,7 @@ public sealed class PageJobTests
         await schedule.InitializeAsync();
 
         var revision = desktop.Device.State.PowerScheduleRevision;
-        await DesktopHarness.WaitUntilAsync(() => schedule.Revision == revision && !schedule.IsBusy, "the schedule read");
+        await TestSupport.WaitUntilAsync(() => schedule.Revision == revision && !schedule.IsBusy, "the schedule read");
 
         schedule.IsEnabled = true;
         schedule.OnUtcTime = "21:30";
@@ -47,13 +46,13 @@ public sealed class PageJobTests
         Assert.True(desktop.Export.Snapshot.Initialized);
 
         export.ApiEnabled = true;
-        export.ApiPort = FreePort().ToString(System.Globalization.CultureInfo.InvariantCulture);
+        export.ApiPort = TestSupport.FreeLoopbackPort().ToString(System.Globalization.CultureInfo.InvariantCulture);
         await DesktopHarness.RunAsync(export.ApplyCommand);
         Assert.StartsWith("Listening on", export.ApiStatus);
 
         using var http = new HttpClient();
         string? body = null;
-        await DesktopHarness.WaitUntilAsync(() =>
+        await TestSupport.WaitUntilAsync(() =>
         {
             using var response = http.GetAsync(export.ApiUrl).GetAwaiter().GetResult();
             if (response.StatusCode != HttpStatusCode.OK) return false;
@@ -71,7 +70,7 @@ public sealed class PageJobTests
             new WeatherChartAccumulatorOptions { BucketDuration = TimeSpan.FromMilliseconds(200) });
         using var charts = new ChartsViewModel(session, desktop.Connection);
 
-        await DesktopHarness.WaitUntilAsync(() => charts.PlotModel.Series.OfType<LineSeries>().First().Points.Count > 0, "chart points");
+        await TestSupport.WaitUntilAsync(() => charts.PlotModel.Series.OfType<LineSeries>().First().Points.Count > 0, "chart points");
 
         Assert.EndsWith("°C", charts.TemperatureText);
         Assert.Contains("samples", charts.SessionText);
@@ -81,14 +80,7 @@ public sealed class PageJobTests
     {
         var desktop = await DesktopHarness.StartAsync();
         await desktop.Main.InitializeAsync();
-        await DesktopHarness.WaitUntilAsync(() => desktop.Connection.Status.State == EthernetConnectionState.Connected, "connected");
+        await TestSupport.WaitUntilAsync(() => desktop.Connection.Status.State == EthernetConnectionState.Connected, "connected");
         return desktop;
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

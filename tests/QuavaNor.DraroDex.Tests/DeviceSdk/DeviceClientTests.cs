@@ -20,11 +20,6 @@ public sealed class DeviceClientTests
         private static TimeSpan Scale(TimeSpan value) => value <= TimeSpan.Zero ? value : value / 20;
     }
 
-    private sealed class NoDelay : IAsyncDelay
-    {
-        public Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken) => Task.CompletedTask;
-    }
-
     internal sealed class Rig : IAsyncDisposable
     {
         public required DeviceStandIn Device { get; init; }
@@ -40,16 +35,7 @@ public sealed class DeviceClientTests
 
     internal static async Task<Rig> ConnectAsync(bool connect = true, IReadOnlySet<string>? ignoredCommands = null, double requestDeadlineSeconds = 5)
     {
-        var device = new DeviceStandIn(new DeviceStandInOptions
-        {
-            TelemetryInterval = TimeSpan.FromMilliseconds(100),
-            OperationDelay = TimeSpan.FromMilliseconds(30),
-            PowerPulseDuration = TimeSpan.FromMilliseconds(30),
-            PowerCooldown = TimeSpan.Zero,
-            ReportFillTime = TimeSpan.FromMilliseconds(100),
-            IgnoredCommands = ignoredCommands ?? new HashSet<string>(),
-        });
-        await device.StartAsync();
+        var device = await TestSupport.StartDeviceAsync(o => o with { IgnoredCommands = ignoredCommands ?? new HashSet<string>() });
         var session = new TcpDeviceSession(
             new TcpSessionOptions { Host = "127.0.0.1", Port = device.Port, RequestDeadline = TimeSpan.FromSeconds(requestDeadlineSeconds) },
             reconnectPolicy: new ReconnectPolicy(() => 0), delay: new NoDelay());
@@ -256,8 +242,7 @@ public sealed class DeviceClientTests
     [Fact]
     public async Task Usb_configuration_session_connects_reads_and_patches_the_network()
     {
-        await using var device = new DeviceStandIn(new DeviceStandInOptions { OperationDelay = TimeSpan.FromMilliseconds(30) });
-        await device.StartAsync();
+        await using var device = await TestSupport.StartDeviceAsync();
         await using var session = new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(device.UsbPort)).CreateUsb("COM7");
 
         await session.ConnectAsync().WaitAsync(Wait);

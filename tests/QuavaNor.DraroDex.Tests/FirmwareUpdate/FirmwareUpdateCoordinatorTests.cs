@@ -1,13 +1,9 @@
 using DraroDex.StandIns;
 using QuavaNor.DraroDex.Application;
-using QuavaNor.DraroDex.Application.SmartPlugProxy;
 using QuavaNor.DraroDex.Desktop.Infrastructure;
-using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
 using QuavaNor.DraroDex.FirmwareUpdate.Core;
 using QuavaNor.DraroDex.FirmwareUpdate.Host;
-using QuavaNor.DraroDex.Tests.Application;
-using QuavaNor.DraroDex.Transport;
 
 namespace QuavaNor.DraroDex.Tests.FirmwareUpdate;
 
@@ -23,24 +19,16 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
     private const string Port = "COM7";
     private const string NewRevision = "fedcba9876543210fedcba9876543210fedcba98";
     private readonly FirmwareTestKit _kit = FirmwareTestKit.Shared;
-    private readonly DeviceStandIn _device = new(new DeviceStandInOptions { TelemetryInterval = TimeSpan.FromMilliseconds(100) });
+    private DeviceStandIn _device = null!;
     private readonly UsbPortAccessArbiter _arbiter = new();
     private UsbConfigurationWorkflow _usb = null!;
     private EthernetConnectionService _ethernet = null!;
 
     public async Task InitializeAsync()
     {
-        await _device.StartAsync();
-        _usb = new UsbConfigurationWorkflow(
-            new UsbConfigurationDeviceSessionFactory(new LoopbackSerialPorts(_device.UsbPort)),
-            new ApplicationDelay(TimeProvider.System),
-            portAccessArbiter: _arbiter);
-        _ethernet = new EthernetConnectionService(
-            new TcpOperationalDeviceClientFactory(
-                new JsonFilePowerOperationStore(Path.Combine(Path.GetTempPath(), $"power-{Guid.NewGuid():N}.json")),
-                Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance,
-                TimeProvider.System),
-            new FixedSettingsStore(new("127.0.0.1", _device.Port, true, false)), TimeProvider.System);
+        _device = await TestSupport.StartDeviceAsync();
+        _usb = TestSupport.UsbWorkflow(_device.UsbPort, _arbiter);
+        _ethernet = TestSupport.EthernetService(new MemorySettingsStore(new("127.0.0.1", _device.Port, true, false)));
         await _ethernet.InitializeAsync();
         await _ethernet.ConnectAsync();
     }
@@ -140,12 +128,4 @@ public sealed class FirmwareUpdateCoordinatorTests : IAsyncLifetime
     {
         public FirmwareUpdaterLaunch? Resolve() => launch;
     }
-
-    private sealed class FixedSettingsStore(ApplicationConnectionSettings settings) : IApplicationSettingsStore
-    {
-        public Task<ApplicationConnectionSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(settings);
-
-        public Task SaveAsync(ApplicationConnectionSettings value, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
 }

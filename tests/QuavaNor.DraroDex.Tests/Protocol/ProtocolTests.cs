@@ -87,18 +87,12 @@ public sealed class ProtocolTests
         Assert.Equal(3u, wrapped.Rent());
     }
 
-    [Theory]
-    [InlineData("CONFIG_REVISION_CONFLICT", ProtocolErrorCode.ConfigRevisionConflict)]
-    [InlineData("UNKNOWN_COMMAND", ProtocolErrorCode.UnknownCommand)]
-    [InlineData("unknown_command", ProtocolErrorCode.Unknown)]
-    [InlineData("SOMETHING_NEW", ProtocolErrorCode.Unknown)]
-    public void Error_codes_parse_exactly(string wire, ProtocolErrorCode expected)
-        => Assert.Equal(expected, ProtocolErrorCodes.Parse(wire));
-
     [Fact]
-    public void Every_error_code_round_trips_through_its_wire_value()
+    public void Every_error_code_round_trips_through_its_wire_value_and_others_parse_as_unknown()
     {
         foreach (var code in Enum.GetValues<ProtocolErrorCode>())
             Assert.Equal(code, ProtocolErrorCodes.Parse(code.ToWireValue()));
+        Assert.Equal(ProtocolErrorCode.Unknown, ProtocolErrorCodes.Parse("unknown_command"));
+        Assert.Equal(ProtocolErrorCode.Unknown, ProtocolErrorCodes.Parse("SOMETHING_NEW"));
     }
 }

@@ -2,6 +2,7 @@ using System.Net.Sockets;
 using DraroDex.StandIns;
 using QuavaNor.DraroDex.Protocol.Messages;
 using QuavaNor.DraroDex.Transport;
+using static QuavaNor.DraroDex.Tests.TestSupport;
 
 namespace QuavaNor.DraroDex.Tests.Transport;
 
@@ -9,22 +10,10 @@ public sealed class TcpDeviceSessionTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-    private static async Task<DeviceStandIn> StartDeviceAsync(DeviceStandInOptions? options = null)
-    {
-        var device = new DeviceStandIn(options ?? new DeviceStandInOptions { TelemetryInterval = TimeSpan.FromMilliseconds(100) });
-        await device.StartAsync();
-        return device;
-    }
-
     private static TcpDeviceSession Session(DeviceStandIn device, Func<TcpSessionOptions, TcpSessionOptions>? change = null) =>
         new(change?.Invoke(new TcpSessionOptions { Host = "127.0.0.1", Port = device.Port })
             ?? new TcpSessionOptions { Host = "127.0.0.1", Port = device.Port },
             reconnectPolicy: new ReconnectPolicy(() => 0), delay: new NoDelay());
-
-    private sealed class NoDelay : IAsyncDelay
-    {
-        public Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken) => Task.CompletedTask;
-    }
 
     [Fact]
     public async Task Identifies_device_answers_requests_and_raises_pushed_messages()
@@ -91,7 +80,7 @@ public sealed class TcpDeviceSessionTests
     [Fact]
     public async Task Silent_device_fails_the_heartbeat_and_ends_the_session()
     {
-        await using var device = await StartDeviceAsync(new DeviceStandInOptions { IgnoredCommands = new HashSet<string> { "GET_CONFIG" } });
+        await using var device = await StartDeviceAsync(o => o with { IgnoredCommands = new HashSet<string> { "GET_CONFIG" } });
         await using var session = Session(device, o => o with
         {
             ReconnectAutomatically = false,
@@ -110,7 +99,7 @@ public sealed class TcpDeviceSessionTests
     [Fact]
     public async Task Request_past_its_deadline_or_the_in_flight_limit_fails()
     {
-        await using var device = await StartDeviceAsync(new DeviceStandInOptions { IgnoredCommands = new HashSet<string> { "GET_WEATHER" } });
+        await using var device = await StartDeviceAsync(o => o with { IgnoredCommands = new HashSet<string> { "GET_WEATHER" } });
         await using var session = Session(device, o => o with { MaximumInFlightRequests = 1 });
         await session.StartAsync();
 
@@ -129,7 +118,7 @@ public sealed class TcpDeviceSessionTests
     [Fact]
     public async Task Device_with_another_product_id_is_refused()
     {
-        await using var device = await StartDeviceAsync(new DeviceStandInOptions { ProductId = "OTHER_PRODUCT" });
+        await using var device = await StartDeviceAsync(o => o with { ProductId = "OTHER_PRODUCT" });
         await using var session = Session(device);
 
         var refused = await Assert.ThrowsAsync<TransportException>(() => session.StartAsync());

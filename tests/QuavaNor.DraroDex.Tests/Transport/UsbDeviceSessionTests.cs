@@ -1,17 +1,13 @@
-using System.Net.Sockets;
-using DraroDex.StandIns;
 using QuavaNor.DraroDex.Transport;
 
 namespace QuavaNor.DraroDex.Tests.Transport;
 
 public sealed class UsbDeviceSessionTests
 {
-
     [Fact]
     public async Task Service_session_answers_whitelisted_commands_refuses_others_and_ends_on_eof()
     {
-        await using var device = new DeviceStandIn();
-        await device.StartAsync();
+        await using var device = await TestSupport.StartDeviceAsync();
         await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM7" }, new LoopbackSerialPorts(device.UsbPort));
         var lost = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         session.SessionLost += (_, _) => lost.TrySetResult();
@@ -36,11 +32,7 @@ public sealed class UsbDeviceSessionTests
     [Fact]
     public async Task Port_that_cannot_be_opened_fails_start_with_the_port_name()
     {
-        var closedPort = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        closedPort.Start();
-        var port = ((System.Net.IPEndPoint)closedPort.LocalEndpoint).Port;
-        closedPort.Stop();
-        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM9" }, new LoopbackSerialPorts(port));
+        await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM9" }, new LoopbackSerialPorts(TestSupport.FreeLoopbackPort()));
 
         var failure = await Assert.ThrowsAsync<UsbPortOpenException>(() => session.StartAsync());
 
