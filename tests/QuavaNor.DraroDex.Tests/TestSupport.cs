@@ -67,6 +67,15 @@ internal static class TestSupport
     }
 }
 
+/// <summary>The real clock whose timers run factor times faster; timers of keepFrom or longer keep their length.</summary>
+internal sealed class FastTimers(int factor, TimeSpan? keepFrom = null) : TimeProvider
+{
+    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
+        base.CreateTimer(callback, state, Scale(dueTime), Scale(period));
+
+    private TimeSpan Scale(TimeSpan value) => value <= TimeSpan.Zero || value >= keepFrom ? value : value / factor;
+}
+
 /// <summary>Reconnect waits that end at once.</summary>
 internal sealed class NoDelay : IAsyncDelay
 {

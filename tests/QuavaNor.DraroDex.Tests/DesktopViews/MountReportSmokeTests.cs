@@ -11,6 +11,12 @@ namespace QuavaNor.DraroDex.Tests.DesktopViews;
 /// </summary>
 public sealed class MountReportSmokeTests
 {
+    /// <summary>
+    /// Like the smoke's clock, request pacing runs a hundred times faster; the session's
+    /// four-minute deadline keeps its length, so a loaded machine cannot cut the report short.
+    /// </summary>
+    private static readonly FastTimers Clock = new(100, TimeSpan.FromMinutes(1));
+
     [Theory]
     [InlineData(null, "Complete", "Report ready")]
     [InlineData(3, "Partial", "Partial report")]
@@ -18,7 +24,7 @@ public sealed class MountReportSmokeTests
     {
         var gateway = new MountReportGuiSmoke.FixtureGateway { FailAt = failAt };
         using var model = new MountDiagnosticsViewModel(
-            new MountDiagnosticSession(gateway, new FastClock()), new InlineDispatcher(), new NoSave());
+            new MountDiagnosticSession(gateway, Clock), new InlineDispatcher(), new NoSave());
         Assert.Equal(50, model.Rows.Count(row => !row.IsGroup));
 
         model.GenerateCommand.Execute(null);
@@ -41,18 +47,5 @@ public sealed class MountReportSmokeTests
     private sealed class NoSave : IMountReportSaveService
     {
         public Task SaveAsync(MountDiagnosticReport report) => Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Like the smoke's clock, request pacing runs a hundred times faster; the session's
-    /// four-minute deadline keeps its length, so a loaded machine cannot cut the report short.
-    /// </summary>
-    private sealed class FastClock : TimeProvider
-    {
-        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
-            => System.CreateTimer(callback, state, Fast(dueTime), Fast(period));
-
-        private static TimeSpan Fast(TimeSpan value) =>
-            value == Timeout.InfiniteTimeSpan || value >= TimeSpan.FromMinutes(1) ? value : value / 100;
     }
 }

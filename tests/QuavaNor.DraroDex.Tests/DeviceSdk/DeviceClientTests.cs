@@ -11,15 +11,6 @@ public sealed class DeviceClientTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    /// <summary>Real clock, but timers run 20 times faster, so the 1 s polling waits take 50 ms.</summary>
-    internal sealed class FastDelays : TimeProvider
-    {
-        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
-            base.CreateTimer(callback, state, Scale(dueTime), Scale(period));
-
-        private static TimeSpan Scale(TimeSpan value) => value <= TimeSpan.Zero ? value : value / 20;
-    }
-
     internal sealed class Rig : IAsyncDisposable
     {
         public required DeviceStandIn Device { get; init; }
@@ -39,7 +30,7 @@ public sealed class DeviceClientTests
         var session = new TcpDeviceSession(
             new TcpSessionOptions { Host = "127.0.0.1", Port = device.Port, RequestDeadline = TimeSpan.FromSeconds(requestDeadlineSeconds) },
             reconnectPolicy: new ReconnectPolicy(() => 0), delay: new NoDelay());
-        var client = new DeviceClient(session, new FastDelays());
+        var client = new DeviceClient(session, new FastTimers(20));
         if (connect) await client.ConnectAsync().WaitAsync(Wait);
         return new Rig { Device = device, Session = session, Client = client };
     }
@@ -153,7 +144,7 @@ public sealed class DeviceClientTests
         var workflow = new PowerToggleWorkflow(
             new OperationCoordinator(rig.Session, new JsonFilePowerOperationStore(storePath)),
             rig.Client.RefreshMountAsync,
-            new FastDelays());
+            new FastTimers(20));
         return await workflow.ExecuteAsync("DDX-SI-000001|MAC", retryConfirmed);
     }
 
