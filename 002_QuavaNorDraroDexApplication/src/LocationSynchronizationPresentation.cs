@@ -51,23 +51,16 @@ public readonly record struct LocationSynchronizationPresentation(
     }
 
     /// <summary>
-    /// Zero, values beyond long.MaxValue and times past year 9999 give null.
+    /// Zero gives null.
     /// </summary>
     private static string? FormatLastSynchronized(ulong? unixSeconds)
     {
-        if (unixSeconds is not { } seconds || seconds == 0 || seconds > long.MaxValue)
+        if (unixSeconds is not { } seconds || seconds == 0)
         {
             return null;
         }
 
-        try
-        {
-            return DateTimeOffset.FromUnixTimeSeconds((long)seconds)
-                .ToString("HH:mm:ss 'UTC'", CultureInfo.InvariantCulture);
-        }
-        catch (ArgumentOutOfRangeException)
-        {
-            return null;
-        }
+        return DateTimeOffset.FromUnixTimeSeconds((long)seconds)
+            .ToString("HH:mm:ss 'UTC'", CultureInfo.InvariantCulture);
     }
 }

@@ -5,14 +5,5 @@ namespace ASCOM.Common;
 /// <summary>The ASCOM device types; the gateway uses ObservingConditions.</summary>
 public enum DeviceTypes
 {
-    Camera,
-    CoverCalibrator,
-    Dome,
-    FilterWheel,
-    Focuser,
-    ObservingConditions,
-    Rotator,
-    SafetyMonitor,
-    Switch,
-    Telescope
+    ObservingConditions
 }
