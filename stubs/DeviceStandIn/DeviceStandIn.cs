@@ -154,8 +154,6 @@ public sealed class DeviceStandIn : IAsyncDisposable
             _ = client.SendAsync(text);
     }
 
-    private void Broadcast(JsonObject message) => Broadcast([message]);
-
     private static string Lines(List<JsonObject> messages) => string.Concat(messages.Select(m => m.ToJsonString() + "\n"));
 
     public async ValueTask DisposeAsync()
