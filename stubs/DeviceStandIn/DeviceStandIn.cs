@@ -59,7 +59,7 @@ public sealed class DeviceStandIn : IAsyncDisposable
     /// <summary>Number of connected operational (TCP) clients.</summary>
     public int ClientCount { get { lock (_clients) return _clients.Count(c => !c.Usb); } }
 
-    public Task StartAsync(CancellationToken cancellationToken = default)
+    public Task StartAsync()
     {
         _tcp = new TcpListener(IPAddress.Loopback, _options.Port);
         _usb = new TcpListener(IPAddress.Loopback, _options.UsbPort);
