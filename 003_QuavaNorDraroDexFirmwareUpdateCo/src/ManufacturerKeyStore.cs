@@ -11,6 +11,7 @@ public static class ManufacturerKeyStore
 
     public static string ResolvePath(string applicationDirectory)
     {
+        ArgumentException.ThrowIfNullOrWhiteSpace(applicationDirectory);
         // A non-blank variable replaces the default file in applicationDirectory; an unset or
         // blank one falls back to it.
         var overridePath = Environment.GetEnvironmentVariable(EnvironmentVariable);
