@@ -9,7 +9,6 @@ public static class WeatherDeliveryStatusCalculator
 {
     public static WeatherDeliveryStatus FromSnapshot(DeviceSnapshot snapshot, bool connected)
     {
-
         // Without a connection or fresh mount data nothing is known about delivery.
         var mount = snapshot.Mount;
         if (!connected || mount is null || mount.Quality != DataQuality.Fresh || mount.Value is null)
