@@ -261,8 +261,8 @@ public sealed class ConfigViewModel : INotifyPropertyChanged
         RefreshPorts();
         await DataExport.InitializeAsync(cancellationToken).ConfigureAwait(true);
         var settings = _ethernetConnection.Settings;
-        // The first connection is started, not awaited: an absent device that is retried
-        // automatically would hold the start; its progress shows in the connection status.
+        // The first connection is started, not awaited, so an absent device does not hold the start;
+        // its progress shows in the connection status, and a failed connect leaves "Connection failed".
         if (settings.ConnectAutomatically && settings.HasDeviceAddress) _ = ConnectOnStartAsync(settings);
     }
 
@@ -600,8 +600,8 @@ public sealed class ConfigViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Fills the device setting fields from a configuration whose revision has not been shown yet,
-    /// so edits in progress are kept until the device's configuration changes.
+    /// Fills the device setting fields from a configuration whose revision has not been shown yet in
+    /// this Ethernet session, so edits in progress are kept until the device's configuration changes.
     /// </summary>
     private void LoadDeviceSettings(ConfigurationState configuration)
     {
@@ -633,8 +633,12 @@ public sealed class ConfigViewModel : INotifyPropertyChanged
         RaiseServiceState();
     });
 
-    private void OnEthernetStatusChanged(object? sender, EthernetConnectionStatusChangedEventArgs args) =>
-        PostToUi(() => OnPropertyChanged(nameof(EthernetStatus)));
+    private void OnEthernetStatusChanged(object? sender, EthernetConnectionStatusChangedEventArgs args) => PostToUi(() =>
+    {
+        // The next session's first configuration is shown whatever its revision.
+        if (args.Status.State != EthernetConnectionState.Connected) _loadedConfigurationRevision = null;
+        OnPropertyChanged(nameof(EthernetStatus));
+    });
 
     private void OnEthernetSettingsChanged(object? sender, ApplicationConnectionSettingsChangedEventArgs args) =>
         PostToUi(RaiseNetworkSetupState);

@@ -21,7 +21,7 @@ public sealed class ConfigViewModelTests
         config.StaticIp = "192.168.10.20";
         config.StaticSubnet = "255.255.255.0";
         config.StaticGateway = "192.168.10.1";
-        config.StaticDns = "192.168.10.1";
+        Assert.Equal(string.Empty, config.StaticDns); // saved blank, as read
         config.AppServerPort = "3491";
         config.MountIp = "192.168.10.30";
         config.MountPort = "3490";
@@ -87,5 +87,23 @@ public sealed class ConfigViewModelTests
 
         await TestSupport.WaitUntilAsync(() => desktop.Main.IsDarkModeEnabled && desktop.Main.RefractionStatusText == "Continuous",
             "the written settings read back");
+    }
+
+    /// <summary>Values typed and never applied give way to the device's after a reconnect at the same revision.</summary>
+    [Fact]
+    public async Task ReloadsDeviceSettingsAfterReconnect()
+    {
+        await using var desktop = await DesktopHarness.StartAsync();
+        var config = desktop.Config;
+        await config.InitializeAsync();
+        await TestSupport.WaitUntilAsync(() => config.MinimumSatellites.Length > 0, "the device settings load");
+        var (temperature, satellites) = (config.TemperatureOffset, config.MinimumSatellites);
+        config.TemperatureOffset = "9.9";
+        config.MinimumSatellites = "11";
+
+        await DesktopHarness.RunAsync(config.DisconnectEthernetCommand);
+        await DesktopHarness.RunAsync(config.ApplyEndpointCommand);
+        await TestSupport.WaitUntilAsync(() => config.TemperatureOffset == temperature && config.MinimumSatellites == satellites,
+            "the device's settings replace the unapplied ones");
     }
 }
