@@ -451,9 +451,10 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                 }
             }
         }
-        catch (OperationCanceledException ex) when (!cancellation.IsCancellationRequested)
+        catch (OperationCanceledException ex)
         {
-            // USBService has its own per-command deadline.
+            // This method's timeout, and USBService's own per-command deadline, are both reported
+            // as the postflight timeout.
             throw PostflightTimeout(timeout, ex);
         }
         catch (TimeoutException ex)

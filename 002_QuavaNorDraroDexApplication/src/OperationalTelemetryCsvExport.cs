@@ -140,7 +140,8 @@ public sealed class OperationalTelemetryCsvExport : IAsyncDisposable
         }
 
         dropped = Interlocked.Increment(ref _droppedCount);
-        SetStatus(Status with { DroppedCount = dropped });
+        // Read and written under the gate, so a status the writer loop sets meanwhile is kept.
+        lock (_gate) SetStatus(Status with { DroppedCount = dropped });
     }
 
     private async Task WriterLoopAsync()
@@ -179,7 +180,7 @@ public sealed class OperationalTelemetryCsvExport : IAsyncDisposable
                 {
                     // The loop keeps running after I/O errors. The error stays until the next
                     // successful append replaces the status with a null error.
-                    SetStatus(Status with { Error = error.Message });
+                    lock (_gate) SetStatus(Status with { Error = error.Message });
                 }
             }
         }

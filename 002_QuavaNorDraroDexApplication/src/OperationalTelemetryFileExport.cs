@@ -122,10 +122,10 @@ public sealed class OperationalTelemetryFileExport : IAsyncDisposable
             if (_lastQueuedAtUtc is { } last && queuedAt < last + _minimumInterval)
                 return;
             _lastQueuedAtUtc = queuedAt;
+            // Queued under the gate, in the order the throttle passed them; after disposal the
+            // channel is completed, TryWrite returns false and the document is silently dropped.
+            _pending.Writer.TryWrite(new PendingWrite(snapshot, json));
         }
-        // This runs outside the gate; after disposal the channel is completed, TryWrite returns
-        // false and the document is silently dropped.
-        _pending.Writer.TryWrite(new PendingWrite(snapshot, json));
     }
 
     private async Task WriterLoopAsync()

@@ -23,6 +23,8 @@ public sealed class OperationalTelemetryHttpServer : IAsyncDisposable
 
     private static readonly byte[] UnavailableBody =
         Encoding.UTF8.GetBytes("{\"error\":\"telemetry_unavailable\"}");
+    private static readonly byte[] BadRequestBody =
+        Encoding.UTF8.GetBytes("{\"error\":\"bad_request\"}");
     private static readonly byte[] NotFoundBody =
         Encoding.UTF8.GetBytes("{\"error\":\"not_found\"}");
     private static readonly byte[] MethodNotAllowedBody =
@@ -211,7 +213,7 @@ public sealed class OperationalTelemetryHttpServer : IAsyncDisposable
                 var parts = requestLine.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length != 3)
                 {
-                    await WriteResponseAsync(stream, 400, "Bad Request", NotFoundBody, requestLifetime.Token).ConfigureAwait(false);
+                    await WriteResponseAsync(stream, 400, "Bad Request", BadRequestBody, requestLifetime.Token).ConfigureAwait(false);
                     return;
                 }
                 if (!string.Equals(parts[0], "GET", StringComparison.Ordinal))
@@ -294,7 +296,7 @@ public sealed class OperationalTelemetryHttpServer : IAsyncDisposable
             {
                 // Only the request line is used; other headers and any bytes after the blank line
                 // are ignored.
-                var firstLineEnd = buffer.AsSpan(0, end).IndexOf("\r\n"u8);
+                var firstLineEnd = buffer.AsSpan(0, end + 2).IndexOf("\r\n"u8);
                 return firstLineEnd > 0
                     ? Encoding.ASCII.GetString(buffer, 0, firstLineEnd)
                     : null;

@@ -16,7 +16,7 @@ public static class WeatherChartGapFormatter
             WeatherChartGapReason.InvalidOrStaleSample => "Invalid or stale weather data",
             WeatherChartGapReason.ConsumerDroppedSamples => "Chart consumer dropped data",
             WeatherChartGapReason.ObservationSourceChanged => "Observation source changed",
-            WeatherChartGapReason.ObservationStreamInterrupted => "Observation stream resumed",
+            WeatherChartGapReason.ObservationStreamInterrupted => "Observation stream interrupted",
             WeatherChartGapReason.TelemetrySilence => "Weather telemetry timeout",
             _ => "Weather data gap",
         };

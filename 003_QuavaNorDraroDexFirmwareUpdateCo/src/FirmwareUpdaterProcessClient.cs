@@ -181,8 +181,10 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
         }
 
         // This task completes only when the token is cancelled. WhenAny returns it without
-        // throwing.
-        var cancellationTask = Task.Delay(Timeout.InfiniteTimeSpan, cancellationToken);
+        // throwing. It waits on a linked token, so leaving this run releases its registration on
+        // the caller's token.
+        using var cancellationWait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var cancellationTask = Task.Delay(Timeout.InfiniteTimeSpan, cancellationWait.Token);
         var firstTask = await Task.WhenAny(protocolTask, cancellationTask, absoluteDeadlineTask).ConfigureAwait(false);
         if (firstTask == absoluteDeadlineTask)
         {

@@ -131,6 +131,6 @@ internal static partial class StrictJson
         }
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("^[0-9a-f]+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
+    [System.Text.RegularExpressions.GeneratedRegex(@"^[0-9a-f]+\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
     private static partial System.Text.RegularExpressions.Regex LowerHex();
 }

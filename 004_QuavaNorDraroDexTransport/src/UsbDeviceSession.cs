@@ -26,10 +26,11 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
     private readonly UsbSessionOptions _options;
     private readonly IUsbSerialConnectionFactory _factory;
     private readonly TimeProvider _timeProvider;
-    private readonly Channel<Outgoing> _writes;
+    private readonly BoundedChannelOptions _writeOptions;
+    private Channel<Outgoing> _writes;
     private readonly ConcurrentDictionary<uint, Pending> _pending = new();
     private readonly RequestIdAllocator _ids = new(1);
-    private readonly CancellationTokenSource _lifetime = new();
+    private CancellationTokenSource _lifetime = new();
     private readonly SemaphoreSlim _startLock = new(1, 1);
     private readonly RequestBackpressure _backpressure;
     private readonly ILogger<UsbDeviceSession> _logger;
@@ -57,12 +58,13 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
         if (options.MaximumInFlightRequests is < 1 or > 32) throw new ArgumentOutOfRangeException(nameof(options));
         // The queue capacity equals the in-flight limit. TryWrite returns false when the queue is
         // full or has been completed by StopConnectionAsync.
-        _writes = Channel.CreateBounded<Outgoing>(new BoundedChannelOptions(options.MaximumInFlightRequests)
+        _writeOptions = new BoundedChannelOptions(options.MaximumInFlightRequests)
         {
             SingleReader = true,
             SingleWriter = false,
             FullMode = BoundedChannelFullMode.Wait,
-        });
+        };
+        _writes = Channel.CreateBounded<Outgoing>(_writeOptions);
         _backpressure = new RequestBackpressure(options.MaximumInFlightRequests);
         _logger = logger ?? NullLogger<UsbDeviceSession>.Instance;
     }
@@ -87,6 +89,14 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
                 if (State == SessionState.Active)
                     return;
                 ObjectDisposedException.ThrowIf(_disposed != 0, this);
+                // A session that ended (failed start or EndSession) is torn down, releasing its
+                // connection, and starts again with a fresh lifetime and write queue.
+                if (_lifetime.IsCancellationRequested)
+                {
+                    await StopConnectionAsync().ConfigureAwait(false);
+                    _lifetime = new CancellationTokenSource();
+                    _writes = Channel.CreateBounded<Outgoing>(_writeOptions);
+                }
                 SetState(SessionState.Connecting);
                 try
                 {

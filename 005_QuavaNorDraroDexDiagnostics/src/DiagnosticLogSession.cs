@@ -32,7 +32,7 @@ public sealed class DiagnosticLogSession : ILoggerProvider, IEmergencyExceptionL
     public string LogDirectory { get; }
     public bool IsFallback { get; }
     public Exception? StartupFailure { get; }
-    public bool IsAvailable => _provider is not NullLoggerProvider;
+    public bool IsAvailable => _provider is not (null or NullLoggerProvider);
 
     public static DiagnosticLogSession Create(DiagnosticLogOptions options,
         IReadOnlyDictionary<string, object?>? fixedProperties = null)

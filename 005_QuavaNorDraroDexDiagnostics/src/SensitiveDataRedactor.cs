@@ -58,7 +58,7 @@ public static partial class SensitiveDataRedactor
             StructureValue structure => new StructureValue(
                 structure.Properties.Select(property => new LogEventProperty(property.Name, IsSensitiveName(property.Name) ? new ScalarValue(Replacement) : RedactValue(property.Value))),
                 structure.TypeTag),
-            DictionaryValue dictionary => new DictionaryValue(dictionary.Elements.Select(pair => new KeyValuePair<ScalarValue, LogEventPropertyValue>(pair.Key, RedactValue(pair.Value)))),
+            DictionaryValue dictionary => new DictionaryValue(dictionary.Elements.Select(pair => new KeyValuePair<ScalarValue, LogEventPropertyValue>(pair.Key, pair.Key.Value is string key && IsSensitiveName(key) ? new ScalarValue(Replacement) : RedactValue(pair.Value)))),
             _ => value
         };
 

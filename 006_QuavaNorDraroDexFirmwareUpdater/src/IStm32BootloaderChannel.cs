@@ -1,7 +1,8 @@
 namespace QuavaNor.DraroDex.FirmwareUpdater;
 
 /// <summary>
-/// Minimal serial-boundary used by the unit-testable STM32 ROM protocol session. DTR means NRST; RTS means boot0.
+/// Minimal serial-boundary used by the unit-testable STM32 ROM protocol session. DTR drives boot0 (low while DTR
+/// is set); RTS drives NRST (held low while RTS is set), so an RTS pulse restarts the chip.
 /// </summary>
 public interface IStm32BootloaderChannel : IAsyncDisposable
 {

@@ -333,9 +333,9 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 deviceUptimeMs,
                 deviceTime,
                 mountModelResetChecked: true);
-            if (observation is not null) {
-                _snapshot = snapshot = observation.Snapshot;
-            }
+            // A read-back the pipeline does not publish is still stored, as the raised change
+            // carries it.
+            _snapshot = snapshot = observation?.Snapshot ?? snapshot;
             // The revision is taken under the lock and the event is raised outside it, so handlers
             // never run while _snapshotGate is held.
             snapshotRevision = ++_snapshotRevision;

@@ -354,7 +354,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     UInt32(item, "seq") ?? 0,
                     UInt64(item, "uptime_ms"),
                     DomainEnum.Parse(String(item, "code"), "MOUNT_CONNECTION", "MOUNT_REACHABILITY", "MOUNT_POWER", "MOUNT_STATUS", "WEATHER_STATE", "GPS_TIME_READINESS", "GPS_LOCATION_READINESS", "USB_PRESENCE", "AUTO_SYNC", "POWER_OPERATION", "POWER_SCHEDULE"),
-                    Object(item, "data").Clone()));
+                    Object(item, "data") is { ValueKind: JsonValueKind.Object } detail ? detail.Clone() : default));
             }
         }
         return new EventPage(

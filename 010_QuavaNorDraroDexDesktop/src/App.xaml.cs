@@ -220,7 +220,8 @@ public partial class App : System.Windows.Application
             if (!_shutdownCompleted)
             {
                 // This runs only when no other path finished shutdown, for example when Shutdown
-                // was called from elsewhere. It blocks until the shared shutdown task completes.
+                // was called from elsewhere. It blocks until the shared shutdown task completes;
+                // that task does not resume on the UI thread, so the wait cannot deadlock.
                 ShutdownHostAsync(e.ApplicationExitCode).GetAwaiter().GetResult();
             }
         }
@@ -275,7 +276,7 @@ public partial class App : System.Windows.Application
         {
             // The 5-second limit bounds how long closing the window or exiting can wait on hosted
             // services.
-            await _host.StopAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(true);
+            await _host.StopAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -286,7 +287,7 @@ public partial class App : System.Windows.Application
         {
             if (_host is IAsyncDisposable asyncDisposable)
             {
-                await asyncDisposable.DisposeAsync().ConfigureAwait(true);
+                await asyncDisposable.DisposeAsync().ConfigureAwait(false);
             }
             else
             {

@@ -157,7 +157,7 @@ public sealed class Stm32BootloaderStandInPortFactory(Stm32BootloaderStandIn chi
             _chipTask = Task.Run(() => chip.ServeAsync(_toChip.Reader, _fromChip.Writer, _power.Token));
         }
 
-        // Raising RTS (boot0) resets the chip into its ROM, which waits for a new 0x7F sync.
+        // Raising RTS (NRST) resets the chip into its ROM, which waits for a new 0x7F sync.
         public void SetDtr(bool enabled)
         {
         }

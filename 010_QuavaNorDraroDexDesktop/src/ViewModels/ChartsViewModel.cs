@@ -481,9 +481,13 @@ public sealed class ChartsViewModel : INotifyPropertyChanged, IDisposable
             !SameAxisValue(actualMinimum, _timeAxis.Minimum) ||
             !SameAxisValue(actualMaximum, _timeAxis.Maximum);
 
-        // The stabilizers start afresh so the ranges follow the new visible window.
-        _temperatureRange.Reset();
-        _humidityRange.Reset();
+        // After a zoom or pan the stabilizers start afresh so the ranges follow the new visible
+        // window; in automatic mode they keep stabilizing.
+        if (_timeRangeManuallyChanged)
+        {
+            _temperatureRange.Reset();
+            _humidityRange.Reset();
+        }
         UpdateAxes(_lastSnapshot);
         // false re-renders with the current points and only applies the new axis limits.
         PlotModel.InvalidatePlot(false);

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using QuavaNor.DraroDex.Application;
 using QuavaNor.DraroDex.Domain;
 using static QuavaNor.DraroDex.Tests.ApplicationJobs.TelemetryFixtures;
@@ -52,6 +53,11 @@ public sealed class TelemetryExportTests : IDisposable
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync(server.Url)).StatusCode);
         feed.Publish(Document());
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(root + "/api/v1/other")).StatusCode);
+        using (var bare = new TcpClient("127.0.0.1", server.Port))
+        {
+            await bare.GetStream().WriteAsync("GET /api/v1/other HTTP/1.0\r\n\r\n"u8.ToArray());
+            Assert.StartsWith("HTTP/1.1 404", await new StreamReader(bare.GetStream()).ReadLineAsync());
+        }
         var post = await http.PostAsync(server.Url, new StringContent("{}"));
         Assert.Equal(HttpStatusCode.MethodNotAllowed, post.StatusCode);
         Assert.Contains("GET", post.Content.Headers.Allow);

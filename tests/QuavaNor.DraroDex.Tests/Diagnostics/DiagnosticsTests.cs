@@ -31,6 +31,7 @@ public sealed class DiagnosticsTests : IDisposable
             var logger = session.CreateLogger("Test");
             logger.LogInformation("connected with password={Password} and token=abc", "hunter2");
             logger.LogError("failed Authorization: Bearer sekret");
+            logger.LogInformation("settings {Settings}", new Dictionary<string, string> { ["Password"] = "dictsecret" });
         }
 
         var app = ReadAll("app-*.log");
@@ -38,6 +39,7 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.Contains("connected with", app);
         Assert.Contains("9.8.7", app);
         Assert.DoesNotContain("hunter2", app);
+        Assert.DoesNotContain("dictsecret", app);
         Assert.DoesNotContain("sekret", app + errors);
         Assert.Contains("failed Authorization: ***REDACTED***", errors);
         Assert.DoesNotContain("connected with", errors);

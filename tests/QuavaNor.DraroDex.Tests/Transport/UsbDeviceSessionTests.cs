@@ -5,7 +5,7 @@ namespace QuavaNor.DraroDex.Tests.Transport;
 public sealed class UsbDeviceSessionTests
 {
     [Fact]
-    public async Task Service_session_answers_whitelisted_commands_refuses_others_and_ends_on_eof()
+    public async Task Service_session_answers_whitelisted_commands_refuses_others_ends_on_eof_and_starts_again()
     {
         await using var device = await TestSupport.StartDeviceAsync();
         await using var session = new UsbDeviceSession(new UsbSessionOptions { PortName = "COM7" }, new LoopbackSerialPorts(device.UsbPort));
@@ -27,6 +27,9 @@ public sealed class UsbDeviceSessionTests
         await lost.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(SessionState.Stopped, session.State);
         await Assert.ThrowsAsync<SessionLostException>(() => session.SendAsync("GET_CONFIG"));
+
+        await session.StartAsync();
+        Assert.Equal("OK", (await session.SendAsync("GET_CONFIG")).Result);
     }
 
     [Fact]
