@@ -368,9 +368,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
         return new FirmwareUpdateResult(
             FirmwareUpdateOutcome.RecoveryRequired,
             FirmwareUpdateState.Recovery,
-            $"{reason} The firmware may be incomplete. Reconnect USB, select " +
-            "recovery mode and retry the complete, signed package. Do not " +
-            "disconnect power or USB during recovery.",
+            $"{reason} {FirmwareUpdateEngine.RecoveryInstructions}",
             PortReleaseSafe: portReleaseSafe);
     }
 
@@ -714,10 +712,8 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
                 FirmwareUpdateOutcome.RecoveryRequired,
                 FirmwareUpdateState.Recovery,
                 $"Firmware Updater emitted an invalid protocol message after " +
-                $"the job was dispatched: {error.Message} The firmware may be " +
-                "incomplete. Reconnect USB, select recovery mode and retry the " +
-                "complete, signed package. Do not disconnect power or USB " +
-                "during recovery.",
+                $"the job was dispatched: {error.Message} " +
+                FirmwareUpdateEngine.RecoveryInstructions,
                 error,
                 PortReleaseSafe: !TerminationUnconfirmed);
         }
