@@ -423,7 +423,7 @@ public sealed class FirmwareUpdaterProcessClient : IFirmwareUpdaterProcessClient
         try
         {
             await Task.WhenAll(waitTasks)
-.WaitAsync(ProcessTerminationTimeout)
+                .WaitAsync(ProcessTerminationTimeout)
                 .ConfigureAwait(false);
         }
         catch (TimeoutException)
