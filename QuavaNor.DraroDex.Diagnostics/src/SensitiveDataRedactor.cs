@@ -23,7 +23,7 @@ public static partial class SensitiveDataRedactor
     {
         ArgumentNullException.ThrowIfNull(value);
         var withoutNamedSecrets = NamedSecretPattern().Replace(value, match => match.Groups[1].Value + match.Groups[2].Value + Replacement);
-        return UriCredentialsPattern().Replace(withoutNamedSecrets, match => match.Groups[1].Value + "***REDACTED***@");
+        return UriCredentialsPattern().Replace(withoutNamedSecrets, match => match.Groups[1].Value + Replacement + "@");
     }
 
     internal static LogEvent Redact(LogEvent source)
