@@ -87,11 +87,11 @@ public sealed class DiagnosticSupportService : IDiagnosticSupportService
     {
         // The date is taken from just after "firmware-updater-" or after the first '-'. The next
         // eight characters must be yyyyMMdd.
-        var parts = file.Name.StartsWith("firmware-updater-", StringComparison.OrdinalIgnoreCase)
+        var afterPrefix = file.Name.StartsWith("firmware-updater-", StringComparison.OrdinalIgnoreCase)
             ? file.Name["firmware-updater-".Length..]
             : file.Name[(file.Name.IndexOf('-') + 1)..];
 
-        if (parts.Length >= 8 && DateOnly.TryParseExact(parts[..8], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fileDate))
+        if (afterPrefix.Length >= 8 && DateOnly.TryParseExact(afterPrefix[..8], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fileDate))
         {
             if (file.Name.StartsWith("firmware-updater-", StringComparison.OrdinalIgnoreCase))
             {
