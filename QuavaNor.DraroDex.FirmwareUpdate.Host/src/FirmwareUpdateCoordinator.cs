@@ -16,12 +16,12 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
     /// </summary>
     private const int MaximumPostflightPortOpenAttempts = 3;
 
-    private IFirmwareTrustProvider trustProvider;
-    private IFirmwareUpdaterLaunchProvider launchProvider;
-    private IFirmwareUpdaterProcessClient processClient;
-    private IUsbConfigurationWorkflow usbWorkflow;
-    private IUsbPortAccessArbiter portAccessArbiter;
-    private IEthernetConnectionService ethernetConnection;
+    private readonly IFirmwareTrustProvider _trustProvider;
+    private readonly IFirmwareUpdaterLaunchProvider _launchProvider;
+    private readonly IFirmwareUpdaterProcessClient _processClient;
+    private readonly IUsbConfigurationWorkflow _usbWorkflow;
+    private readonly IUsbPortAccessArbiter _portAccessArbiter;
+    private readonly IEthernetConnectionService _ethernetConnection;
     private readonly TimeSpan _versionVerificationTimeout;
     private readonly object _portQuarantineGate;
     private readonly List<IUsbPortAccessLease> _quarantinedPortLeases;
@@ -35,12 +35,12 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         IEthernetConnectionService ethernetConnection,
         TimeSpan? versionVerificationTimeout = null)
     {
-        this.trustProvider = trustProvider;
-        this.launchProvider = launchProvider;
-        this.processClient = processClient;
-        this.usbWorkflow = usbWorkflow;
-        this.portAccessArbiter = portAccessArbiter;
-        this.ethernetConnection = ethernetConnection;
+        _trustProvider = trustProvider;
+        _launchProvider = launchProvider;
+        _processClient = processClient;
+        _usbWorkflow = usbWorkflow;
+        _portAccessArbiter = portAccessArbiter;
+        _ethernetConnection = ethernetConnection;
         // Defaults to 30 s. Each step gets this budget separately, so the whole run can take
         // several times as long.
         _versionVerificationTimeout = versionVerificationTimeout ?? TimeSpan.FromSeconds(30);
@@ -48,13 +48,13 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         _quarantinedPortLeases = new List<IUsbPortAccessLease>();
     }
 
-    public bool IsReady => trustProvider.IsConfigured;
+    public bool IsReady => _trustProvider.IsConfigured;
 
-    public string ReadinessMessage => trustProvider.ReadinessMessage;
+    public string ReadinessMessage => _trustProvider.ReadinessMessage;
 
     public Task<FirmwarePackage> ValidatePackageAsync(FirmwarePackageSource source, CancellationToken cancellationToken = default)
     {
-        return trustProvider.CreateValidator().ValidateAsync(source, cancellationToken);
+        return _trustProvider.CreateValidator().ValidateAsync(source, cancellationToken);
     }
 
     public async Task ValidateApprovedPackageAsync(
@@ -80,14 +80,14 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         CancellationToken cancellationToken = default)
     {
         // The operational connection reports the update for the whole run (the ASCOM setup's guard).
-        ethernetConnection.SetFirmwareUpdateInProgress(true);
+        _ethernetConnection.SetFirmwareUpdateInProgress(true);
         try
         {
             return await RunCoreAsync(portName, source, approvedPackage, deviceBaseline, progress, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
-            ethernetConnection.SetFirmwareUpdateInProgress(false);
+            _ethernetConnection.SetFirmwareUpdateInProgress(false);
         }
     }
 
@@ -109,12 +109,12 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 
         // Read before DisconnectAsync, because afterwards the state no longer shows whether a
         // session existed. Restore only reconnects when this is true.
-        bool shouldRestoreOperationalConnection = ethernetConnection.Status.State != EthernetConnectionState.Disconnected;
+        bool shouldRestoreOperationalConnection = _ethernetConnection.Status.State != EthernetConnectionState.Disconnected;
         try
         {
             // The outcome is bounded by both the timeout and the caller's token. On failure
             // nothing has been touched yet, so the method returns without restoring.
-            await ethernetConnection.DisconnectAsync().WaitAsync(_versionVerificationTimeout, cancellationToken).ConfigureAwait(false);
+            await _ethernetConnection.DisconnectAsync().WaitAsync(_versionVerificationTimeout, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -133,7 +133,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                 handoffCancellation.CancelAfter(_versionVerificationTimeout);
                 // USBService may absorb USBDevice timeouts and return a retained error snapshot.
                 // The coordinator is the authority and requires a positively identified idle handle.
-                disconnectTask = usbWorkflow.CaptureAndDisconnectForFirmwareUpdateAsync(portName, handoffCancellation.Token);
+                disconnectTask = _usbWorkflow.CaptureAndDisconnectForFirmwareUpdateAsync(portName, handoffCancellation.Token);
                 UsbConfigurationSnapshot handoffSnapshot = await disconnectTask.WaitAsync(handoffCancellation.Token).ConfigureAwait(false);
                 FirmwareUpdateDeviceBaseline handoffBaseline = FirmwareUpdateDeviceBaseline.From(handoffSnapshot);
                 // Any difference from the baseline confirmed by the user aborts before the COM
@@ -179,7 +179,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 
         // If another owner still holds the port, the update is abandoned and the prior session is
         // restored.
-        if (!portAccessArbiter.TryAcquire(
+        if (!_portAccessArbiter.TryAcquire(
             portName,
             UsbPortAccessOwner.FirmwareUpdater,
             out IUsbPortAccessLease? portLease,
@@ -205,7 +205,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
             FirmwareUpdaterLaunch? launch = null;
             try
             {
-                launch = launchProvider.Resolve();
+                launch = _launchProvider.Resolve();
             }
             catch (Exception ex)
             {
@@ -227,7 +227,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                     PortReleaseSafe: false);
                 try
                 {
-                    processResult = await processClient
+                    processResult = await _processClient
                         .RunAsync(
                             launch,
                             new FirmwareUpdaterProcessRequest(portName, source, approvedPackage),
@@ -426,7 +426,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                 {
                     // The USB session was closed before the handoff, so the flashed firmware's port
                     // is opened again before its snapshot is captured.
-                    Task<UsbConfigurationSnapshot> connectTask = usbWorkflow.ConnectAsync(portName, cancellation.Token);
+                    Task<UsbConfigurationSnapshot> connectTask = _usbWorkflow.ConnectAsync(portName, cancellation.Token);
                     try
                     {
                         await connectTask.WaitAsync(cancellation.Token).ConfigureAwait(false);
@@ -437,7 +437,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                         throw;
                     }
 
-                    snapshot = await usbWorkflow.CaptureAndDisconnectForFirmwareUpdateAsync(
+                    snapshot = await _usbWorkflow.CaptureAndDisconnectForFirmwareUpdateAsync(
                         portName,
                         cancellation.Token).ConfigureAwait(false);
                     break;
@@ -483,12 +483,12 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 
     private async Task DisconnectUsbBoundedAsync(TimeSpan timeout)
     {
-        await usbWorkflow.DisconnectAsync().WaitAsync(timeout).ConfigureAwait(false);
+        await _usbWorkflow.DisconnectAsync().WaitAsync(timeout).ConfigureAwait(false);
     }
 
     private async Task DisconnectUsbSnapshotBoundedAsync(UsbConfigurationSnapshot snapshot, TimeSpan timeout)
     {
-        await usbWorkflow.DisconnectIfCurrentAsync(snapshot).WaitAsync(timeout).ConfigureAwait(false);
+        await _usbWorkflow.DisconnectIfCurrentAsync(snapshot).WaitAsync(timeout).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -584,7 +584,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         TimeSpan timeout,
         CancellationToken cancellationToken)
     {
-        return await ethernetConnection.ConnectAndVerifyFreshDeviceAsync(
+        return await _ethernetConnection.ConnectAndVerifyFreshDeviceAsync(
             device => DeviceInfoMatches(device, approvedPackage, expectedDevice),
             timeout,
             cancellationToken).ConfigureAwait(false);
@@ -601,7 +601,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
         {
             // CancellationToken.None keeps caller cancellation from preventing the reconnect. Only
             // the timeout bounds it.
-            await ethernetConnection.ConnectAsync(CancellationToken.None).WaitAsync(_versionVerificationTimeout).ConfigureAwait(false);
+            await _ethernetConnection.ConnectAsync(CancellationToken.None).WaitAsync(_versionVerificationTimeout).ConfigureAwait(false);
         }
         catch
         {
@@ -614,7 +614,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
     {
         try
         {
-            await ethernetConnection.DisconnectAsync().WaitAsync(_versionVerificationTimeout).ConfigureAwait(false);
+            await _ethernetConnection.DisconnectAsync().WaitAsync(_versionVerificationTimeout).ConfigureAwait(false);
         }
         catch
         {
