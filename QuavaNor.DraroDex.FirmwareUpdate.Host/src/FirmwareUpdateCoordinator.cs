@@ -445,7 +445,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
                 catch (Exception ex) when (
                     attempt < MaximumPostflightPortOpenAttempts &&
                     !cancellation.IsCancellationRequested &&
-                    UsbFirmwareUpdaterProcessClient.IsTransientPortAccessFailure(ex))
+                    UsbPortAccessFailures.IsTransientPortAccessFailure(ex))
                 {
                     await Task.Delay(PostflightSnapshotRefreshDelay, cancellation.Token).ConfigureAwait(false);
                 }
