@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using QuavaNor.DraroDex.Application;
 using QuavaNor.DraroDex.Domain;
 using QuavaNor.DraroDex.FirmwareUpdate.Core;
