@@ -31,7 +31,7 @@ public sealed record FirmwareUpdateDeviceBaseline(
         var productId = Required(device.ProductId, "product id");
         if (!string.Equals(productId, "QUAVANOR_DRARODEX", StringComparison.Ordinal))
             throw new InvalidOperationException(
-                $"USB SERVICE reported product {productId}; expected {"QUAVANOR_DRARODEX"}.");
+                $"USB SERVICE reported product {productId}; expected QUAVANOR_DRARODEX.");
         // A false flag with a blank serial means the identity is still being read from EEPROM. It
         // raises the separate not-ready exception, so callers can tell a retryable wait from a
         // rejected device.
