@@ -12,7 +12,7 @@ public sealed class FirmwareUpdateCoordinator : IFirmwareUpdateCoordinator
 {
     private static readonly TimeSpan PostflightSnapshotRefreshDelay = TimeSpan.FromMilliseconds(100);
     /// <summary>
-    /// Shares the single postflight timeout with the delay below.
+    /// Shares the single postflight timeout with the delay above.
     /// </summary>
     private const int MaximumPostflightPortOpenAttempts = 3;
 
