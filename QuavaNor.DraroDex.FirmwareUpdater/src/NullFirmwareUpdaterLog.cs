@@ -1,5 +1,3 @@
-using QuavaNor.DraroDex.Diagnostics;
-
 namespace QuavaNor.DraroDex.FirmwareUpdater;
 
 /// <summary>
