@@ -3,7 +3,7 @@ namespace QuavaNor.DraroDex.FirmwareUpdater;
 using System.IO.Ports;
 
 /// <summary>
-/// Asynchronous owner wrapper for the serial CA. Dispose always restores a safe NRST high / boot0 low state.
+/// Asynchronous owner wrapper for the serial port. Dispose always restores a safe NRST high / boot0 low state.
 /// </summary>
 internal sealed class SerialPortBootloaderChannel : IStm32BootloaderChannel
 {

@@ -71,7 +71,7 @@ public sealed class Stm32RomBootloaderSession(
     }
 
     /// <summary>
-    /// Executes STM32 Extended Erase with the global matrix id and waits for the complete terminal ACK.
+    /// Executes STM32 Extended Erase with the global mass-erase code and waits for the complete terminal ACK.
     /// </summary>
     public async Task EraseInternalFlashAsync(CancellationToken cancellationToken)
     {

@@ -4,7 +4,7 @@ using System.IO.Ports;
 using QuavaNor.DraroDex.FirmwareUpdate.Core;
 
 /// <summary>
-/// Owns the Windows-only CH340 adapter implementation. The serial CA is held for the lifetime of the session.
+/// Owns the Windows-only CH340 adapter implementation. The serial port is held for the lifetime of the session.
 /// </summary>
 public sealed class WindowsStm32BootloaderPortFactory : IFirmwareBootloaderPortFactory
 {
