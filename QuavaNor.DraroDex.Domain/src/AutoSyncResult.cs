@@ -1,5 +1,3 @@
-using QuavaNor.DraroDex.Domain;
-
 namespace QuavaNor.DraroDex.Domain;
 
 public sealed record AutoSyncSettings(

@@ -1,5 +1,3 @@
-using System.Collections.Immutable;
-
 namespace QuavaNor.DraroDex.Domain;
 
 public sealed record GpsBatteryState(

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using QuavaNor.DraroDex.Domain;
 
 namespace QuavaNor.DraroDex.Domain;
 

@@ -1,7 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Collections.Immutable;
-using QuavaNor.DraroDex.Domain;
-
 namespace QuavaNor.DraroDex.Domain;
 
 public sealed record MountProbeState(

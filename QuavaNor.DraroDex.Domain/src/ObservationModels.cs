@@ -1,8 +1,4 @@
 using System;
-using System.Collections.Immutable;
-using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace QuavaNor.DraroDex.Domain;
 

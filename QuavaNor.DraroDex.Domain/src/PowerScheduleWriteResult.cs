@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace QuavaNor.DraroDex.Domain;
 
 // Records the operation state, operation id, applied revision, and confirmed state for a write.
