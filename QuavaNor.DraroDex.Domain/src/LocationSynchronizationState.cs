@@ -16,8 +16,7 @@ public sealed record LocationSynchronizationState(
     {
         get
         {
-            var state = State.KnownValue;
-            return state is "ACTIVE" or "SAVING";
+            return State.KnownValue is "ACTIVE" or "SAVING";
         }
     }
 
@@ -25,8 +24,7 @@ public sealed record LocationSynchronizationState(
     {
         get
         {
-            var state = State.KnownValue;
-            return state is "FAILED" or "RESULT_UNKNOWN";
+            return State.KnownValue is "FAILED" or "RESULT_UNKNOWN";
         }
     }
 
@@ -40,8 +38,7 @@ public sealed record LocationSynchronizationState(
             if (SynchronizationCompleted != true)
                 return false;
 
-            var state = State.KnownValue;
-            return state is "IDLE" or "SUCCEEDED";
+            return State.KnownValue is "IDLE" or "SUCCEEDED";
         }
     }
 
