@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using QuavaNor.DraroDex.Protocol;
 using QuavaNor.DraroDex.Protocol.Correlation;
 using QuavaNor.DraroDex.Protocol.Messages;
 using QuavaNor.DraroDex.Protocol.Requests;
@@ -130,7 +131,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
                 // A reply without data.product_id makes GetProperty throw; that exception reaches
                 // the outer catch, which tears the connection down.
                 var product = identity.Root.GetProperty("data").GetProperty("product_id").GetString();
-                if (!string.Equals(product, "QUAVANOR_DRARODEX", StringComparison.Ordinal))
+                if (!string.Equals(product, ProtocolConstants.ProductId, StringComparison.Ordinal))
                     throw new TransportException($"Unexpected product_id '{product}'.", null);
                 // Cached so the first parameterless GET_DEVICE_INFO after startup needs no round
                 // trip.
