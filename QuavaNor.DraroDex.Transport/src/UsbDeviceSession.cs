@@ -103,8 +103,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
                 {
                     // Only these three open failures are wrapped in UsbPortOpenException; other
                     // exceptions propagate as they are.
-                    var opened = _factory.OpenAsync(_options.PortName, cancellationToken);
-                    _connection = await opened.ConfigureAwait(false);
+                    _connection = await _factory.OpenAsync(_options.PortName, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
                 {
