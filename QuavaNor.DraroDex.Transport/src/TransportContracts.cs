@@ -1,3 +1,5 @@
+using QuavaNor.DraroDex.Protocol.Messages;
+
 namespace QuavaNor.DraroDex.Transport;
 
 public interface IAsyncDelay { Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken); }
@@ -5,4 +7,4 @@ public interface IAsyncDelay { Task DelayAsync(TimeSpan delay, CancellationToken
 /// In UsbDeviceSession, SendAsync throws SessionLostException unless State is Active, so StartAsync
 /// must complete before any request is sent.
 /// </summary>
-public interface IDeviceTransport : IAsyncDisposable { SessionState State { get; } event EventHandler<QuavaNor.DraroDex.Protocol.Messages.WireMessage>? TelemetryReceived; event EventHandler<QuavaNor.DraroDex.Protocol.Messages.WireMessage>? EventReceived; event EventHandler<SessionStateChangedEventArgs>? StateChanged; event EventHandler? SessionEstablished; event EventHandler? SessionLost; Task StartAsync(CancellationToken cancellationToken = default); Task<QuavaNor.DraroDex.Protocol.Messages.WireMessage> SendAsync(string command, object? parameters = null, TimeSpan? deadline = null, CancellationToken cancellationToken = default); }
+public interface IDeviceTransport : IAsyncDisposable { SessionState State { get; } event EventHandler<WireMessage>? TelemetryReceived; event EventHandler<WireMessage>? EventReceived; event EventHandler<SessionStateChangedEventArgs>? StateChanged; event EventHandler? SessionEstablished; event EventHandler? SessionLost; Task StartAsync(CancellationToken cancellationToken = default); Task<WireMessage> SendAsync(string command, object? parameters = null, TimeSpan? deadline = null, CancellationToken cancellationToken = default); }

@@ -19,7 +19,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
     /// <summary>
     /// Whitelist of USB SERVICE commands that may be sent over this session.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> ServiceCommands = new()
+    private static readonly HashSet<string> ServiceCommands = new()
     {
         "GET_DEVICE_INFO", "GET_NETWORK", "GET_CONFIG", "PATCH_CONFIG",
     };
