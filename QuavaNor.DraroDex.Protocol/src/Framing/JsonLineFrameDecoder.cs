@@ -20,7 +20,7 @@ public sealed class JsonLineFrameDecoder
 
     /// <summary>Initializes a decoder with RS-003 wire-size and timeout defaults.</summary>
     public JsonLineFrameDecoder(
-        int maximumWireBytes = 4609,
+        int maximumWireBytes = ProtocolConstants.ClientMaximumFrameWireBytes,
         TimeSpan? frameTimeout = null)
     {
         // Two is the smallest size that holds one payload byte plus the LF.
