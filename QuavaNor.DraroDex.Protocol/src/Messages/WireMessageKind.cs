@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace QuavaNor.DraroDex.Protocol.Messages;
 
 /// <summary>Message type carried by the DraroDex-1 envelope.</summary>
