@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using QuavaNor.DraroDex.Protocol;
 using QuavaNor.DraroDex.Protocol.Correlation;
 using QuavaNor.DraroDex.Protocol.Messages;
 using QuavaNor.DraroDex.Protocol.Requests;
@@ -18,7 +19,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
     /// <summary>
     /// Whitelist of USB SERVICE commands that may be sent over this session.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> ServiceCommands = new()
+    private static readonly HashSet<string> ServiceCommands = new()
     {
         "GET_DEVICE_INFO", "GET_NETWORK", "GET_CONFIG", "PATCH_CONFIG",
     };
@@ -102,8 +103,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
                 {
                     // Only these three open failures are wrapped in UsbPortOpenException; other
                     // exceptions propagate as they are.
-                    var opened = _factory.OpenAsync(_options.PortName, cancellationToken);
-                    _connection = await opened.ConfigureAwait(false);
+                    _connection = await _factory.OpenAsync(_options.PortName, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
                 {
@@ -130,7 +130,7 @@ public sealed partial class UsbDeviceSession : IDeviceTransport
                 // A reply without data.product_id makes GetProperty throw; that exception reaches
                 // the outer catch, which tears the connection down.
                 var product = identity.Root.GetProperty("data").GetProperty("product_id").GetString();
-                if (!string.Equals(product, "QUAVANOR_DRARODEX", StringComparison.Ordinal))
+                if (!string.Equals(product, ProtocolConstants.ProductId, StringComparison.Ordinal))
                     throw new TransportException($"Unexpected product_id '{product}'.", null);
                 // Cached so the first parameterless GET_DEVICE_INFO after startup needs no round
                 // trip.
