@@ -1,6 +1,6 @@
 using QuavaNor.DraroDex.Transport;
 
-namespace QuavaNor.DraroDex.Application.SmartPlugProxy;
+namespace QuavaNor.DraroDex.Application;
 
 /// <summary>
 /// The delay runs on the injected TimeProvider, so a substituted provider controls when it

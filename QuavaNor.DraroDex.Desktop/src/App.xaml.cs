@@ -322,7 +322,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<IConfigurationDeviceSessionFactory, UsbConfigurationDeviceSessionFactory>();
         services.AddSingleton<IUsbPortAccessArbiter, UsbPortAccessArbiter>();
         services.AddSingleton<QuavaNor.DraroDex.Transport.IAsyncDelay>(serviceProvider =>
-            new QuavaNor.DraroDex.Application.SmartPlugProxy.ApplicationDelay(serviceProvider.GetRequiredService<TimeProvider>()));
+            new QuavaNor.DraroDex.Application.ApplicationDelay(serviceProvider.GetRequiredService<TimeProvider>()));
         services.AddSingleton<IUsbConfigurationWorkflow, UsbConfigurationWorkflow>();
         services.AddSingleton<IFirmwarePackageSelectionService, WindowsFirmwarePackageSelectionService>();
         services.AddSingleton<IFirmwareUpdateDialogService, MessageBoxFirmwareUpdateDialogService>();

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using DraroDex.StandIns;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.Application;
-using QuavaNor.DraroDex.Application.SmartPlugProxy;
 using QuavaNor.DraroDex.Desktop.Infrastructure;
 using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Transport;
