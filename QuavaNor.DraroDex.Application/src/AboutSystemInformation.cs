@@ -80,9 +80,9 @@ public static class AboutSystemInformation
             $"Mount endpoint data state: {supportNetwork.MountDataState}");
         // A missing mount IP or port uses the same dash as the device placeholder, so a reader
         // sees a single marker for absent data.
-        builder.AppendLine($"Mount IP: {supportNetwork.MountIp ?? "—"}");
+        builder.AppendLine($"Mount IP: {supportNetwork.MountIp ?? AboutDeviceInformation.MissingValue}");
         builder.AppendLine(
-            $"Mount port: {supportNetwork.MountPort?.ToString() ?? "—"}");
+            $"Mount port: {supportNetwork.MountPort?.ToString() ?? AboutDeviceInformation.MissingValue}");
         return builder.ToString().TrimEnd();
     }
 
@@ -90,9 +90,9 @@ public static class AboutSystemInformation
     {
         // Blank values and the placeholder stay as a plain dash, so "—" is never shown as a masked
         // value.
-        if (string.IsNullOrWhiteSpace(value) || value == "—")
+        if (string.IsNullOrWhiteSpace(value) || value == AboutDeviceInformation.MissingValue)
         {
-            return "—";
+            return AboutDeviceInformation.MissingValue;
         }
 
         // Serials of four characters or fewer are fully hidden, since keeping the last four would

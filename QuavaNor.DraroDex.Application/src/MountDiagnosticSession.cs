@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
 
 namespace QuavaNor.DraroDex.Application;
@@ -41,7 +42,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
             // Fast pacing requires fresh device info that lists the capability. Anything
             // else falls back to one-second pacing.
             var fast = connection.Device.DeviceInfo is { Quality: DataQuality.Fresh, Value.Capabilities: { IsDefaultOrEmpty: false } capabilities }
-                && capabilities.Contains("MOUNT_REPORT_FAST_V1");
+                && capabilities.Contains(DeviceClient.MountReportFastCapability);
             var requestInterval = fast ? TimeSpan.FromMilliseconds(150) : TimeSpan.FromSeconds(1);
             var nextPoll = fast ? TimeSpan.FromMilliseconds(250) : TimeSpan.FromSeconds(1);
             // Upper bound is exclusive, so the id is between 1 and int.MaxValue - 1 and never

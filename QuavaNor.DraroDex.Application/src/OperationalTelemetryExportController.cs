@@ -214,7 +214,7 @@ public sealed class OperationalTelemetryExportController : IAsyncDisposable
                     settings.ApiPort,
                     _timeProvider,
                     null,
-                    8,
+                    OperationalTelemetryHttpServer.DefaultMaximumConcurrentClients,
                     (Exception exception) => _logger.LogError(exception, "Telemetry HTTP client handler failed"));
             }
             catch (Exception exception) when (exception is System.Net.Sockets.SocketException or
@@ -407,7 +407,7 @@ public sealed class OperationalTelemetryExportController : IAsyncDisposable
             throw new ArgumentException("Enabled telemetry outputs must use different files.");
     }
 
-    private static string ApiUrl(int port) => $"http://127.0.0.1:{port}/api/v1/telemetry";
+    private static string ApiUrl(int port) => $"http://127.0.0.1:{port}{OperationalTelemetryHttpServer.Path}";
 
     private void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(_disposed, this);
 }
