@@ -26,7 +26,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
         var report = MountDiagnosticReport.Empty;
         DeviceSessionKey? session = null;
         uint? reportId = null;
-        var cancellationRequested = false;
+        var deviceFinished = false;
         var startedAt = clock.GetTimestamp();
 
         // The four-minute deadline runs on the injected clock. A test clock can therefore trigger
@@ -92,7 +92,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
                 // Running.
                 if (reply.State != "Running")
                 {
-                    cancellationRequested = true;
+                    deviceFinished = true;
                     report = report with
                     {
                         State = reply.State == "Complete"
@@ -132,7 +132,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
         finally
         {
             // Runs even when START failed, as long as a session and report id exist.
-            if (!cancellationRequested && session is not null && reportId is not null)
+            if (!deviceFinished && session is not null && reportId is not null)
             {
                 var currentSession = gateway.CaptureReport().Key;
                 // A changed session key means the report id belongs to another connection, so
