@@ -1,6 +1,6 @@
 namespace QuavaNor.DraroDex.Application;
 
-// Shared shard admits unlimited readers but blocks writers. Exclusive admits one
+// Shared mode admits unlimited readers but blocks writers. Exclusive admits one
 // writer and blocks all new readers. The FIFO turnstile prevents writer starvation.
 internal sealed class AsyncSharedExclusiveGate
 {
