@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace QuavaNor.DraroDex.Application;
 
@@ -44,7 +45,7 @@ public sealed class OperationalTelemetryExportController : IAsyncDisposable
     private readonly IOperationalTelemetryExportSettingsStore _settingsStore;
     private readonly OperationalTelemetryExportSettings _defaults;
     private readonly TimeProvider _timeProvider;
-    private readonly Microsoft.Extensions.Logging.ILogger<OperationalTelemetryExportController> _logger;
+    private readonly ILogger<OperationalTelemetryExportController> _logger;
     /// <summary>
     /// The semaphore serializes initialize, update and dispose. _stateGate guards the fields that
     /// Snapshot reads.
@@ -68,7 +69,7 @@ public sealed class OperationalTelemetryExportController : IAsyncDisposable
         IOperationalTelemetryExportSettingsStore settingsStore,
         OperationalTelemetryExportSettings defaults,
         TimeProvider? timeProvider = null,
-        Microsoft.Extensions.Logging.ILogger<OperationalTelemetryExportController>? logger = null)
+        ILogger<OperationalTelemetryExportController>? logger = null)
     {
         _feed = feed ?? throw new ArgumentNullException(nameof(feed));
         _settingsStore = settingsStore ?? throw new ArgumentNullException(nameof(settingsStore));
@@ -77,7 +78,7 @@ public sealed class OperationalTelemetryExportController : IAsyncDisposable
         _defaults = Normalize(defaults, defaults);
         _settings = _defaults;
         _timeProvider = timeProvider ?? TimeProvider.System;
-        _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<OperationalTelemetryExportController>.Instance;
+        _logger = logger ?? NullLogger<OperationalTelemetryExportController>.Instance;
     }
 
     public OperationalTelemetryExportSnapshot Snapshot
