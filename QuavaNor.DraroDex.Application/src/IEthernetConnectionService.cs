@@ -1,5 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
 using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
 

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging;
 using QuavaNor.DraroDex.Domain;
 
 namespace QuavaNor.DraroDex.Application;

@@ -2,9 +2,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Transport;
-using System.Buffers.Binary;
 using QuavaNor.DraroDex.Domain;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 namespace QuavaNor.DraroDex.Application;

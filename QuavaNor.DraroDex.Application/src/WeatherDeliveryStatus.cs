@@ -1,5 +1,3 @@
-using QuavaNor.DraroDex.Domain;
-
 namespace QuavaNor.DraroDex.Application;
 
 /// <summary>
