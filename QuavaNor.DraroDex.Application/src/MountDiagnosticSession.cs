@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using QuavaNor.DraroDex.DeviceSdk;
 using QuavaNor.DraroDex.Domain;
 
 namespace QuavaNor.DraroDex.Application;
@@ -25,7 +26,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
         var report = MountDiagnosticReport.Empty;
         DeviceSessionKey? session = null;
         uint? reportId = null;
-        var cancellationRequested = false;
+        var deviceFinished = false;
         var startedAt = clock.GetTimestamp();
 
         // The four-minute deadline runs on the injected clock. A test clock can therefore trigger
@@ -41,7 +42,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
             // Fast pacing requires fresh device info that lists the capability. Anything
             // else falls back to one-second pacing.
             var fast = connection.Device.DeviceInfo is { Quality: DataQuality.Fresh, Value.Capabilities: { IsDefaultOrEmpty: false } capabilities }
-                && capabilities.Contains("MOUNT_REPORT_FAST_V1");
+                && capabilities.Contains(DeviceClient.MountReportFastCapability);
             var requestInterval = fast ? TimeSpan.FromMilliseconds(150) : TimeSpan.FromSeconds(1);
             var nextPoll = fast ? TimeSpan.FromMilliseconds(250) : TimeSpan.FromSeconds(1);
             // Upper bound is exclusive, so the id is between 1 and int.MaxValue - 1 and never
@@ -91,7 +92,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
                 // Running.
                 if (reply.State != "Running")
                 {
-                    cancellationRequested = true;
+                    deviceFinished = true;
                     report = report with
                     {
                         State = reply.State == "Complete"
@@ -131,7 +132,7 @@ public sealed class MountDiagnosticSession(IMountDiagnosticGateway gateway, Time
         finally
         {
             // Runs even when START failed, as long as a session and report id exist.
-            if (!cancellationRequested && session is not null && reportId is not null)
+            if (!deviceFinished && session is not null && reportId is not null)
             {
                 var currentSession = gateway.CaptureReport().Key;
                 // A changed session key means the report id belongs to another connection, so
