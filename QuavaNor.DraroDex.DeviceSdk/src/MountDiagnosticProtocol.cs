@@ -9,30 +9,30 @@ public static class MountDiagnosticProtocol
     {
         // The value must be a JSON number that fits in a uint. Anything else throws with the key
         // as the message.
-        uint U(string key) => data.TryGetProperty(key, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetUInt32(out var v) ? v : throw new JsonException(key);
+        uint RequiredUInt32(string key) => data.TryGetProperty(key, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetUInt32(out var v) ? v : throw new JsonException(key);
 
         // The value must be a JSON string no longer than the limit.
-        string T(string key, int limit) => data.TryGetProperty(key, out var e) && e.ValueKind == JsonValueKind.String && e.GetString() is { } v && v.Length <= limit ? v : throw new JsonException(key);
+        string RequiredText(string key, int limit) => data.TryGetProperty(key, out var e) && e.ValueKind == JsonValueKind.String && e.GetString() is { } v && v.Length <= limit ? v : throw new JsonException(key);
 
         if (data.ValueKind != JsonValueKind.Object) throw new JsonException("Expected report object.");
         var names = new HashSet<string>();
         // Duplicate names are rejected so that each key lookup has exactly one possible value.
         foreach (var p in data.EnumerateObject()) if (!names.Add(p.Name)) throw new JsonException("Duplicate report field.");
-        var state = T("state", 16);
-        var completed = U("completed");
+        var state = RequiredText("state", 16);
+        var completed = RequiredUInt32("completed");
         // A Complete report must have all 50 items completed. Completed may never exceed the fixed
         // total of 50.
-        if (U("schema") != 1 || U("report_id") != id || U("total") != 50 || completed > 50 || (state == "Complete" && completed != 50) || state is not ("Running" or "Complete" or "Partial" or "Cancelled")) throw new JsonException("Invalid report envelope.");
+        if (RequiredUInt32("schema") != 1 || RequiredUInt32("report_id") != id || RequiredUInt32("total") != 50 || completed > 50 || (state == "Complete" && completed != 50) || state is not ("Running" or "Complete" or "Partial" or "Cancelled")) throw new JsonException("Invalid report envelope.");
 
         MountDiagnosticField? field = null;
         string value = string.Empty;
         // A page must carry the requested index. An envelope-only read must carry no index at all.
         if (index is not null)
         {
-            if (U("index") != index.Value) throw new JsonException("Wrong report page.");
-            var quality = T("quality", 32);
-            value = T("value", 127);
-            var offset = U("offset_ms");
+            if (RequiredUInt32("index") != index.Value) throw new JsonException("Wrong report page.");
+            var quality = RequiredText("quality", 32);
+            value = RequiredText("value", 127);
+            var offset = RequiredUInt32("offset_ms");
             // Only Collected may carry text. Every other quality requires an empty value.
             if (quality is not ("NotAttempted" or "Collected" or "UnsupportedFirmware" or "NotApplicableHardware" or "Unavailable" or "ProtocolError" or "Timeout") || offset > 120000 || (quality != "Collected" && value.Length != 0)) throw new JsonException("Invalid report value.");
             if (quality == "Collected")
@@ -46,7 +46,7 @@ public static class MountDiagnosticProtocol
             field = new MountDiagnosticField(index.Value, quality, value, offset);
         }
         else if (data.TryGetProperty("index", out _)) throw new JsonException("Unexpected page.");
-        return new MountDiagnosticReply(id, U("session"), state, (int)completed, field);
+        return new MountDiagnosticReply(id, RequiredUInt32("session"), state, (int)completed, field);
     }
 
     private static string ClassifyValue(int index, string value)
@@ -71,16 +71,16 @@ public static class MountDiagnosticProtocol
     {
         if (signed && (value.Length == 0 || value[0] is not ('+' or '-'))) return false;
         if (signed) value = value[1..];
-        var t = value.IndexOf('.');
+        var dot = value.IndexOf('.');
         // For example, "+12.5" passes with a maximum of 3 and a precision of 1 when signed, while
         // "12.50" and "12" fail.
-        return t >= 0 && Digits(value[..t], maximum) && value.Length - t - 1 == precision && Digits(value[(t + 1)..], precision);
+        return dot >= 0 && Digits(value[..dot], maximum) && value.Length - dot - 1 == precision && Digits(value[(dot + 1)..], precision);
     }
     /// <summary>
     /// The sign and the fractional part are optional. "5." fails because both sides of the dot must
     /// have digits.
     /// </summary>
-    private static bool Decimal(string value) { if (value.Length > 0 && value[0] is '+' or '-') value = value[1..]; var t = value.IndexOf('.'); return t >= 0 ? Digits(value[..t]) && Digits(value[(t + 1)..]) : Digits(value); }
+    private static bool Decimal(string value) { if (value.Length > 0 && value[0] is '+' or '-') value = value[1..]; var dot = value.IndexOf('.'); return dot >= 0 ? Digits(value[..dot]) && Digits(value[(dot + 1)..]) : Digits(value); }
 
     private static bool ValidValue(MountDiagnosticDefinition definition, string value)
     {
@@ -144,5 +144,5 @@ public static class MountDiagnosticProtocol
     /// <summary>
     /// This assumes the input has already been checked to be ASCII digits.
     /// </summary>
-    private static int SmallInteger(string value) { var t = 0; foreach (var c in value) t = t * 10 + (c - '0'); return t; }
+    private static int SmallInteger(string value) { var result = 0; foreach (var c in value) result = result * 10 + (c - '0'); return result; }
 }
