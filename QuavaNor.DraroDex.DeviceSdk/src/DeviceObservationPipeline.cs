@@ -215,7 +215,7 @@ public sealed partial class DeviceObservationPipeline : IDeviceObservationSource
             var tolerance = _options.UptimeRegressionTolerance.TotalMilliseconds;
             // For example, with a 2 s tolerance and a largest uptime of 10000 ms, 7000 is a reset
             // because 3000 exceeds 2000, while 8500 is not.
-            return (double)(largest - current) > tolerance;
+            return largest - current > tolerance;
         }
     }
 
