@@ -9,7 +9,7 @@ using QuavaNor.DraroDex.Transport;
 namespace QuavaNor.DraroDex.DeviceSdk;
 
 /// <summary>
-/// Application client for a established DraroDex session. Exposes typed command helpers and an observation pipeline.
+/// Application client for an established DraroDex session. Exposes typed command helpers and an observation pipeline.
 /// </summary>
 public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticClient
 {

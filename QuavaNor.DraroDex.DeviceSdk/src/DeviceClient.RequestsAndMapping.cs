@@ -143,9 +143,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
     }
 
-    private async Task
-
-<ResponseData> GetDataAsync(
+    private async Task<ResponseData> GetDataAsync(
         string command,
         object? parameters = null,
         CancellationToken cancellationToken = default)
