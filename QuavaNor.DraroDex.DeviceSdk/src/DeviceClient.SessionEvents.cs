@@ -82,14 +82,14 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         _transport.TelemetryReceived -= OnTelemetryReceived;
         _transport.EventReceived -= OnEventReceived;
         Task[] scheduledRefreshes;
-        lock (_reconnectRefreshGate)
+        lock (_backgroundTaskGate)
         {
             if (_disposed) return;
             _disposed = true;
             // Cancelled under the gate, so every task admitted before this point observes
             // cancellation and none is admitted afterwards.
             _lifetime.Cancel();
-            scheduledRefreshes = [.. _reconnectRefreshTasks.Values];
+            scheduledRefreshes = [.. _backgroundTasks.Values];
         }
         // Wait only for tasks that were already admitted before the disposed
         // flag became visible. No new reconnect refresh can start afterwards.
@@ -108,7 +108,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     {
         // Returning before the increment keeps a late handshake after disposal from changing the
         // generation or the snapshot.
-        lock (_reconnectRefreshGate) { if (_disposed) return; }
+        lock (_backgroundTaskGate) { if (_disposed) return; }
         CancelWeatherDeliveryRefresh();
         // The generation rises on both establishment and loss (loss makes it 5, the next handshake
         // 6), so work that captured an earlier value detects any session change.
@@ -138,17 +138,17 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         if (_refreshAllOnSessionEstablished)
         {
-            lock (_reconnectRefreshGate)
+            lock (_backgroundTaskGate)
             {
                 if (_disposed) return;
-                var taskId = ++_nextReconnectRefreshTaskId;
-                // Registration completes only after the task is in _reconnectRefreshTasks, and the
+                var taskId = ++_nextBackgroundTaskId;
+                // Registration completes only after the task is in _backgroundTasks, and the
                 // task awaits it first, so its removal in finally can never precede the Add.
                 // RunContinuationsAsynchronously keeps that continuation from running inline while
                 // this thread still holds the gate.
                 var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 var refreshTask = RunTrackedReconnectRefreshAsync(taskId, generation, registered.Task);
-                _reconnectRefreshTasks.Add(taskId, refreshTask);
+                _backgroundTasks.Add(taskId, refreshTask);
                 registered.TrySetResult();
             }
         }
@@ -164,7 +164,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     {
         await registered.ConfigureAwait(false);
         try { await RefreshAfterReconnectAsync(sessionGeneration).ConfigureAwait(false); }
-        finally { lock (_reconnectRefreshGate) _reconnectRefreshTasks.Remove(taskId); }
+        finally { lock (_backgroundTaskGate) _backgroundTasks.Remove(taskId); }
     }
 
     private async Task RefreshAfterReconnectAsync(long sessionGeneration)
@@ -345,7 +345,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     private void ScheduleMountDetailsRefresh()
     {
         long generation;
-        lock (_reconnectRefreshGate)
+        lock (_backgroundTaskGate)
         {
             generation = Volatile.Read(ref _sessionGeneration);
             // At most one detailed mount read-back runs per session generation. The generation is
@@ -353,10 +353,10 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // session.
             if (_disposed || _mountRefreshGeneration == generation) return;
             _mountRefreshGeneration = generation;
-            var taskId = ++_nextReconnectRefreshTaskId;
+            var taskId = ++_nextBackgroundTaskId;
             // Task.Run starts under the gate, but the delegate's finally also needs the gate, so
             // the removal cannot run until this Add has finished.
-            _reconnectRefreshTasks.Add(taskId, Task.Run(async delegate
+            _backgroundTasks.Add(taskId, Task.Run(async delegate
             {
                 try
                 {
@@ -396,7 +396,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
                 catch (TransportException exception) { _logger.LogWarning(exception, "Detailed mount read-back after TCP telemetry loss failed. Generation={Generation}", generation); }
                 catch (Exception exception) { _logger.LogError(exception, "Unexpected detailed mount read-back failure. Generation={Generation}", generation); }
-                finally { lock (_reconnectRefreshGate) _reconnectRefreshTasks.Remove(taskId); }
+                finally { lock (_backgroundTaskGate) _backgroundTasks.Remove(taskId); }
             }));
         }
     }
@@ -484,7 +484,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
 
     private void ScheduleUtcSyncDiagnosticRefresh(uint eventSequence, uint? operationId, string terminalState)
     {
-        lock (_reconnectRefreshGate)
+        lock (_backgroundTaskGate)
         {
             var sessionGeneration = Volatile.Read(ref _sessionGeneration);
             // A repeated device event must not amplify into repeated telemetry
@@ -501,11 +501,11 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 _scheduledUtcSyncDiagnostics.Clear();
                 _scheduledUtcSyncDiagnostics.Add(key);
             }
-            var taskId = ++_nextReconnectRefreshTaskId;
+            var taskId = ++_nextBackgroundTaskId;
             var registered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var refreshTask = RunTrackedUtcSyncDiagnosticRefreshAsync(
                 taskId, sessionGeneration, operationId, terminalState, key, registered.Task);
-            _reconnectRefreshTasks.Add(taskId, refreshTask);
+            _backgroundTasks.Add(taskId, refreshTask);
             registered.TrySetResult();
         }
     }
@@ -564,9 +564,9 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         }
         finally
         {
-            lock (_reconnectRefreshGate)
+            lock (_backgroundTaskGate)
             {
-                _reconnectRefreshTasks.Remove(taskId);
+                _backgroundTasks.Remove(taskId);
                 // A failed or aborted fetch must not suppress a later capture
                 // of the same still-unchanged terminal diagnostic.
                 if (!captured) _scheduledUtcSyncDiagnostics.Remove(diagnosticKey);

@@ -70,7 +70,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         // The epoch lets the finished worker tell whether another power event arrived while it
         // ran.
         var workerEpoch = CapturePowerPulseReadbackEpoch();
-        lock (_reconnectRefreshGate) {
+        lock (_backgroundTaskGate) {
             var sessionGeneration = Volatile.Read(ref _sessionGeneration);
             // At most one pulse worker runs per session generation; a repeat call for the same
             // generation returns without scheduling.
@@ -78,14 +78,14 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 return;
             }
             _powerPulseRefreshGeneration = sessionGeneration;
-            var taskId = ++_nextReconnectRefreshTaskId;
+            var taskId = ++_nextBackgroundTaskId;
             // The worker awaits this before doing anything, so it cannot reach its finally and
             // remove its entry before the Add below has run. RunContinuationsAsynchronously keeps
             // TrySetResult from running the worker inline while this lock is held.
             var registration =
                 new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var task = RunTrackedPowerPulseRefreshAsync(taskId, sessionGeneration, workerEpoch, registration.Task);
-            _reconnectRefreshTasks.Add(taskId, task);
+            _backgroundTasks.Add(taskId, task);
             registration.TrySetResult();
         }
     }
@@ -99,7 +99,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 .ConfigureAwait(false);
         } finally {
             try {
-                lock (_reconnectRefreshGate) {
+                lock (_backgroundTaskGate) {
                     // Clear only this worker's own generation, since a worker for a newer session
                     // may already hold the slot.
                     if (_powerPulseRefreshGeneration == sessionGeneration) {
@@ -117,8 +117,8 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 }
             } finally {
                 // The nested finally removes the tracking entry even if rescheduling throws.
-                lock (_reconnectRefreshGate) {
-                    _reconnectRefreshTasks.Remove(taskId);
+                lock (_backgroundTaskGate) {
+                    _backgroundTasks.Remove(taskId);
                 }
             }
         }

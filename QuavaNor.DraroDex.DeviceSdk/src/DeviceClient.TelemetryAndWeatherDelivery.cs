@@ -515,7 +515,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         CancellationTokenSource? cancellation;
         // The source is read under the gate but cancelled outside it, because Cancel runs
         // registered callbacks synchronously.
-        lock (_reconnectRefreshGate)
+        lock (_backgroundTaskGate)
         {
             cancellation = _weatherDeliveryRefreshCancellation;
         }
@@ -538,7 +538,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     {
         long taskId;
         CancellationTokenSource cancellation;
-        lock (_reconnectRefreshGate)
+        lock (_backgroundTaskGate)
         {
             if (_disposed
                 || _weatherDeliveryRefreshRunning
@@ -556,8 +556,8 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             _weatherDeliveryRefreshCancellation = cancellation;
             // The task is added while the gate is held. Its finally block takes the same gate to
             // remove itself, so removal cannot happen before the add.
-            taskId = ++_nextReconnectRefreshTaskId;
-            _reconnectRefreshTasks.Add(
+            taskId = ++_nextBackgroundTaskId;
+            _backgroundTasks.Add(
                 taskId,
                 Task.Run(() => RefreshWeatherDeliveryAsync(
                     taskId,
@@ -597,7 +597,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             {
                 // The session may have changed or another attempt may have run while this task
                 // waited on _refreshLock, so every schedule-time check is repeated here.
-                lock (_reconnectRefreshGate)
+                lock (_backgroundTaskGate)
                 {
                     if (_disposed
                         || token.IsCancellationRequested
@@ -647,11 +647,11 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             // The field is cleared under the gate before the source is disposed.
             // CancelWeatherDeliveryRefresh may still hold the old reference, which is why it
             // tolerates ObjectDisposedException.
-            lock (_reconnectRefreshGate)
+            lock (_backgroundTaskGate)
             {
                 _weatherDeliveryRefreshRunning = false;
                 _weatherDeliveryRefreshCancellation = null;
-                _reconnectRefreshTasks.Remove(taskId);
+                _backgroundTasks.Remove(taskId);
             }
             cancellation.Dispose();
         }

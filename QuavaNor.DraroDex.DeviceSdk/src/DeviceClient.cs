@@ -16,13 +16,13 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
     private readonly TimeSpan? _requestTimeout;
     private readonly Microsoft.Extensions.Logging.ILogger<DeviceClient> _logger;
     private readonly SemaphoreSlim _refreshLock = new(1, 1);
-    private readonly object _reconnectRefreshGate = new();
+    private readonly object _backgroundTaskGate = new();
     /// <summary>
-    /// Tasks are keyed by an id taken from _nextReconnectRefreshTaskId. Access goes through
-    /// _reconnectRefreshGate.
+    /// Tasks are keyed by an id taken from _nextBackgroundTaskId. Access goes through
+    /// _backgroundTaskGate.
     /// </summary>
-    private readonly Dictionary<long, Task> _reconnectRefreshTasks = [];
-    private long _nextReconnectRefreshTaskId;
+    private readonly Dictionary<long, Task> _backgroundTasks = [];
+    private long _nextBackgroundTaskId;
     private long? _mountRefreshGeneration;
     private long? _powerPulseRefreshGeneration;
     private readonly CancellationTokenSource _lifetime = new();
