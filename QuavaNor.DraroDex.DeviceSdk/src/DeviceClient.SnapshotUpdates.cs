@@ -432,15 +432,15 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         var comparison = uptimeMs is { } value && _mountModelUptimeMs is { } cached
             ? value.CompareTo(cached)
             : (int?)null;
-        var moreRecentByUptime = comparison < 0;
-        var expectedRequestRevision = requestRevision != _mountModelRevision;
-        var expectedRequestWithExplicitEqualOrNewerUptime = expectedRequestRevision && comparison > 0;
+        var readbackOlderByUptime = comparison < 0;
+        var revisionChangedSinceRequest = requestRevision != _mountModelRevision;
+        var revisionChangedWithNewerUptime = revisionChangedSinceRequest && comparison > 0;
         // A rejected read-back keeps the cached model. For example, with captured revision 3 and
         // current revision 4 after a read-back at uptime 1000, a read-back at 900 or 1000 keeps
         // the cached model, and one at 1200 is accepted and the revision becomes 5.
         if (!sessionChanged &&
-            (requestRevision < _mountModelResetRevision || moreRecentByUptime ||
-             expectedRequestRevision && !expectedRequestWithExplicitEqualOrNewerUptime)) {
+            (requestRevision < _mountModelResetRevision || readbackOlderByUptime ||
+             revisionChangedSinceRequest && !revisionChangedWithNewerUptime)) {
             return readback with { Probe = readback.Probe with { MountModel = _snapshot.Mount?.Value?.Probe.MountModel } };
         }
 

@@ -18,7 +18,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             String(status, "state"));
         // The existing mount state is the base when one exists. Only the first telemetry message
         // seeds a new state and captures the cloned element.
-        var snapshot =
+        var baseline =
             current ?? new MountState(
                 null,
                 DomainEnum.Parse(null, "V2", "V3"),
@@ -37,7 +37,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     "RESULT_UNKNOWN",
                     "NONE"),
                 data.Clone());
-        return snapshot with
+        return baseline with
         {
             PowerState = DomainEnum.Parse(
                 String(data, "power_state"),
@@ -45,7 +45,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 "OFF",
                 "UNKNOWN"),
             Status = mountStatus,
-            Transport = snapshot.Transport with
+            Transport = baseline.Transport with
             {
                 State = DomainEnum.Parse(
                     Bool(data, "tcp_connected") == true
@@ -61,23 +61,23 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 Int32(status, "code"),
                 mountStatus,
                 UInt64(status, "age_ms"),
-                snapshot.StatusDetail.FreshnessMs),
-            Probe = snapshot.Probe with
+                baseline.StatusDetail.FreshnessMs),
+            Probe = baseline.Probe with
             {
                 MountModel = Bool(data, "tcp_connected") == false
                     ? null
                     : data.TryGetProperty("mount_model", out _)
                         ? String(data, "mount_model")
-                        : snapshot.Probe.MountModel
+                        : baseline.Probe.MountModel
             },
             WeatherDelivery = data.TryGetProperty("weather_push_state", out _)
-                ? snapshot.WeatherDelivery with
+                ? baseline.WeatherDelivery with
                 {
                     State = WorkflowState(String(
                         data,
                         "weather_push_state"))
                 }
-                : snapshot.WeatherDelivery
+                : baseline.WeatherDelivery
         };
     }
 
@@ -200,7 +200,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
         var position = Object(data, "position");
         var generation = Object(data, "policy_generation");
         var qualification = Object(data, "qualified");
-        var snapshot = current ?? new GpsState(
+        var baseline = current ?? new GpsState(
             DomainEnum.Parse(null),
             DomainEnum.Parse(null),
             null,
@@ -212,20 +212,20 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             data.Clone());
         // CaptureResolutionUs and EstimatedUncertaintyUs fall back to the previous values when
         // missing. PeriodUs does not, and becomes null.
-        var timing = snapshot.Timing with
+        var timing = baseline.Timing with
         {
             PeriodUs = UInt64(pps, "period_us"),
             CaptureResolutionUs =
                 UInt64(pps, "capture_resolution_us")
-                ?? snapshot.Timing.CaptureResolutionUs,
+                ?? baseline.Timing.CaptureResolutionUs,
             EstimatedUncertaintyUs =
                 UInt64(pps, "estimated_uncertainty_us")
-                ?? snapshot.Timing.EstimatedUncertaintyUs,
+                ?? baseline.Timing.EstimatedUncertaintyUs,
             UncertaintyBasis = pps.ValueKind == JsonValueKind.Object
                 ? "NOT_YET_CHARACTERIZED"
-                : snapshot.Timing.UncertaintyBasis
+                : baseline.Timing.UncertaintyBasis
         };
-        return snapshot with
+        return baseline with
         {
             State = DomainEnum.Parse(
                 String(data, "state"),
@@ -258,7 +258,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                         "HIGH",
                         "LOW",
                         "UNKNOWN"))
-                : snapshot.BackupBattery,
+                : baseline.BackupBattery,
             LatitudeDegrees = Double(
                 position,
                 "latitude_degrees"),
@@ -268,12 +268,12 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
             ElevationMeters = Double(
                 fix,
                 "elevation_meters"),
-            Navigation = snapshot.Navigation with
+            Navigation = baseline.Navigation with
             {
                 AgeMs = UInt64(position, "age_ms"),
                 Valid = Bool(position, "valid")
             },
-            Utc = snapshot.Utc with
+            Utc = baseline.Utc with
             {
                 IsTelemetrySnapshot = true,
                 AgeMs = UInt64(utc, "age_ms"),
@@ -283,7 +283,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                     "receiver_data_valid")
             },
             Timing = timing,
-            Fix = snapshot.Fix with
+            Fix = baseline.Fix with
             {
                 GgaQuality = Int32(fix, "gga_quality"),
                 FixType = Int32(fix, "fix_type"),
@@ -318,7 +318,7 @@ public sealed partial class DeviceClient : IAsyncDisposable, IMountDiagnosticCli
                 String(data, "location_reason")),
             Qualification = qualification.ValueKind == JsonValueKind.Object
                 ? MapGpsQualification(qualification)
-                : snapshot.Qualification
+                : baseline.Qualification
         };
     }
 

@@ -35,9 +35,9 @@ public sealed class OperationCoordinator(
         Publish(new OperationStatus(command, OperationState.Requested, operationId));
         try
         {
-            var response = (await transport.SendAsync(command, parameters, cancellationToken: cancellationToken).ConfigureAwait(false)).Root
+            var data = (await transport.SendAsync(command, parameters, cancellationToken: cancellationToken).ConfigureAwait(false)).Root
                 .GetProperty("data");
-            var reported = response.TryGetProperty("status", out var status) ? status.GetString() : null;
+            var reported = data.TryGetProperty("status", out var status) ? status.GetString() : null;
             // Any status other than ACCEPTED, including a missing one, counts as ResultUnknown rather
             // than a failure.
             var state = reported == "ACCEPTED" ? OperationState.Accepted : OperationState.ResultUnknown;
