@@ -103,10 +103,10 @@ public partial class MainWindow : Window
     IntPtr WindowProcedure(IntPtr windowHandle, int message, IntPtr wordParameter,
         IntPtr longParameter, ref bool handled)
     {
-        var systemMessage = 0x84;
+        var hitTestMessage = 0x84; // WM_NCHITTEST
         // Only while the caption icon is shown and the pointer is over it is this message marked
-        // handled and answered with 3. Everything else goes to default handling.
-        if (message == systemMessage && CaptionIcon.IsVisible
+        // handled and answered with 3 (HTSYSMENU). Everything else goes to default handling.
+        if (message == hitTestMessage && CaptionIcon.IsVisible
             && NativeTitleBar.IsOverIcon(this, longParameter))
         {
             handled = true;

@@ -112,16 +112,16 @@ public sealed class AscomSetupViewModel : INotifyPropertyChanged, IDisposable
                 // Throws OperationCanceledException if the target moved during the await. The
                 // empty catch swallows it, and the loop condition decides whether to retry.
                 EnsureCurrent(inspected, inspection.Token);
-                var inspection2 = await _setup.InspectAsync(device, inspection.Token).ConfigureAwait(true);
+                var weatherInspection = await _setup.InspectAsync(device, inspection.Token).ConfigureAwait(true);
                 EnsureCurrent(inspected, inspection.Token);
-                Platform = inspection2.Platform.Description;
+                Platform = weatherInspection.Platform.Description;
                 // Readiness is only judged for exactly one registration. It must be COM-registered
                 // and match the discovered host (case-insensitive), port and device number.
-                if (inspection2.Registrations.Count == 1)
+                if (weatherInspection.Registrations.Count == 1)
                 {
-                    var existing = inspection2.Registrations[0];
+                    var existing = weatherInspection.Registrations[0];
                     ClientName = string.IsNullOrWhiteSpace(existing.Name) ? "QuavaNor DRARODEX Weather" : existing.Name!;
-                    IsReady = inspection2.Platform.Supported && existing.ComRegistered
+                    IsReady = weatherInspection.Platform.Supported && existing.ComRegistered
                         && string.Equals(existing.Host, device.Host, StringComparison.OrdinalIgnoreCase)
                         && existing.Port == device.Port && existing.DeviceNumber == device.DeviceNumber;
                     Status = IsReady ? "Ready" : "Existing registration needs attention";
@@ -129,8 +129,8 @@ public sealed class AscomSetupViewModel : INotifyPropertyChanged, IDisposable
                 else
                 {
                     ClientName = "QuavaNor DRARODEX Weather";
-                    Status = !inspection2.Platform.Supported ? "ASCOM Platform required"
-                        : inspection2.Registrations.Count > 1 ? "Multiple ASCOM entries found" : "Weather service available";
+                    Status = !weatherInspection.Platform.Supported ? "ASCOM Platform required"
+                        : weatherInspection.Registrations.Count > 1 ? "Multiple ASCOM entries found" : "Weather service available";
                 }
             }
             catch (OperationCanceledException) { }
@@ -153,8 +153,8 @@ public sealed class AscomSetupViewModel : INotifyPropertyChanged, IDisposable
         // Null means nothing can be prepared: disposed, firmware updating, not connected, or
         // snapshot quality not Fresh.
         if (_disposed || _connection.IsFirmwareUpdateInProgress || _connection.Status.State != EthernetConnectionState.Connected) return null;
-        var snapshot = _connection.Snapshot.DeviceInfo;
-        var info = snapshot?.Quality == DataQuality.Fresh ? snapshot.Value : null;
+        var deviceInfo = _connection.Snapshot.DeviceInfo;
+        var info = deviceInfo?.Quality == DataQuality.Fresh ? deviceInfo.Value : null;
         // The endpoint host must equal the configured DeviceIp exactly (ordinal). A connection to
         // any other address yields no target.
         if (info?.ProductId != "QUAVANOR_DRARODEX" || info.SerialNumberValid != true || string.IsNullOrWhiteSpace(info.SerialNumber)

@@ -987,13 +987,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDispos
             return "—";
         }
 
-        var userAge = Gps?.Fix.GgaAgeMs;
+        var usedAge = Gps?.Fix.GgaAgeMs;
         // Used and visible counts come from different sentences with separate ages, so each can be
         // stale on its own.
-        var userText = userAge is null ? "No data" : userAge > 3_000 ? "Stale" : Gps?.Fix.SatellitesUsed?.ToString(CultureInfo.InvariantCulture) ?? "No data";
+        var usedText = usedAge is null ? "No data" : usedAge > 3_000 ? "Stale" : Gps?.Fix.SatellitesUsed?.ToString(CultureInfo.InvariantCulture) ?? "No data";
         var viewAge = Gps?.Fix.GsvAgeMs;
         var viewText = viewAge is null ? "No data" : viewAge > 3_000 ? "Stale" : Gps?.Fix.SatellitesInView?.ToString(CultureInfo.InvariantCulture) ?? "No data";
-        return userText + " used · " + viewText + " visible";
+        return usedText + " used · " + viewText + " visible";
     }
 
     private static string BuildGpsQualityStars(int score)
