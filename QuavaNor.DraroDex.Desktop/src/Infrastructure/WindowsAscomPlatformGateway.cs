@@ -150,14 +150,13 @@ public sealed class WindowsAscomPlatformGateway : IAscomPlatformGateway
             [DeviceNumber] = device.DeviceNumber.ToString(
                 System.Globalization.CultureInfo.InvariantCulture)
         };
-        var originalValues = previousValues;
         var modifiedNames = new List<string>();
         try
         {
             // Only values that differ are written, and each written name is recorded for rollback.
             foreach (var (name, value) in desired)
             {
-                if (originalValues.TryGetValue(name, out string? existing) &&
+                if (previousValues.TryGetValue(name, out string? existing) &&
                     existing == value)
                 {
                     continue;
@@ -178,7 +177,7 @@ public sealed class WindowsAscomPlatformGateway : IAscomPlatformGateway
                 try
                 {
                     var current = Profile.GetValues(WeatherType, previous.ProgId);
-                    if (Read(current, UniqueId) != Read(originalValues, UniqueId) ||
+                    if (Read(current, UniqueId) != Read(previousValues, UniqueId) ||
                         Read(current, name) != desired[name])
                     {
                         throw new InvalidOperationException(
@@ -186,7 +185,7 @@ public sealed class WindowsAscomPlatformGateway : IAscomPlatformGateway
                     }
 
                     // A value that did not exist before is deleted rather than set to "".
-                    if (originalValues.TryGetValue(name, out string? original))
+                    if (previousValues.TryGetValue(name, out string? original))
                     {
                         Profile.SetValue(
                             WeatherType,

@@ -120,7 +120,7 @@ public sealed class AscomSetupViewModel : INotifyPropertyChanged, IDisposable
                 if (weatherInspection.Registrations.Count == 1)
                 {
                     var existing = weatherInspection.Registrations[0];
-                    ClientName = string.IsNullOrWhiteSpace(existing.Name) ? "QuavaNor DRARODEX Weather" : existing.Name!;
+                    ClientName = string.IsNullOrWhiteSpace(existing.Name) ? "QuavaNor DRARODEX Weather" : existing.Name;
                     IsReady = weatherInspection.Platform.Supported && existing.ComRegistered
                         && string.Equals(existing.Host, device.Host, StringComparison.OrdinalIgnoreCase)
                         && existing.Port == device.Port && existing.DeviceNumber == device.DeviceNumber;
