@@ -383,9 +383,9 @@ public partial class App : System.Windows.Application
         services.AddSingleton<ConfigViewModel>();
         services.AddSingleton<IMountDiagnosticGateway>(sp => sp.GetRequiredService<EthernetConnectionService>());
         services.AddSingleton<MountDiagnosticSession>();
-        services.AddSingleton<QuavaNor.DraroDex.Desktop.ViewModels.IMountReportSaveService, QuavaNor.DraroDex.Desktop.Infrastructure.MountReportSaveService>();
+        services.AddSingleton<IMountReportSaveService, MountReportSaveService>();
         services.AddSingleton<IUiDispatcher, UiDispatcher>();
-        services.AddSingleton<QuavaNor.DraroDex.Desktop.ViewModels.MountDiagnosticsViewModel>();
+        services.AddSingleton<MountDiagnosticsViewModel>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<PowerScheduleViewModel>();
         services.AddSingleton<ChartsViewModel>();

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         AboutViewModel aboutViewModel,
         AscomSetupViewModel ascomSetupViewModel,
         MountDiagnosticsViewModel mountReportViewModel,
-        Microsoft.Extensions.Logging.ILogger<MainWindow> logger)
+        ILogger<MainWindow> logger)
     {
         InitializeComponent();
         DataContext = viewModel;

@@ -55,10 +55,10 @@ public sealed class TcpOperationalDeviceClient : IOperationalDeviceClient, IAsyn
 
     public event EventHandler<OperationalDeviceSnapshotChangedEventArgs>? SnapshotChanged;
     public event EventHandler<OperationalConnectionStateChangedEventArgs>? ConnectionStateChanged;
-    public Task<global::QuavaNor.DraroDex.Domain.MountDiagnosticReply> MountReportAsync(string command, uint id, int? index, CancellationToken token)
+    public Task<MountDiagnosticReply> MountReportAsync(string command, uint id, int? index, CancellationToken token)
         => _client.MountReportAsync(command, id, index, token);
 
-    public global::QuavaNor.DraroDex.Domain.DeviceSnapshot Snapshot => _client.Snapshot;
+    public DeviceSnapshot Snapshot => _client.Snapshot;
     public IDeviceObservationSource Observations => _client.Observations;
 
     public Task ConnectAsync(CancellationToken cancellationToken = default)

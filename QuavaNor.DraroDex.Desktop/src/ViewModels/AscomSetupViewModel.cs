@@ -239,7 +239,7 @@ public sealed class AscomSetupViewModel : INotifyPropertyChanged, IDisposable
     }
     private void OnStatusChanged(object? sender, EthernetConnectionStatusChangedEventArgs e) => ConnectionChanged(e);
     private void OnSettingsChanged(object? sender, ApplicationConnectionSettingsChangedEventArgs e) => ConnectionChanged(e);
-    private void OnSnapshotChanged(object? sender, QuavaNor.DraroDex.Domain.DeviceSnapshot e) => ConnectionChanged(e);
+    private void OnSnapshotChanged(object? sender, DeviceSnapshot e) => ConnectionChanged(e);
     private void OnObservationSourceChanged(object? sender, ObservationSourceChangedEventArgs e) => ConnectionChanged(e);
     private void OnFirmwareUpdateStateChanged(object? sender, bool e) => ConnectionChanged(e);
 
