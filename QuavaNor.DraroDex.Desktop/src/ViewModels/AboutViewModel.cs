@@ -594,7 +594,6 @@ public sealed class AboutViewModel : INotifyPropertyChanged, IAsyncDisposable
         // connected update.
         if (args.PropertyName == nameof(ConfigViewModel.IsConnected) && _config.IsConnected)
         {
-            // Connecting supersedes a prior explicit recovery intention.
             IsRecoveryMode = false;
         }
 
