@@ -7,7 +7,7 @@ using QuavaNor.DraroDex.Domain;
 using Microsoft.Extensions.Logging;
 namespace QuavaNor.DraroDex.Desktop.ViewModels;
 
-public sealed partial class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
+public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
     private readonly IEthernetConnectionService _ethernetConnection;
     private readonly IMountOperations _mountOperations;
