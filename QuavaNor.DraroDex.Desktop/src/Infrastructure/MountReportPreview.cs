@@ -15,7 +15,7 @@ internal static class MountReportPreview
             new MountDiagnosticSession(new MountReportGuiSmoke.FixtureGateway(), new PreviewClock()),
             new UiDispatcher(), new MountReportSaveService());
         var fixture = new DiagnosticFixture();
-        var mini = new
+        var status = new
         {
             MiniDashboard = MiniDashboardGuiSmoke.Healthy,
             Config = new { NetworkSetupNotice = "Offline preview", ShowDeferredNetworkSetupAction = false },
@@ -47,7 +47,7 @@ internal static class MountReportPreview
         };
         // A settings store exists only when the mini dashboard is enabled and a path is given.
         // Otherwise the window gets null.
-        var window = new MainWindow(vm, mini, fixture,
+        var window = new MainWindow(vm, status, fixture,
             enableMini && miniSettingsPath is not null ? new MiniDashboardSettingsStore(miniSettingsPath) : null);
         if (enableMini) window.StatusPage.DataContext = new StatusLayoutFixture();
         var ascom = new AscomWeatherGuiSmoke.Fixture(true).CreateModel();
