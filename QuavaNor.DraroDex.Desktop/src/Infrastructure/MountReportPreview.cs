@@ -50,7 +50,7 @@ internal static class MountReportPreview
         var window = new MainWindow(vm, status, fixture,
             enableMini && miniSettingsPath is not null ? new MiniDashboardSettingsStore(miniSettingsPath) : null);
         if (enableMini) window.StatusPage.DataContext = new StatusLayoutFixture();
-        var ascom = new AscomWeatherGuiSmoke.Fixture(true).CreateModel();
+        var ascom = new AscomWeatherPreview.Fixture(true).CreateModel();
         window.ConfigPage.SetAscomViewModel(ascom);
         window.ConfigPage.AscomNavigation.IsEnabled = true;
         // The ASCOM model lives exactly as long as the preview window.

@@ -6,7 +6,7 @@ using QuavaNor.DraroDex.Domain;
 
 namespace QuavaNor.DraroDex.Desktop.Infrastructure;
 
-internal static class AscomWeatherGuiSmoke
+internal static class AscomWeatherPreview
 {
     /// <summary>
     /// Offline data for the ASCOM weather page: a connection that stays disconnected and a platform
